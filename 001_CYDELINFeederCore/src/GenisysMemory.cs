@@ -1,0 +1,56 @@
+/*
+ * Remembers when each lane and station pair was last heard, and writes the remembered pairs out as
+ * versioned JSON for saving.
+ */
+using System.Text.Json;
+
+namespace CYDELIN.Feeder.Core;
+
+public sealed class GenisysMemory
+{
+    public const string FileName = "genisys-memory.json";
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    private readonly Dictionary<(int? Lane, byte Station), DateTimeOffset> _stations = [];
+
+    public int Stations => _stations.Count;
+
+    public DateTimeOffset? Newest => _stations.Count == 0 ? null : _stations.Values.Max();
+
+    internal bool Knows(int? lane, byte station) => _stations.ContainsKey((lane, station));
+
+    /// <summary>
+    /// TryAdd keeps the first time a pair is learned, so learning a known pair again changes
+    /// nothing.
+    /// </summary>
+    internal void Learn(int? lane, byte station, DateTimeOffset now) =>
+        _stations.TryAdd((lane, station), now);
+
+    internal void Heard(int? lane, byte station, DateTimeOffset now)
+    {
+        // The stored time only moves forward, so earlier or equal times are ignored and unknown
+        // pairs are never added here.
+        if (_stations.TryGetValue((lane, station), out var seen) && now > seen)
+        {
+            _stations[(lane, station)] = now;
+        }
+    }
+
+    public byte[] Snapshot(DateTimeOffset now)
+    {
+        // Snapshot changes the memory: it first removes pairs not heard for longer than
+        // SiteMemory.Forget, then writes version 1 sorted by lane, with null lanes first, then by
+        // station.
+        foreach (var key in _stations.Where(s => now - s.Value > SiteMemory.Forget)
+            .Select(static s => s.Key).ToList())
+        {
+            _stations.Remove(key);
+        }
+        return JsonSerializer.SerializeToUtf8Bytes(
+            new Saved(1, _stations.OrderBy(static s => s.Key.Lane).ThenBy(static s => s.Key.Station)
+                .Select(static s => new SavedStation(s.Key.Lane, s.Key.Station, s.Value)).ToList()),
+            Json);
+    }
+
+    private sealed record Saved(int Version, List<SavedStation> Stations);
+    private sealed record SavedStation(int? Lane, int Station, DateTimeOffset LastHeard);
+}
