@@ -93,6 +93,24 @@ public sealed class LiveSdrComparison
         // Checking waits for the next health report, which records the period and moves on.
         if (state == "Observing" && now >= due) { state = "Checking"; detail = "Checking capture health before accepting this period."; }
     }
+    /// <summary>
+    /// Takes one decoder output line at its arrival time. Time is judged first, as in Advance; a
+    /// line stamped before the last accepted time fails the comparison and is not read. Frames are
+    /// counted per protocol only while a period is observing.
+    /// </summary>
+    public void Accept(string line, TimeSpan at)
+    {
+        Advance(at); if (at < last) return;
+        using var document = JsonDocument.Parse(line); var r = document.RootElement;
+        switch (Text(r, "type"))
+        {
+            case "hello": Hello(r); break;
+            case "status": Health(r, at); break;
+            case "rtl_control": Control(Get(r, "event"), at); break;
+            case "frame": if (state == "Observing") { var protocol = r.TryGetProperty("protocol", out var p) ? p.GetString() ?? "cydelin" : "cydelin"; counts[protocol] = counts.GetValueOrDefault(protocol) + 1; } break;
+            default: throw new FormatException("Unexpected decoder output: " + Text(r, "type"));
+        }
+    }
     void Hello(JsonElement r)
     {
         // Accepted once only. The decoder hash is compared without regard to case, and the serial

@@ -39,6 +39,34 @@ public static class ReceptionRunValidator
  }
 
  /// <summary>
+ /// Checks one run on its own: identity keys, its profile against the expected one, input kind,
+ /// window, health presence and groups. Reasons are sorted ordinally; no reason means valid.
+ /// </summary>
+ public static ReceptionRunValidation Validate(ReceptionRun run,ReceptionProfile expectedProfile,IReadOnlyList<ReceptionCapability> capabilities)
+ {
+ if(run is null) return new(false,["run.missing"]);
+ var reasons=new HashSet<string>(StringComparer.Ordinal);
+ // The actual gain key and a group's transmitter may be absent; every other key is required.
+ if(!Key(run.ExperimentId) || !Key(run.RunId) || !Key(run.ArmId) || !Key(run.IntendedGainKey) || !OptionalKey(run.ActualGainKey)) reasons.Add("run.identity");
+ if(!ProfileValid(expectedProfile,null)) reasons.Add("profile.expected_invalid");
+ else if(ProfileValid(run.Profile,reasons) && !SameProfile(run.Profile,expectedProfile)) reasons.Add("profile.mismatch");
+ if(!Enum.IsDefined(run.Input)) reasons.Add("run.input");
+ if(run.Window is null || run.Window.Start<TimeSpan.Zero || run.Window.End<=run.Window.Start) reasons.Add("run.window");
+ if(run.Health is null) reasons.Add("run.health");
+ // Each group must name a profile target and a protocol with exactly one capability entry.
+ var targets=run.Profile?.Targets is {IsDefault:false} t ? t : ImmutableArray<ReceptionTarget>.Empty;
+ if(run.Groups is not {IsDefault:false} groups || groups.Length>MaximumGroups ||
+  groups.Any(g=>g?.Group is null || !Enum.IsDefined(g.Group.Protocol) || !OptionalKey(g.Group.TransmitterId) || !Key(g.Group.TransmissionClass) || g.IndependentBursts<0 || g.ValidFrames<0))
+  reasons.Add("run.groups");
+ else
+ {
+ if(groups.Any(g=>!targets.Contains(new(g.Group.Protocol,g.Group.FrequencyHz)))) reasons.Add("group.not_a_target");
+ if(capabilities is null || groups.Any(g=>capabilities.Count(c=>c?.Protocol==g.Group.Protocol)!=1)) reasons.Add("group.capability");
+ }
+ return new(reasons.Count==0,[..reasons.Order(StringComparer.Ordinal)]);
+ }
+
+ /// <summary>
  /// Targets are compared as sets, so order and repeats are ignored.
  /// </summary>
  internal static bool SameProfile(ReceptionProfile actual,ReceptionProfile expected)=>
