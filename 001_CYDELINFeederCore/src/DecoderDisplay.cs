@@ -75,7 +75,7 @@ public sealed class DecoderDisplay {
 				// "0.0" format).
 				var heard = sc.LastMessageUtc is not { } last ? "no message yet (quiet)"
 					: replayInput ? "captured at " + last.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture)
-					: Math.Max(0, (now - last).TotalSeconds).ToString("0.0", CultureInfo.InvariantCulture) + " s since last message", tail
+					: Math.Max(0, (now - last).TotalSeconds).ToString("0.0", CultureInfo.InvariantCulture) + " s since last message"; var tail
 					= $"{sc.Datagrams} datagrams, {sc.Acknowledgements} ACK, {sc.Indications} indications, {sc.Checkbacks} checkbacks; {heard}; " + $"foreign {sc.ForeignPeer}, oversize {sc.Oversize}, truncated {sc.Truncated}.";
 				// Zero datagrams is Absent even for a replay; a live site with datagrams but no
 				// timestamp, or a last message older than the active window, is Quiet.

@@ -16,7 +16,7 @@ namespace CYDELIN.Feeder.Core;
 /// The reading side of the decoder protocol: every consumer parses its lines here.
 /// A consumer either understands a version or rejects the line: it does not guess.
 /// </summary>
-public static class DecoderProtocol
+public static partial class DecoderProtocol
 {
 	/// <summary>
 	/// The only version Parse accepts: a line whose v is any other number, or is not a whole

@@ -556,7 +556,7 @@ public sealed class DecoderSupervisor : IAsyncDisposable
                     // Verdict and silence are read together under the lock, so the log message
                     // gives the silence that caused the kill.
                     lock (watchdog) { verdict = watchdog.Check(); silence = watchdog.Silence; }
-                    if (verdict == WatchdogVerdict.Healthy) continue;
+                    if (verdict == WatchdogVerdict.Ok) continue;
                     // A hang's run time is counted to the kill decision, not to the process's end.
                     hungFor = _time.GetElapsedTime(started);
                     killed = true;
@@ -662,14 +662,14 @@ public sealed class DecoderSupervisor : IAsyncDisposable
             "Waiting for it to end before starting another.");
         // Past the kill timeout the wait has no limit, so a new decoder never starts beside a
         // stuck one; only a stop ends this wait early.
-        if (await Task.WhenAny<Task>(process.Exited, _stop.Task).ConfigureAwait(false) == process.Exited) return true;
+        if (await Task.WhenAny(process.Exited, _stop.Task).ConfigureAwait(false) == process.Exited) return true;
         Write("Stopping: leaving the killed decoder; Windows ends it when the driver call returns.");
         return false;
     }
 
     /// <summary>True when the process ended before the deadline; false when it stayed, deadline or cancellation.</summary>
     static async Task<bool> EndsBeforeAsync(IDecoderProcess process, Task deadline) =>
-        await Task.WhenAny<Task>(process.Exited, deadline).ConfigureAwait(false) == process.Exited;
+        await Task.WhenAny(process.Exited, deadline).ConfigureAwait(false) == process.Exited;
 
     async Task ReadStdoutAsync(IDecoderProcess process, DecoderWatchdog watchdog, RunIdentity identity,
         RfObservationSession? observations, CYDELIN.Feeder.Core.Tuning.LiveSdrSession? live)

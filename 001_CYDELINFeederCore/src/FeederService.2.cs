@@ -333,7 +333,7 @@ public sealed class FeederService : IAsyncDisposable
                 .. string.IsNullOrWhiteSpace(cfg.SdrSerial)
                     ? new[] { "--sdr-index", cfg.SdrIndex?.ToString(CultureInfo.InvariantCulture) ?? throw new ArgumentException("Choose an SDR device.", nameof(cfg)) }
                     : new[] { "--sdr", cfg.SdrSerial },
-                .. cfg.SdrRadio == SdrRadio.Auto ? Array.Empty<string>() : new[] { "--radio", SdrSettings.RadioKey(cfg.SdrRadio) },
+                .. cfg.SdrRadio == SdrRadio.RtlSdr ? Array.Empty<string>() : new[] { "--radio", SdrSettings.RadioKey(cfg.SdrRadio) },
                 .. cfg.SdrFrequencyHz is long hz ? new[] { "--frequency", hz.ToString(CultureInfo.InvariantCulture) } : new[]
                 {
                     "--side", SdrSettings.DecoderSide(cfg.SdrSide),
@@ -877,7 +877,7 @@ public sealed class FeederService : IAsyncDisposable
             // tags and the decoder has not yet passed the block where its trial ended. After that
             // point, untagged frames carry no tag.
             if (frame.GainTrial is not { } tag)
-                return requiresTags && !frontierPassed ? new TrialTag(run ?? TrialRun.None, null, false) : null;
+                return requiresTags && !frontierPassed ? new TrialTag(run ?? TrialRun.None, null, false) { Clean = false } : null;
             return TrialTag.Of(run ?? TrialRun.None, tag, frame.ReceiverPath);
         }
 
@@ -2005,7 +2005,7 @@ public sealed class FeederService : IAsyncDisposable
     /// The per-channel Hz line: the lane's payload rate, or the whole feed's for a null
     /// channel (aggregator feed, decoder audio).
     /// </summary>
-    public ChannelCount ChannelHeard(int? channel) => _channels.Of(channel);
+    public ChannelCount ChannelHeard(int? channel = null) => _channels.Of(channel);
 
     public FeederStatus Snapshot()
     {

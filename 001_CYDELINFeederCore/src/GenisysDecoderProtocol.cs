@@ -24,7 +24,7 @@ public static class GenisysDecoderProtocol
     /// </summary>
     private static readonly string[] Common = ["type", "v", "protocol", "run", "sequence", "utc"];
 
-    public static DecoderMessage Parse(JsonElement root)
+    public static GenisysDecoderMessage Parse(JsonElement root)
     {
         // Size is measured in characters of the raw JSON text, so a record of exactly 65,536
         // characters still passes.
@@ -122,9 +122,9 @@ public static class GenisysDecoderProtocol
             GenisysMessageKind.Checkback => "checkback",
             _ => throw new FormatException("Native controls are unsupported.")
         };
-        // Any checksum status other than Valid is named not-present, so the metadata can only say
+        // Any checksum status other than Verified is named not-present, so the metadata can only say
         // valid or not-present.
-        var checksum = wire.Checksum == GenisysChecksumStatus.Valid ? "valid" : "not-present";
+        var checksum = wire.Checksum == GenisysChecksumStatus.Verified ? "valid" : "not-present";
         // The frame's station, kind and checksum strings must match the wire parse. The relay
         // parse must carry the frame's relay address and the wire parse's kind, checksum,
         // normalized bytes and pairs.

@@ -73,6 +73,10 @@ public sealed class GenisysDecoderSession
         }
     }
 
+    /// <summary>Judges one message of the run by its sequence and content; a fault becomes the
+    /// session's error.</summary>
+    public NativeSessionResult Accept(DecoderMessage message) => throw new NotImplementedException();
+
     public NativeSessionResult Fail(string error)
     {
         lock (_gate)

@@ -35,6 +35,11 @@ public sealed class GenisysMemory
         }
     }
 
+    /// <summary>Reads the memory a Snapshot wrote: null with no error when there is no file,
+    /// null with the reason when it cannot be read.</summary>
+    public static GenisysMemory? Load(string path, DateTimeOffset now, out string? error) =>
+        throw new NotImplementedException();
+
     public byte[] Snapshot(DateTimeOffset now)
     {
         // Snapshot changes the memory: it first removes pairs not heard for longer than

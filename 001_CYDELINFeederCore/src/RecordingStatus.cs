@@ -21,6 +21,10 @@ public sealed record RecordingStatus(
     /// <summary>True only when the state is "recording" and no error is reported.</summary>
     public bool Recording => State == "recording" && Error == null;
 
+    /// <summary>The <c>recording</c> block under <paramref name="root"/>, read leniently, or null
+    /// when there is none.</summary>
+    public static RecordingStatus? ReadOptional(JsonElement root) => throw new NotImplementedException();
+
     /// <summary>
     /// Builds an empty, zero-count status whose error is prefixed "recording:", so Recording reads
     /// false.

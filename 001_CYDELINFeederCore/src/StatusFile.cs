@@ -41,8 +41,8 @@ public static class StatusFile
         // Both usings close before the move. By then the writer has flushed its last bytes and the
         // file is no longer held open. If anything throws inside, the move never runs and the
         // previous status file stays as it was.
-        using (Stream destination = open?.Invoke(temporary) ?? File.Create(temporary))
-        using (Utf8JsonWriter writer = new(destination, new JsonWriterOptions { Indented = true }))
+        using (Stream file = open?.Invoke(temporary) ?? File.Create(temporary))
+        using (Utf8JsonWriter writer = new(file, new JsonWriterOptions { Indented = true }))
         {
             writer.WriteStartObject();
             // A fixed millisecond format under the invariant culture keeps the text identical

@@ -83,6 +83,6 @@ public static class AudioWave
         return new AudioTrialMeasurement(path, count, 0, activity.Finish(),
             sum == 0 ? null : 10 * Math.Log10((double)sum / count / 1_073_741_824.0),
             peak == 0 ? null : 20 * Math.Log10(peak / 32_768.0), clipped, nearClip,
-            null, AudioTrialReplay.Hash(path), SkipSeconds: skipSeconds);
+            null, AudioTrialReplay.Hash(path), SettlingSeconds: skipSeconds);
     }
 }

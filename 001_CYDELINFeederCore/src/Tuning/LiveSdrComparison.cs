@@ -38,6 +38,11 @@ public sealed class LiveSdrComparison
     public LiveSdrComparison(string serial, string expectedHash, string lease) { this.serial = serial; decoderHash = expectedHash; this.lease = lease; }
     public LiveSdrSnapshot Snapshot => new(state, detail, restored, [.. periods]);
     /// <summary>
+    /// Takes one line of the decoder's output at <paramref name="at"/>: hello, status and rtl_control
+    /// lines move the comparison, frames are counted while observing; anything else throws.
+    /// </summary>
+    public void Accept(string line, TimeSpan at) => throw new NotImplementedException();
+    /// <summary>
     /// Returns queued commands in send order and empties the queue, so each command is handed out
     /// once.
     /// </summary>

@@ -46,7 +46,7 @@ public sealed partial class NativeSdrTuningBridge
     public long PrimarySamples{get;private set;}
     public string? PrimarySha256{get;private set;}
     public string ConfigurationJson=>JsonSerializer.Serialize(new{capture,profile_hash=ProfileHash,rate_hz=plan.Profile.IqRateHz,gains=plan.Original.SupportedGainsTenthDb,original_gain=plan.Original.GainTenthDb});
-    public NativeSdrTuningBridge(RtlGainPlan plan,string capture,string lease,IqSampleFormat sampleFormat=IqSampleFormat.Unsigned8)
+    public NativeSdrTuningBridge(RtlGainPlan plan,string capture,string lease,IqSampleFormat sampleFormat=IqSampleFormat.Eight)
     {
         // Identity keys are 1 to 128 characters of ASCII letters, digits, '-', '.' or '_'.
         static bool Key(string s)=>s.Length is>0 and<=128&&s.All(c=>char.IsAsciiLetterOrDigit(c)||c is'-'or'.'or'_');
@@ -79,9 +79,9 @@ public sealed partial class NativeSdrTuningBridge
             switch(phase)
             {
                 case 0:
-                    // sample_format appears only for non-Unsigned8 formats and must then be
+                    // sample_format appears only for non-Eight formats and must then be
                     // "ci16le".
-                    if(sampleFormat==IqSampleFormat.Unsigned8)Fields(b,"kind","mode","boundary","rate_hz","gains","original_gain");
+                    if(sampleFormat==IqSampleFormat.Eight)Fields(b,"kind","mode","boundary","rate_hz","gains","original_gain");
                     else{Fields(b,"kind","mode","boundary","rate_hz","gains","original_gain","sample_format");Require(Text(b,"sample_format")=="ci16le");}
                     // Hello comes before any lease is granted, so its lease must be null, its
                     // revision 0, and its gain the original gain.

@@ -27,6 +27,9 @@ public sealed record TrialRun(Guid Trial, int Run)
 /// <param name="Score">Whether this item's run verdict is a score.</param>
 public sealed record TrialTag(TrialRun Run, long? Block, bool Score)
 {
+    /// <summary>False for an untagged frame of a launch that requires tags: its evidence is not taught.</summary>
+    public bool Clean { get; init; } = true;
+
     /// <summary>
     /// Derive the tag one feed item carries: a copy path with a block, or a score from a path that doesn't score,
     /// keeps its run but drops block and score.

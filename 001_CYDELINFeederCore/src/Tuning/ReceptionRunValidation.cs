@@ -20,7 +20,7 @@ public static class ReceptionRunValidator
  private static bool Key(string key)=>!string.IsNullOrWhiteSpace(key) && key.Length<=MaximumKeyLength;
  private static bool OptionalKey(string key)=>key is null || key.Length<=MaximumKeyLength;
 
- internal static bool ProfileValid(ReceptionProfile profile,HashSet<string>? reasons)
+ internal static bool ProfileValid(ReceptionProfile profile,HashSet<string>? reasons = null)
  {
  // The decoder hash must be exactly 64 ASCII hex characters, the value that MaximumTargets also
  // sets.
@@ -37,6 +37,13 @@ public static class ReceptionRunValidator
  if(!result) reasons?.Add("profile.targets");
  return valid&&result;
  }
+
+ /// <summary>
+ /// Checks one run against the profile it was planned for and the receiver's capabilities, and
+ /// returns the reason codes of every failed check.
+ /// </summary>
+ public static ReceptionRunValidation Validate(ReceptionRun run,ReceptionProfile expectedProfile,IReadOnlyList<ReceptionCapability> capabilities)=>
+  throw new NotImplementedException();
 
  /// <summary>
  /// Targets are compared as sets, so order and repeats are ignored.

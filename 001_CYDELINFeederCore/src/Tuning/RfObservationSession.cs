@@ -145,7 +145,7 @@ public sealed class RfObservationSession {
         if (message is SdrTuningMessage tuning) { Require(this.hello != null && pendingFrame == null && tuning.Run == this.hello.Run, "Tuning envelope is outside its decoder run or packet pair."); return; }
         // A missing channel is read as 0. Every other message requires pendingFrame to be null, so
         // only the packet copy may come next.
-        if (message is FrameMessage frame) { Require(this.hello != null && pendingFrame == null && lanes.TryGetValue(frame.Channel.GetValueOrDefault(), out var lane) && lane.Join.State == RfStreamState.Active, "Unmatched normal frame or unknown lane."); pendingFrame = frame; normalFrames++; return; }
+        if (message is FrameMessage frame) { Require(this.hello != null && pendingFrame == null && lanes.TryGetValue(frame.Channel.GetValueOrDefault(), out var lane) && lane.Join.State == RfStreamState.Running, "Unmatched normal frame or unknown lane."); pendingFrame = frame; normalFrames++; return; }
         if (message is StatusMessage status) {
             // Status requires zero stage failures globally and per lane, active lane stages,
             // lossless capture, and a producer report that is still active and counts every

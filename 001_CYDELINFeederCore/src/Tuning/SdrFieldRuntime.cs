@@ -49,7 +49,7 @@ public sealed record SdrFieldRuntime(string Folder, string DecoderSha256)
     {
         // Gain parsing allows only digits and a decimal point, in invariant culture: "29.7"
         // passes, while "0", "-5", " 29" and "1e1" fail.
-        if (cfg.Source != SourceKind.Sdr || cfg.SdrRadio != SdrRadioKind.RtlSdr
+        if (cfg.Source != SourceKind.Sdr || cfg.SdrRadio != SdrRadio.RtlSdr
             || !string.IsNullOrWhiteSpace(cfg.SdrIqWavFile) || string.IsNullOrWhiteSpace(cfg.SdrSerial)
             || !double.TryParse(cfg.SdrGain, System.Globalization.NumberStyles.AllowDecimalPoint,
                 System.Globalization.CultureInfo.InvariantCulture, out var gainDb) || gainDb <= 0)

@@ -106,7 +106,7 @@ public sealed partial class SdrTrialObservationSession
         this.inputSamples = inputSamples;
         path = Path.GetFullPath(inputPath);
         protocols = targets.Select(static t => t.Protocol).ToHashSet();
-        if (controller.Context.Format == IqSampleFormat.ComplexUInt8)
+        if (controller.Context.Format == IqSampleFormat.Eight)
         {
             // Preset captures need the fixed rate, one of two centers, a channelizer id naming
             // this channel, and every target offset by the channel's entry; channel 3 at center
@@ -116,7 +116,7 @@ public sealed partial class SdrTrialObservationSession
                     IqRateHz: 2116800,
                     CenterHz: 897437500 or 936437500
                 } || profile.ChannelizerId != $"cu8/preset:{channel}"
-                || targets.Any(t => t.FrequencyHz != profile.CenterHz + (int[])[-550000, -500000, -450000, 450000, 500000, 550000][channel - 1]))
+                || targets.Any(t => t.FrequencyHz != profile.CenterHz + ((int[])[-550000, -500000, -450000, 450000, 500000, 550000])[channel - 1]))
                 throw new ArgumentException("Preset channelizer mismatch.");
             map = ReplaySampleMap.Preset();
             // Integer division: 4800 input samples give 100, while fewer than 48 give 0 and fail
@@ -177,7 +177,7 @@ public sealed partial class SdrTrialObservationSession
         // frequency with its protocol listed in lowercase.
         if (d.Iq is not { } input || d.Sdr is not null || d.DecoderSha256 != profile.DecoderSha256
             || !Path.IsPathFullyQualified(input.File) || !string.Equals(Path.GetFullPath(input.File), path, StringComparison.OrdinalIgnoreCase)
-            || input.Side != (controller.Context.Format == IqSampleFormat.ComplexUInt8 ? profile.CenterHz == 936437500 ? "bcp" : "mcp" : "custom")
+            || input.Side != (controller.Context.Format == IqSampleFormat.Eight ? profile.CenterHz == 936437500 ? "bcp" : "mcp" : "custom")
             || input.Rate != profile.IqRateHz || input.CenterHz != profile.CenterHz
             || lane is null || profile.Targets.Value.Any(t => t.FrequencyHz != lane.FrequencyHz || !d.Protocols.Contains(t.Protocol.ToString().ToLowerInvariant())))
             throw new ArgumentException("Decoder/input/lane identity mismatch.");

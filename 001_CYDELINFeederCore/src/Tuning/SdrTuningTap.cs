@@ -208,7 +208,7 @@ public sealed class SdrTuningInterval
 		var scaled = (decimal)time.Ticks * rate / TimeSpan.TicksPerSecond;
 		return (long)Math.Ceiling(scaled);
 	}
-	internal static int Width(IqSampleFormat format) => format == IqSampleFormat.Unsigned8 ? 2 : 4;
+	internal static int Width(IqSampleFormat format) => format == IqSampleFormat.Eight ? 2 : 4;
 
 	internal static void ValidateReceiver(RtlGainPlan plan, SdrTuningBoundary state)
 	{
@@ -240,7 +240,7 @@ public sealed class SdrTuningInterval
 			actual.SupportedGainsTenthDb.OrderBy(static value => value).SequenceEqual(expected.SupportedGainsTenthDb.OrderBy(static value => value));
 
 	/// <summary>
-	/// Returns the sample just past the chunk; for example, next 1000 with 8192 Unsigned8 bytes is
+	/// Returns the sample just past the chunk; for example, next 1000 with 8192 Eight bytes is
 	/// 4096 samples and returns 5096.
 	/// </summary>
 	internal static long ValidateChunk(SdrTuningChunk chunk, SdrTuningBoundary expected, long next)

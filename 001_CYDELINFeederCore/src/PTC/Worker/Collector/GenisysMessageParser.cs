@@ -25,6 +25,12 @@ public sealed record GenisysFrame(
 
 public static class GenisysMessageParser
 {
+    /// <summary>Parses one Genisys message in its wire form (header, escaped body, terminator).</summary>
+    public static bool TryParseWire(
+        ReadOnlySpan<byte> wire,
+        out GenisysFrame? frame,
+        out GenisysParseError error) => throw new NotImplementedException();
+
     public static bool TryParseRelay(
         ReadOnlySpan<byte> datagram,
         GenisysRelayProfile profile,
