@@ -20,7 +20,7 @@ public static class ReceptionRunValidator
  private static bool Key(string key)=>!string.IsNullOrWhiteSpace(key) && key.Length<=MaximumKeyLength;
  private static bool OptionalKey(string key)=>key is null || key.Length<=MaximumKeyLength;
 
- internal static bool ProfileValid(ReceptionProfile profile,HashSet<string>? reasons)
+ internal static bool ProfileValid(ReceptionProfile profile,HashSet<string>? reasons = null)
  {
  // The decoder hash must be exactly 64 ASCII hex characters, the value that MaximumTargets also
  // sets.
