@@ -18,11 +18,13 @@ public sealed partial class TuningTests
         var plan = Plan(Profile(), Snapshot("rtl-1", "R820T"));
         var runs = Runs(plan);
         var refused = ReceptionRunValidator.Validate(runs[0] with { Profile = bad }, plan.Profile, Capabilities);
-        Assert.Equal((false, ["profile.invalid", "profile.targets"]), (refused.Valid, refused.Reasons.ToArray()));
+        Assert.False(refused.Valid);
+        Assert.Equal(["profile.invalid", "profile.targets"], refused.Reasons);
         // A valid profile of another receiver is refused as a mismatch.
         Assert.Equal(["profile.mismatch"], ReceptionRunValidator.Validate(runs[0] with { Profile = plan.Profile with { RadioSerial = "rtl-2" } }, plan.Profile, Capabilities).Reasons);
         var bracket = ReceptionBracket.Evaluate(runs[0] with { Profile = bad }, runs[1], runs[3], plan.Profile, Capabilities, TimeSpan.FromHours(1));
-        Assert.Equal((false, ["before.profile.invalid", "before.profile.targets"]), (bracket.Ready, bracket.Reasons.ToArray()));
+        Assert.False(bracket.Ready);
+        Assert.Equal(["before.profile.invalid", "before.profile.targets"], bracket.Reasons);
     }
 
     [Fact]
