@@ -293,6 +293,9 @@ public sealed class CydelinFeederConfig
 
     public bool? DarkMode { get; set; }
 
+    /// <summary>Keeps the main window above other windows.</summary>
+    public bool StayOnTop { get; set; }
+
     public bool ShowAllAddresses { get; set; }
 
     /// <summary>Settings in the file that are not known, kept as they are.</summary>
@@ -302,6 +305,10 @@ public sealed class CydelinFeederConfig
     /// <summary>What loading found worth telling.</summary>
     [JsonIgnore]
     public string? LoadNote { get; private set; }
+
+    /// <summary>Why the file could not be read, while <see cref="LoadFailed"/> tells of it.</summary>
+    [JsonIgnore]
+    public Exception? LoadProblem { get; private set; }
 
     /// <summary>Whether the settings were taken over from an older file.</summary>
     [JsonIgnore]
@@ -524,6 +531,31 @@ public sealed class CydelinFeederConfig
         return issues;
     }
 
+    /// <summary>
+    /// Takes in what the start and a device listing settled, and says whether the file needs a
+    /// save: settings taken over from an older file are saved once, and an SDR chosen by index is
+    /// pinned by its serial when the listing shows exactly one device of its radio at that index,
+    /// with a serial no other device of the radio shares.
+    /// </summary>
+    public bool Adopt(DecoderInventory? inventory)
+    {
+        var changed = Migrated;
+        Migrated = false;
+        if (inventory is not null && Source == SourceKind.Sdr && string.IsNullOrWhiteSpace(SdrSerial) &&
+            SdrIndex is { } index && Enum.IsDefined(SdrRadio))
+        {
+            var radio = SdrSettings.RadioKey(SdrRadio);
+            var devices = inventory.Sdr.Where(d => d.Radio == radio).ToList();
+            if (devices.Where(d => d.Index == index).ToList() is [{ Serial: { Length: > 0 } serial }] &&
+                devices.Count(d => SdrSettings.SameSerial(radio, d.Serial, serial)) == 1)
+            {
+                SdrSerial = serial;
+                changed = true;
+            }
+        }
+        return changed;
+    }
+
     /// <summary>A deep copy, through JSON.</summary>
     public CydelinFeederConfig Clone()
     {
@@ -661,6 +693,7 @@ public sealed class CydelinFeederConfig
             return new CydelinFeederConfig
             {
                 _unreadable = new Unreadable(path),
+                LoadProblem = e,
                 LoadNote = $"{held} could not be read ({e.Message}); using the defaults. A save keeps it as {held}.unreadable."
             };
         }

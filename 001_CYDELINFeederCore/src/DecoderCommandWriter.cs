@@ -19,6 +19,8 @@ public sealed record DecoderInventory(
     IReadOnlyList<SdrDeviceMessage> Sdr,
     IReadOnlyList<string> Warnings)
 {
+    /// <summary>The listing's warnings worth telling, one per line; null when there are none.</summary>
+    public string? Message { get; init; }
 }
 
 /// <summary>

@@ -2007,6 +2007,14 @@ public sealed class FeederService : IAsyncDisposable
     /// </summary>
     public ChannelCount ChannelHeard(int? channel = null) => _channels.Of(channel);
 
+    /// <summary>
+    /// Lists this computer's audio devices, and the receivers of every default transport, through
+    /// the decoder asked with no radio.
+    /// </summary>
+    public static Task<DecoderInventory> ListAudioInputAsync() =>
+        DecoderDevices.ListInputsAsync(new DecoderLaunch(GatedDecoder.DefaultPath, Array.Empty<string>()),
+            DecoderDevices.Timeout);
+
     public FeederStatus Snapshot()
     {
         // Counters are read one at a time, so the snapshot is not atomic across fields; queue

@@ -157,6 +157,18 @@ public static class SdrSettings
     };
 
     /// <summary>
+    /// What a listing that found no SDR says, naming the radio of <paramref name="radioKey"/>;
+    /// null means RTL-SDR, as <see cref="ListingRadio(SdrRadio)"/> gives it.
+    /// </summary>
+    public static string NoneListedMessage(string? radioKey) => radioKey switch
+    {
+        "airspy" => "No AirSpy found. Connect it, then refresh.",
+        "hydrasdr" => "No HydraSDR found. Connect it, then refresh.",
+        "sdrplay" => "No SDRplay found. Connect it, then refresh.",
+        _ => "No RTL-SDR found. Connect it, then refresh.",
+    };
+
+    /// <summary>
     /// The radio key for a listing, or null for RTL-SDR and for an unknown radio.
     /// </summary>
     public static string? ListingRadio(SdrRadio radio) =>

@@ -713,6 +713,19 @@ public sealed class UpdateInstaller(string folder, HttpClient http,
     }
 
     /// <summary>
+    /// Checks the fences that hold back an old executable left by an update; returns the location
+    /// of one whose write protection is lost, or null.
+    /// </summary>
+    public static string? ReconcileAsync(string folder) => throw new NotImplementedException();
+
+    /// <summary>
+    /// Reports each fence that is not in place, through <paramref name="report"/> (location,
+    /// message), until they are restored or <paramref name="stop"/> says to end.
+    /// </summary>
+    public static Task ReportFencesUntilRestoredAsync(string folder, Action<string, string> report, Func<bool> stop) =>
+        throw new NotImplementedException();
+
+    /// <summary>
     /// Takes the new version as started for good: deletes update\started and
     /// update\pending, retrying a few times, and cleans up the update folder.
     /// Leaves a folder whose failed update could not be undone as it is.
