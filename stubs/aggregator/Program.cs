@@ -202,6 +202,7 @@ static class Capture
 /// <summary>Appends one JSON line per datagram received or sent, and per trigger.</summary>
 sealed class Record(string path)
 {
+    static readonly JsonSerializerOptions Json = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     readonly object _gate = new();
 
     public void Write(string kind, IPEndPoint? from, IPEndPoint? to, byte[] bytes)
@@ -217,6 +218,6 @@ sealed class Record(string path)
         line["hex"] = Convert.ToHexString(bytes);
         if (bytes.Length > 0 && bytes.All(b => b is >= 0x20 and < 0x7F)) line["ascii"] = Encoding.ASCII.GetString(bytes);
         lock (_gate)
-            File.AppendAllText(path, JsonSerializer.Serialize(line) + "\n");
+            File.AppendAllText(path, JsonSerializer.Serialize(line, Json) + "\n");
     }
 }

@@ -104,6 +104,7 @@ sealed record Args(int Port, string Name, string Log, string? DisconnectFile, st
 /// <summary>Appends one JSON line per datagram received or sent.</summary>
 sealed class Record(string path)
 {
+    static readonly JsonSerializerOptions Json = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     readonly object _gate = new();
 
     public void Write(string kind, IPEndPoint? from, IPEndPoint? to, byte[] bytes)
@@ -119,6 +120,6 @@ sealed class Record(string path)
         line["hex"] = Convert.ToHexString(bytes);
         if (bytes.All(b => b is >= 0x20 and < 0x7F)) line["ascii"] = Encoding.ASCII.GetString(bytes);
         lock (_gate)
-            File.AppendAllText(path, JsonSerializer.Serialize(line) + "\n");
+            File.AppendAllText(path, JsonSerializer.Serialize(line, Json) + "\n");
     }
 }
