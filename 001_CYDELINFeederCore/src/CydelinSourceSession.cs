@@ -40,10 +40,10 @@ public sealed class CydelinSourceSession
     private readonly TimeProvider _time;
     private SourceState _state;
 
-    public CydelinSourceSession(CydelinSourceOptions options, TimeProvider? time = null)
+    public CydelinSourceSession(CydelinSourceOptions options, TimeProvider time)
     {
         _options = options ?? throw new ArgumentNullException(nameof(options));
-        _time = time ?? TimeProvider.System;
+        _time = time;
     }
 
     /// <summary>A line for the feeder's log.</summary>
