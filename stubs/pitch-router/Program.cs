@@ -14,6 +14,8 @@
  *   --disconnect-file <f>   trigger: when this file appears, DISCONNECT goes to the last sender
  *   --port-file <f>         write the bound port number here once listening
  *   --silent                never reply (the ENTER is still recorded)
+ *   --silent-ms <n>         after each DISCONNECT, leave ENTERs unanswered for n ms (default 0),
+ *                           so the feeder stays Down for a while and queues what it sends
  * It runs until Ctrl+C or SIGTERM.
  */
 using System.Net;
@@ -30,6 +32,7 @@ using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, options.Port));
 var port = ((IPEndPoint)udp.Client.LocalEndPoint!).Port;
 var record = new Record(options.Log);
 IPEndPoint? last = null;
+long deafUntil = 0;
 var lastGate = new object();
 
 if (options.PortFile is { } portFile)
@@ -49,6 +52,7 @@ var trigger = Task.Run(async () =>
         lock (lastGate) to = last;
         if (to is null) { Console.WriteLine("DISCONNECT trigger: no sender yet"); continue; }
         var bytes = Encoding.ASCII.GetBytes("DISCONNECT");
+        Interlocked.Exchange(ref deafUntil, Environment.TickCount64 + options.SilentMs);
         await udp.SendAsync(bytes, to);
         record.Write("disconnect", null, to, bytes);
     }
@@ -67,7 +71,7 @@ while (!stop.IsCancellationRequested)
         : text.StartsWith("*&P ", StringComparison.Ordinal) ? "version" : "data";
     record.Write(kind, received.RemoteEndPoint, null, received.Buffer);
 
-    if (kind == "enter" && !options.Silent)
+    if (kind == "enter" && !options.Silent && Environment.TickCount64 >= Interlocked.Read(ref deafUntil))
     {
         // The reply names this router and the pitch that entered, as the router's assignment.
         var reply = Encoding.ASCII.GetBytes($"{options.Name} for {text[2..]}");
@@ -78,11 +82,11 @@ while (!stop.IsCancellationRequested)
 await trigger;
 
 /// <summary>The command line.</summary>
-sealed record Args(int Port, string Name, string Log, string? DisconnectFile, string? PortFile, bool Silent)
+sealed record Args(int Port, string Name, string Log, string? DisconnectFile, string? PortFile, bool Silent, int SilentMs)
 {
     public static Args Parse(string[] args)
     {
-        var a = new Args(6000, "router", "pitch-router.jsonl", null, null, false);
+        var a = new Args(6000, "router", "pitch-router.jsonl", null, null, false, 0);
         for (int i = 0; i < args.Length; i++)
         {
             string Next() => i + 1 < args.Length ? args[++i] : throw new ArgumentException($"{args[i]} needs a value");
@@ -94,6 +98,7 @@ sealed record Args(int Port, string Name, string Log, string? DisconnectFile, st
                 "--disconnect-file" => a with { DisconnectFile = Next() },
                 "--port-file" => a with { PortFile = Next() },
                 "--silent" => a with { Silent = true },
+                "--silent-ms" => a with { SilentMs = int.Parse(Next(), System.Globalization.CultureInfo.InvariantCulture) },
                 _ => throw new ArgumentException($"unknown argument {args[i]}"),
             };
         }
