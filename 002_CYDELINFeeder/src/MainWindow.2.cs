@@ -32,7 +32,7 @@ public partial class MainWindow
 
         SetStatus(PitchStatus, running && status is not null
             ? CYDELIN.Feeder.Core.StatusBar.Pitching(status, Replay)
-            : ("Idle", StatusTone.Idle));
+            : ("Idle", StatusTone.Muted));
         // ShowDecoder must run before the chips are built: it rebuilds _cards, which Colored
         // reads, so in the other order each chip would take the previous refresh's card state.
         ShowDecoder(status);
@@ -53,7 +53,7 @@ public partial class MainWindow
 
         // The WIU count is asked for only while running and when the source is not an SD-9;
         // otherwise null goes to Counts, and a missing status counts as zero in and zero out.
-        int? wius = running && _cfg.Source != SourceKind.Sd9 ? _service?.Wius() : null;
+        int? wius = running && _cfg.Source != SourceKind.Sd9Genisys ? _service?.Wius() : null;
         Counters.Text = CYDELIN.Feeder.Core.StatusBar.Counts(status?.In ?? 0, status?.Out ?? 0, wius);
     }
 
@@ -353,9 +353,9 @@ public partial class MainWindow
         var decoder = s?.Decoder;
         // Only Sd51 counts as SDR here; any source that is not Sd51, Sd9 or Replay is treated as
         // the audio path.
-        var sdr = _cfg.Source is SourceKind.Sd51;
-        var sd9 = _cfg.Source is SourceKind.Sd9;
-        var replay = _cfg.Source is SourceKind.Replay;
+        var sdr = _cfg.Source is SourceKind.Sdr;
+        var sd9 = _cfg.Source is SourceKind.Sd9Genisys;
+        var replay = _cfg.Source is SourceKind.Aggregator;
         var audio = !sdr && !sd9 && !replay;
         var running = IsRunning;
         // Decoder status is passed to _decoderDisplay only for SDR and SD-9 sources; for audio and

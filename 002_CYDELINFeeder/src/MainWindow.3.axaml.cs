@@ -114,7 +114,7 @@ public partial class MainWindow : Window
         {
             // Replay rows are old captures, so they must not be counted twice.
             if (_service is not null && !Replay) _book.Heard(_service.Senders());
-            SaveBook(async: true);
+            SaveBook(now: true);
             _closed = true;
             AsyncLineWriter? disk = _fileLog;
             // Waited on synchronously, for up to LogStopWait, so the log is stopped before the
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         }
         else if (_service is null)
         {
-            SaveBook(async: true);
+            SaveBook(now: true);
             _closed = true;
             AsyncLineWriter? disk = _fileLog;
             if (disk is not null) disk.StopAsync(LogStopWait).GetAwaiter().GetResult();
@@ -272,5 +272,28 @@ public partial class MainWindow : Window
             Key = key;
         }
 
+        /// <summary>
+        /// Shows one view: title, status and tip; the dot only when there is a reception, coloured
+        /// by its classes; one text per line, the flagged hints in the warning colour. Line
+        /// controls are reused, so a refresh with the same number of lines only sets their text.
+        /// </summary>
+        public void Show(ChannelView view)
+        {
+            _title.Text = view.Title;
+            _status.Text = view.Status;
+            _dot.IsVisible = view.Dot is not null;
+            _dot.Classes.Set("active", view.Dot == Reception.Active);
+            _dot.Classes.Set("quiet", view.Dot == Reception.Quiet);
+            ToolTip.SetTip(Root, view.Tip);
+            while (_lines.Children.Count > view.Lines.Count) _lines.Children.RemoveAt(_lines.Children.Count - 1);
+            while (_lines.Children.Count < view.Lines.Count)
+                _lines.Children.Add(new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap });
+            for (int i = 0; i < view.Lines.Count; i++)
+            {
+                var line = (TextBlock)_lines.Children[i];
+                line.Text = view.Lines[i].Text;
+                line.Classes.Set("warning", view.Lines[i].Dim);
+            }
+        }
     }
 }

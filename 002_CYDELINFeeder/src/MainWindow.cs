@@ -27,7 +27,7 @@ public partial class MainWindow : Window
     /// Loads silently when this window owns the folder; Program.Instance is null only when another
     /// feeder already runs there.
     /// </summary>
-    CydelinFeederConfig _cfg = CydelinFeederConfig.Load(silent: Program.Instance is not null);
+    CydelinFeederConfig _cfg = CydelinFeederConfig.Load(owner: Program.Instance is not null);
     /// <summary>
     /// A second copy in the same folder gets no daily file log, so this field is null there.
     /// </summary>
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
     bool SdrDongleListed =>
         _inventory is not null &&
         Enum.IsDefined(_cfg.SdrRadio) &&
-        SdrDeviceChoice.Merge(_inventory.Sdr, _cfg.SdrSerial, _cfg.SdrIndex, SdrSettings.RadioKey(_cfg.SdrRadio)).selected is { Index: not < 0 };
+        SdrDeviceChoice.Merge(_inventory.Sdr, _cfg.SdrSerial, _cfg.SdrIndex, SdrSettings.RadioKey(_cfg.SdrRadio)).Picked is { Index: not < 0 };
     bool Replay => _cfg.IsReplay;
 
     public MainWindow()
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
         _uiTimer.Tick += (_, _) => RefreshStatus();
         Dispatcher.UIThread.UnhandledException += OnDispatcherUnhandledException;
         Opened += OnOpened;
-        Closing += OnClosing;
+        Closing += Window_Closing;
         RefreshStatus();
     }
 
@@ -148,8 +148,8 @@ public partial class MainWindow : Window
             }
             else
             {
-                // The audio tuner gets a device name only for a DirectShow source, otherwise null.
-                _tuneWindow = new TuneWindow(_cfg.Source == SourceKind.DirectShow ? _cfg.DeviceName : null,
+                // The audio tuner gets a device name only for a sound-card (Decoder) source, otherwise null.
+                _tuneWindow = new TuneWindow(_cfg.Source == SourceKind.Decoder ? _cfg.DeviceName : null,
                     _cfg is { Ares: true, AudioVhf: true });
                 await _tuneWindow.ShowDialog(this);
             }
@@ -161,8 +161,8 @@ public partial class MainWindow : Window
     {
         // A wave-file source cannot be tuned, and for SDR the button is shown only for the Rtl
         // radio.
-        TuneButton.IsEnabled = _cfg.Source != SourceKind.WaveFile;
-        TuneButton.IsVisible = _cfg.Source != SourceKind.Sdr || _cfg.SdrRadio == SdrRadio.Rtl;
+        TuneButton.IsEnabled = !_cfg.IsReplay;
+        TuneButton.IsVisible = _cfg.Source != SourceKind.Sdr || _cfg.SdrRadio == SdrRadio.RtlSdr;
         RefreshStatus();
     }
 
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
         SetStartStopRunning(false);
         StartStop.IsEnabled = true;
         RefreshStatus();
-        SaveBook(force: true);
+        SaveBook(now: true);
         return true;
     }
 
@@ -441,11 +441,8 @@ public partial class MainWindow : Window
             () => _closed || (Program.Instance is not null && !IsRunning && !_starting)));
         _ = RefreshFileLog();
         _ = RefreshDevicesAsync(quiet: true);
-        var stop = _updateStop = new CancellationTokenSource();
-        // The update flow shares one HttpClient with a 30 s timeout and stops through _updateStop.
-        _ = UpdateFlow.RunAsync(_updateHttp = new HttpClient { Timeout = TimeSpan.FromSeconds(30) },
-            UpdateFlow.Updater, folder, () => !_closed && IsRunning,
-            () => _cfg.CheckForUpdates, stop.Token, ShowUpdateOffer);
+        // The update check runs in the background and offers what it finds in the update row.
+        StartUpdateCheck();
         if (_cfg.AutoStart && CanStart(_cfg))
         {
             // For SDR, auto-start waits for the device to be listed instead of failing validation
@@ -506,8 +503,8 @@ public partial class MainWindow : Window
         block.Text = status.text;
         // Each tone class is set only for its matching tone, so the previous tone's class is
         // always removed.
-        block.Classes.Set("toneMuted", status.tone == StatusTone.Idle);
-        block.Classes.Set("toneGood", status.tone == StatusTone.Ok);
+        block.Classes.Set("toneMuted", status.tone == StatusTone.Muted);
+        block.Classes.Set("toneGood", status.tone == StatusTone.Good);
         block.Classes.Set("toneWarn", status.tone == StatusTone.Warn);
         block.Classes.Set("toneFault", status.tone == StatusTone.Fault);
     }

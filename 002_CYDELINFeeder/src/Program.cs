@@ -26,6 +26,7 @@ namespace CYDELIN.Feeder;
 internal static class Program
 {
     public static string Folder => AppContext.BaseDirectory;
+    public static string SettingsPath => Path.Combine(Folder, CydelinFeederConfig.FileName);
     public static bool SdrFieldTest { get; private set; }
     public static InstanceLock? Instance { get; private set; }
     internal static string? AfterUpdate { get; private set; }

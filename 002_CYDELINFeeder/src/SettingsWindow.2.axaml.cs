@@ -35,7 +35,7 @@ public partial class SettingsWindow : Window
         DecoderSource.IsChecked = cfg.Source == SourceKind.Decoder;
         AggregatorSource.IsChecked = cfg.Source == SourceKind.Aggregator;
         SdrSource.IsChecked = cfg.Source == SourceKind.Sdr;
-        Sd9Source.IsChecked = cfg.Source == SourceKind.Sd9;
+        Sd9Source.IsChecked = cfg.Source == SourceKind.Sd9Genisys;
         // The grid edits clones, so nothing reaches the draft's site list until SaveFields copies
         // them back.
         _sd9Sites = new ObservableCollection<Sd9SiteSettings>(cfg.Sd9Sites.Select(s => s.Clone()));
@@ -208,8 +208,7 @@ public partial class SettingsWindow : Window
             && SdrDeviceList.SelectedItem is SdrListItem item)
         {
             var problem = SdrDeviceChoice.ChoiceProblem(item.Device, item.UseIndex, _saved,
-                new ReadOnlyListView<SdrDeviceMessage>(
-                    SdrDeviceList.Items.OfType<SdrListItem>().Select(i => i.Device).ToList()));
+                SdrDeviceList.Items.OfType<SdrListItem>().Select(i => i.Device).ToList());
             if (problem != null)
                 blocking.Add(problem);
         }

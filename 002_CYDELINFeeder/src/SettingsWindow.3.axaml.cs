@@ -132,10 +132,10 @@ public partial class SettingsWindow : Window
         SdrReplayFields.IsVisible = replay;
         // Each radio's own gain field.
         var radio = SelectedRadio;
-        SdrRtlGainFields.IsVisible = radio == SdrRadio.Rtl;
-        // HackRF and Airspy share the step-gain fields, and a radio outside these cases shows no
+        SdrRtlGainFields.IsVisible = radio == SdrRadio.RtlSdr;
+        // HydraSDR and AirSpy share the step-gain fields, and a radio outside these cases shows no
         // gain field.
-        SdrStepGainFields.IsVisible = radio is SdrRadio.Hackrf or SdrRadio.Airspy;
+        SdrStepGainFields.IsVisible = radio is SdrRadio.HydraSdr or SdrRadio.AirSpy;
         SdrPlayGainFields.IsVisible = radio == SdrRadio.SdrPlay;
     }
 

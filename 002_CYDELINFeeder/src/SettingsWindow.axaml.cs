@@ -58,6 +58,7 @@ public partial class SettingsWindow : Window
     {
         // Must run first, because the named controls used in the lines below are created here.
         InitializeComponent();
+        SdrDeviceList.ItemTemplate = SdrListItemTemplate;
         _draft = FeederService.CommittedCopy(cfg);
         _saved = FeederService.CommittedCopy(cfg);
         _refresh = refresh;
@@ -84,7 +85,7 @@ public partial class SettingsWindow : Window
     private SourceKind SelectedSource =>
         AggregatorSource.IsChecked == true ? SourceKind.Aggregator
         : SdrSource.IsChecked == true ? SourceKind.Sdr
-        : Sd9Source.IsChecked == true ? SourceKind.Sd9
+        : Sd9Source.IsChecked == true ? SourceKind.Sd9Genisys
         : SourceKind.Decoder;
 
     /// <summary>
@@ -106,7 +107,7 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// Holds three fixed rows; element 0 is the first destination's host, port and id controls.
     /// </summary>
-    private (TextBox host, NumericUpDown port, TextBox id)[] DestRows() => new[]
+    private (TextBox Host, NumericUpDown Port, TextBox ChannelId)[] DestRows() => new[]
     {
         (Dest1Host, Dest1Port, Dest1Id),
         (Dest2Host, Dest2Port, Dest2Id),
