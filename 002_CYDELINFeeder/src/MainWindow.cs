@@ -254,7 +254,7 @@ public partial class MainWindow : Window
             else
             {
                 if (_inventory.Audio.Count > 0) AppendLog(_inventory.Audio.Count == 1 ? "Found 1 audio device." : $"Found {_inventory.Audio.Count} audio devices.");
-                if (_inventory.Sdr.Count == 0) AppendLog(SdrSettings.NoneListedMessage(radio ?? _cfg.SdrRadio));
+                if (_inventory.Sdr.Count == 0) AppendLog(SdrSettings.NoneListedMessage(radio ?? SdrSettings.ListingRadio(_cfg.SdrRadio)));
                 else
                 {
                     AppendLog(_inventory.Sdr.Count == 1 ? "Found 1 SDR device." : $"Found {_inventory.Sdr.Count} SDR devices.");
