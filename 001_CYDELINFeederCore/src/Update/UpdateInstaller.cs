@@ -716,14 +716,17 @@ public sealed class UpdateInstaller(string folder, HttpClient http,
     /// Checks the fences that hold back an old executable left by an update; returns the location
     /// of one whose write protection is lost, or null.
     /// </summary>
-    public static string? ReconcileAsync(string folder) => throw new NotImplementedException();
+    public static string? ReconcileAsync(string folder) =>
+        // A build that cannot update itself has left no old executable behind to fence.
+        !UpdateChecker.CanAutoUpdate(UpdateSource.CurrentVersion) ? null : throw new NotImplementedException();
 
     /// <summary>
     /// Reports each fence that is not in place, through <paramref name="report"/> (location,
     /// message), until they are restored or <paramref name="stop"/> says to end.
     /// </summary>
     public static Task ReportFencesUntilRestoredAsync(string folder, Action<string, string> report, Func<bool> stop) =>
-        throw new NotImplementedException();
+        // A build that cannot update itself has no fence to report.
+        !UpdateChecker.CanAutoUpdate(UpdateSource.CurrentVersion) ? Task.CompletedTask : throw new NotImplementedException();
 
     /// <summary>
     /// Takes the new version as started for good: deletes update\started and
