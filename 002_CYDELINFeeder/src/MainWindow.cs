@@ -159,7 +159,7 @@ public partial class MainWindow : Window
 
     void UpdateSourceView()
     {
-        // A wave-file source cannot be tuned, and for SDR the button is shown only for the Rtl
+        // A replayed recording cannot be tuned, and for SDR the button is shown only for the Rtl
         // radio.
         TuneButton.IsEnabled = !_cfg.IsReplay;
         TuneButton.IsVisible = _cfg.Source != SourceKind.Sdr || _cfg.SdrRadio == SdrRadio.RtlSdr;
