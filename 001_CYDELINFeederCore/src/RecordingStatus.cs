@@ -23,7 +23,27 @@ public sealed record RecordingStatus(
 
     /// <summary>The <c>recording</c> block under <paramref name="root"/>, read leniently, or null
     /// when there is none.</summary>
-    public static RecordingStatus? ReadOptional(JsonElement root) => throw new NotImplementedException();
+    public static RecordingStatus? ReadOptional(JsonElement root)
+    {
+        // No block, or a null one, is no recording; a block that cannot be read is kept as its
+        // reason rather than failing the line.
+        if (!root.TryGetProperty("recording", out var r) || r.ValueKind == JsonValueKind.Null) return null;
+        if (r.ValueKind != JsonValueKind.Object) return Malformed("not an object");
+        try
+        {
+            string Text(string name) => r.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
+                ? v.GetString()! : throw new FormatException(name + " is not a string");
+            long Count(string name) => r.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt64(out var n) && n >= 0
+                ? n : throw new FormatException(name + " is not a count");
+            var error = r.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;
+            return new RecordingStatus(Text("state"), Text("dir"), Count("cap_bytes"), Count("bytes"), Count("files"),
+                Count("folder_bytes"), Count("clipped"), Count("stops"), Text("reason"), error);
+        }
+        catch (FormatException exception)
+        {
+            return Malformed(exception.Message);
+        }
+    }
 
     /// <summary>
     /// Builds an empty, zero-count status whose error is prefixed "recording:", so Recording reads
