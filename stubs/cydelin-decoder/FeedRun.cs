@@ -27,6 +27,8 @@ public sealed class FeedRun
     string _side = "";
     bool _iqOnly;
     GainTrial? _trial;
+    double? _gainDb;
+    int _ppm;
     long? _finalSample;
     readonly string _run = Guid.NewGuid().ToString();
     readonly DateTimeOffset _startUtc = DateTimeOffset.UtcNow;
@@ -72,6 +74,7 @@ public sealed class FeedRun
         }
         var final = Samples(fast ? double.PositiveInfinity : clock.Elapsed.TotalSeconds * speed, replay);
         Out.Line(Status("bye", final, reason));
+        if (_dropped > 0) Console.Error.WriteLine($"stand-in: {_dropped} heard frame(s) failed their checks and were dropped");
         return 0;
     }
 
@@ -183,7 +186,7 @@ public sealed class FeedRun
     {
         var radio = args.Value("--radio") ?? "rtlsdr";
         if (!Listing.Radios.Contains(radio)) throw new UsageException("unknown radio " + radio);
-        var ppm = (int)(args.Long("--ppm", -1000, 1000) ?? 0);
+        var ppm = _ppm = (int)(args.Long("--ppm", -1000, 1000) ?? 0);
         if (args.Value("--frequency") is not null == (args.Value("--side") is not null || args.Value("--channels") is not null))
             throw new UsageException("give either --frequency or --side with --channels");
         if (args.Long("--frequency", 1, 6_000_000_000) is { } hz)
@@ -206,7 +209,7 @@ public sealed class FeedRun
         }
         double? gainDb = null;
         if (radio == "rtlsdr" && args.Value("--gain") is { } gain && gain != "auto")
-            gainDb = args.Double("--gain");
+            gainDb = _gainDb = args.Double("--gain");
         var serials = input is null ? [] : Listing.Serials(input, radio);
         string serial;
         int index;
@@ -289,10 +292,9 @@ public sealed class FeedRun
                 lane["snr_db"] = null;
                 return (JsonNode)lane;
             })]);
-        if (_kind == Kind.Sdr) record["sdr"] = new JsonObject { ["ppm"] = 0, ["gain_db"] = null, ["behind_ms"] = 0, ["dropped"] = 0 };
+        if (_kind == Kind.Sdr) record["sdr"] = new JsonObject { ["ppm"] = _ppm, ["gain_db"] = _gainDb, ["behind_ms"] = 0, ["dropped"] = 0 };
         if (_iqOnly) record["iq_only"] = IqOnly(samples);
         if (_trial is not null) record["gain_trial"] = _trial.Status(samples, _rate);
-        if (_dropped > 0 && !bye) Console.Error.WriteLine($"stand-in: {_dropped} heard frame(s) failed their checks so far");
         return record;
     }
 }
