@@ -133,25 +133,15 @@ public sealed class SiteRules<T>(SiteMemory memory, TimeSpan? hold, bool sendTwo
         var outcomes = Expire(now);
         if (!degraded && SiteRecord.Read(hex) is { } record)
         {
-            var at = frameAt ?? now;
-            var stream = record.Stream is { } key ? Memory.Stream(key) : null;
-            if (record is { Type: { } type, Payload: { } payload } && Memory.HasState(type, payload) && stream is { Variable: false } && stream.Offset == record.Offset)
+            // A changing stream whose types this record fits goes back to learning at its offset:
+            // the change is in the bytes, not the stream.
+            if (record is { Stream: { } key, Offset: { } offset } && Memory.Stream(key) is { Variable: true } && Memory.FitsSoFar(record))
             {
-                // A repeat that reveals nothing new only keeps what produced it fresh.
-                Memory.Touch(record, at);
-            }
-            else
-            {
-                // A changing stream whose types this record fits goes back to learning at its
-                // offset: the change is in the bytes, not the stream.
-                if (stream is { Variable: true } && record.Stream is { } changing && record.Offset is { } offset && Memory.FitsSoFar(record))
-                {
-                    Memory.Relearn(changing, offset);
-                }
-
-                Memory.Learn(record, hex, at);
+                Memory.Relearn(key, offset);
             }
 
+            // Repeats are learned too: a type's records count them.
+            Memory.Learn(record, hex, frameAt ?? now);
             Release(_held.FindAll(h => h.Hex == hex || h.Record is { Type: { } t, Payload: { } p } && t == record.Type && p == record.Payload), now, outcomes);
         }
 
