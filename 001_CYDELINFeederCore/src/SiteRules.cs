@@ -2,9 +2,11 @@
  * Sorts CYDELIN frames by whether they fit what the site memory has learned. Offer sends a frame
  * that fits at once and holds one that is novel or deviates, with no outcome for it now; a held
  * frame is released when a second copy corroborates it (another key or path, two in a row when
- * that is on, an FM copy taught, or a sighting kept in the memory) and dropped once the hold runs
- * out. Teach learns FM frames into the memory. Timed-out holds always come first in a returned
- * list. Held items live only in this instance; Stop hands them all back unsent.
+ * that is on, or an FM copy taught) and dropped once the hold runs out. A held frame leaves a
+ * sighting in the memory, so a copy that comes after its hold ran out, or after a restart, is
+ * still corroborated within Recall. Teach learns FM frames into the memory. Timed-out holds always
+ * come first in a returned list. Held items live only in this instance; Stop hands them all back
+ * unsent.
  */
 namespace CYDELIN.Feeder.Core;
 
@@ -264,6 +266,8 @@ public sealed class SiteRules<T>(SiteMemory memory, TimeSpan? hold, bool sendTwo
 
     private void Release(List<Held> held, DateTimeOffset now, List<SiteOutcome<T>> outcomes)
     {
+        // Their sightings have done their work once the frames are learned.
+        Memory.Sightings.RemoveAll(g => held.Exists(h => h.Hex == g.Hex));
         foreach (var h in held)
         {
             _held.Remove(h);
