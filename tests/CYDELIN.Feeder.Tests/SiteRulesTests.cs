@@ -3,6 +3,8 @@
  * are built here as CydelinFrame checks them: header with its CRC, address lengths and digits,
  * LCN, facilities, message and the closing CRC.
  */
+using System.IO.Pipelines;
+using System.Text.Json;
 using CYDELIN.Feeder.Core;
 using Xunit;
 
@@ -82,6 +84,95 @@ public sealed class SiteRulesTests
             Assert.Contains("merged 0 senders", message);
         }
         finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task LiveFeedSendsFittingFramesAndHoldsNewOnesUntilCorroborated()
+    {
+        var folder = Directory.CreateTempSubdirectory("site-live-").FullName;
+        string fitting = Frame(Wiu, Office), novel = Frame("762AA1AA55A1A1", Office), lone = Frame("762AA1AA66A1A1", Office);
+        var sent = new List<string>();
+        var decoder = new FakeDecoder(async output =>
+        {
+            // FM teaches the fitting frame; IQ copies are checked.
+            foreach (var (hex, path) in new[] { (fitting, "fm"), (fitting, "iq"), (novel, "iq"), (novel, "history_1"), (lone, "iq") })
+                await output(hex, path);
+            await Task.Delay(800);
+            await output(fitting, "iq");
+        });
+        var service = new FeederService(new CydelinFeederConfig
+        {
+            Source = SourceKind.Sdr, SdrIndex = 0, SdrFrequencyHz = 935_500_000, SdrIqDecoding = true, SiteRules = true, Sending = true,
+            Destinations = [new PitchDestination { Host = "127.0.0.1", Port = 9, Id = "T1" }],
+        }, new FeederServiceOptions
+        {
+            Folder = folder, StartDecoder = _ => decoder.Start(), SiteRulesHold = TimeSpan.FromMilliseconds(300),
+            ConnectUplink = (_, _) => Task.CompletedTask,
+            SendUplink = (_, bytes) => { lock (sent) sent.Add(Convert.ToHexString(bytes.Span)); return Task.FromResult(true); },
+        });
+        try
+        {
+            await service.StartAsync(TestContext.Current.CancellationToken);
+            for (var i = 0; i < 100 && service.Snapshot().SiteRules is not { Dropped: 1, Held: 0 }; i++) await Task.Delay(50);
+            var status = Path.Combine(folder, "status.json");
+            StatusFile.Write(status, service.Snapshot(), true, DateTimeOffset.UtcNow);
+            await service.StopAsync();
+            // The fitting frame at once; the novel one held, then released with its second copy;
+            // the lone one dropped once its hold ran out.
+            lock (sent) Assert.Equal([fitting, novel, novel, fitting], sent);
+            var rules = JsonDocument.Parse(File.ReadAllText(status)).RootElement.GetProperty("counts").GetProperty("site_rules");
+            Assert.Equal((0, 1, 1), (rules.GetProperty("held").GetInt32(), rules.GetProperty("released").GetInt32(), rules.GetProperty("dropped").GetInt32()));
+            var senders = service.Senders();
+            Assert.Equal(2, senders.Single(s => s.Address == Wiu).Packets);
+            Assert.Equal(1, senders.Single(s => s.Address == "762AA1AA66A1A1").Dropped);
+        }
+        finally
+        {
+            await service.StopAsync();
+            Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>A decoder child that prints the frames its script gives, then waits to be stopped.</summary>
+    sealed class FakeDecoder(Func<Func<string, string, Task>, Task> script) : IDecoderProcess
+    {
+        readonly Pipe _out = new();
+        readonly TaskCompletionSource<int> _exited = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        int _started;
+
+        public int Id => 4242;
+        public Stream Stdout => _out.Reader.AsStream();
+        public Stream Stderr { get; } = new MemoryStream();
+        public Task<int> Exited => _exited.Task;
+        public long? PeakMemoryBytes => null;
+
+        public IDecoderProcess Start()
+        {
+            // Only the first launch has frames; a restart would be a quiet one.
+            if (Interlocked.Exchange(ref _started, 1) == 1) return new FakeDecoder(_ => Task.CompletedTask).Start();
+            var output = _out.Writer.AsStream();
+            var sample = 0;
+            _ = Task.Run(() => script(async (hex, path) =>
+            {
+                var line = JsonSerializer.Serialize(new Dictionary<string, object?>
+                {
+                    ["type"] = "frame", ["v"] = 1, ["hex"] = hex, ["source"] = "raw", ["start_sample"] = sample += 1000, ["end_sample"] = sample + 500,
+                    ["epoch"] = 0, ["utc"] = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'"), ["corrected_symbols"] = null,
+                    ["protocol"] = "cydelin", ["channel"] = 1, ["receiver_path"] = path,
+                }) + "\n";
+                await output.WriteAsync(System.Text.Encoding.UTF8.GetBytes(line));
+                await output.FlushAsync();
+            }));
+            return this;
+        }
+
+        public void CloseStdin() => Kill();
+        public void Kill()
+        {
+            _out.Writer.Complete();
+            _exited.TrySetResult(0);
+        }
+        public void Dispose() { }
     }
 
     [Fact]
