@@ -125,6 +125,7 @@ public sealed class SiteRulesTests
             var senders = service.Senders();
             Assert.Equal(2, senders.Single(s => s.Address == Wiu).Packets);
             Assert.Equal(1, senders.Single(s => s.Address == "762AA1AA66A1A1").Dropped);
+            Assert.Equal(2, service.Wius());
         }
         finally
         {
