@@ -69,7 +69,7 @@ public sealed class SiteRules<T>(SiteMemory memory, TimeSpan? hold, bool sendTwo
         {
             if (!copies.Exists(h => h.Key != key || sendTwoRow && inRow && (span is null || h.Span != span)))
             {
-                _held.Add(new Held(item, hex, copies[0].Why, key, span, now, record, copies[0].Deviations));
+                _held.Add(new Held(item, hex, copies[0].Why, key, span, now, record));
                 return outcomes;
             }
 
@@ -115,7 +115,7 @@ public sealed class SiteRules<T>(SiteMemory memory, TimeSpan? hold, bool sendTwo
 
         // A first sighting is held with no outcome for the item itself. Its outcome comes later,
         // on release or on drop.
-        _held.Add(new Held(item, hex, why, key, span, now, record, deviations));
+        _held.Add(new Held(item, hex, why, key, span, now, record));
         if (record is not null && !degraded)
         {
             Memory.Sightings.Add(new SiteMemory.Sighting(now, reason, record, deviations, hex,
@@ -249,9 +249,9 @@ public sealed class SiteRules<T>(SiteMemory memory, TimeSpan? hold, bool sendTwo
         }
 
         // A change of bytes is the same change when the same bytes of the same type, still of the
-        // same generation, took the same values.
+        // same generation, took the same values; without such bytes only the same frame is.
         return reason == "payload"
-            ? g.Record.Type == record.Type && Memory.SameGeneration(g) && g.Deviations.SequenceEqual(deviations)
+            ? g.Record.Type == record.Type && Memory.SameGeneration(g) && (deviations.Count > 0 ? g.Deviations.SequenceEqual(deviations) : g.Hex == hex)
             : g.Hex == hex;
     }
 
@@ -291,5 +291,5 @@ public sealed class SiteRules<T>(SiteMemory memory, TimeSpan? hold, bool sendTwo
         return outcomes;
     }
 
-    private sealed record Held(T Item, string Hex, string Why, string? Key, SiteSpan? Span, DateTimeOffset At, SiteRecord? Record, List<(int, byte)> Deviations);
+    private sealed record Held(T Item, string Hex, string Why, string? Key, SiteSpan? Span, DateTimeOffset At, SiteRecord? Record);
 }
