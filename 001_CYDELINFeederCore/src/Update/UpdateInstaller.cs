@@ -713,17 +713,58 @@ public sealed class UpdateInstaller(string folder, HttpClient http,
     }
 
     /// <summary>
-    /// Checks the fences that hold back an old executable left by an update; returns the location
-    /// of one whose write protection is lost, or null.
+    /// Checks the fences that hold back an old executable left by an update, putting back the write
+    /// protection where it can; returns the location of one whose write protection stays lost, or
+    /// null.
     /// </summary>
-    public static string? ReconcileAsync(string folder) => throw new NotImplementedException();
+    public static string? ReconcileAsync(string folder)
+    {
+        // A fence stands only while pending does: update\old then holds the only copy of the
+        // previous version, and its exe is made read-only where it is not yet.
+        var lost = Unfenced(folder);
+        if (lost is null || Try(() => File.SetAttributes(lost, File.GetAttributes(lost) | FileAttributes.ReadOnly)))
+            return null;
+        return Path.GetDirectoryName(lost);
+    }
 
     /// <summary>
     /// Reports each fence that is not in place, through <paramref name="report"/> (location,
     /// message), until they are restored or <paramref name="stop"/> says to end.
     /// </summary>
-    public static Task ReportFencesUntilRestoredAsync(string folder, Action<string, string> report, Func<bool> stop) =>
-        throw new NotImplementedException();
+    public static async Task ReportFencesUntilRestoredAsync(string folder, Action<string, string> report, Func<bool> stop)
+    {
+        // Each lost fence is reported once; the loop ends when none is lost or stop says so.
+        HashSet<string> said = new(StringComparer.OrdinalIgnoreCase);
+        while (!stop() && Unfenced(folder) is { } lost)
+        {
+            string location = Path.GetDirectoryName(lost)!;
+            if (said.Add(location))
+                report(location, $"The previous version's {ExeName}, kept at {location} until this update's first start is through, is no longer write-protected: restore its write protection to hold it back.");
+            await Task.Delay(FencePause).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>How often ReportFencesUntilRestoredAsync looks at the fences again.</summary>
+    private static readonly TimeSpan FencePause = TimeSpan.FromSeconds(1);
+
+    /// <summary>
+    /// The previous version's exe kept in update\old while update\pending stands, when it is not
+    /// read-only; otherwise null.
+    /// </summary>
+    private static string? Unfenced(string folder)
+    {
+        string kept = Path.Combine(folder, FolderName, "old", ExeName);
+        try
+        {
+            if (Foreign(Path.Combine(folder, FolderName)) || !File.Exists(PendingMarker(folder)) || !File.Exists(kept))
+                return null;
+            return File.GetAttributes(kept).HasFlag(FileAttributes.ReadOnly) ? null : Path.GetFullPath(kept);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
 
     /// <summary>
     /// Takes the new version as started for good: deletes update\started and
