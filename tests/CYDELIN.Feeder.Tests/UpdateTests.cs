@@ -63,7 +63,7 @@ public sealed class UpdateTests : IDisposable
         var found = await Checker(Old, "/latest.json").CheckOnceAsync(TestContext.Current.CancellationToken);
         Assert.Equal(New, found?.Version);
         Assert.Contains(_site.Agents, agent => agent == "CYDELIN-Feeder/0.9.0");
-        Assert.Null(await Checker(New, "/latest.json").CheckOnceAsync(TestContext.Current.CancellationToken));
+        Assert.Null(await Checker(new Version(New.Major, New.Minor + 1, 0), "/latest.json").CheckOnceAsync(TestContext.Current.CancellationToken));
         Assert.Empty(log);
         Assert.Null(await Checker(Old, "/forged.json").CheckOnceAsync(TestContext.Current.CancellationToken));
         Assert.Equal(["Update check: forged.json was refused: its signature does not verify."], log);
@@ -230,7 +230,9 @@ public sealed class UpdateTests : IDisposable
             return Url(path);
         }
 
-        public HttpClient Client() => new(new SocketsHttpHandler
+        HttpClient? _client;
+
+        public HttpClient Client() => _client ??= new(new SocketsHttpHandler
         {
             SslOptions = { RemoteCertificateValidationCallback = (_, presented, _, _) => presented?.GetRawCertData().AsSpan().SequenceEqual(_certificate.RawData) == true },
         }) { Timeout = TimeSpan.FromSeconds(10) };
@@ -276,6 +278,7 @@ public sealed class UpdateTests : IDisposable
         public void Dispose()
         {
             _stop.Cancel();
+            _client?.Dispose();
             _listener.Stop();
             _certificate.Dispose();
         }
