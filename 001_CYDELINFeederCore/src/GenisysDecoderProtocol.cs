@@ -122,9 +122,9 @@ public static class GenisysDecoderProtocol
             GenisysMessageKind.Checkback => "checkback",
             _ => throw new FormatException("Native controls are unsupported.")
         };
-        // Any checksum status other than Valid is named not-present, so the metadata can only say
-        // valid or not-present.
-        var checksum = wire.Checksum == GenisysChecksumStatus.Valid ? "valid" : "not-present";
+        // Any checksum status other than Verified is named not-present, so the metadata can only
+        // say valid or not-present.
+        var checksum = wire.Checksum == GenisysChecksumStatus.Verified ? "valid" : "not-present";
         // The frame's station, kind and checksum strings must match the wire parse. The relay
         // parse must carry the frame's relay address and the wire parse's kind, checksum,
         // normalized bytes and pairs.

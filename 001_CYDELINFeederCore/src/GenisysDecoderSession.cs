@@ -87,6 +87,113 @@ public sealed class GenisysDecoderSession
         }
     }
 
+    /// <summary>
+    /// Judges one record of the run: the hello first, restating the launch profile; one run id;
+    /// sequence numbers rising by one; counters that never go down; frames only for launched sites
+    /// and relays; and one bye, after which nothing may follow. The first fault ends the session.
+    /// </summary>
+    public NativeSessionResult Accept(DecoderMessage message)
+    {
+        lock (_gate)
+        {
+            if (_error is not null)
+            {
+                return new NativeSessionResult(null, _error);
+            }
+            try
+            {
+                if (message is not GenisysDecoderMessage record)
+                {
+                    throw new FormatException("Non-native record in a native run.");
+                }
+                if (_completed)
+                {
+                    throw new FormatException("Native record after the bye.");
+                }
+                if (_run is null)
+                {
+                    if (record is not GenisysHelloMessage)
+                    {
+                        throw new FormatException("Native run did not begin with a hello.");
+                    }
+                }
+                else if (record.Run != _run)
+                {
+                    throw new FormatException("Native run id changed.");
+                }
+                // The first record must be sequence 1, and each later one the next number.
+                if (record.Sequence != _sequence + 1)
+                {
+                    throw new FormatException("Native record out of sequence.");
+                }
+                switch (record)
+                {
+                    case GenisysHelloMessage hello:
+                        if (_run is not null)
+                        {
+                            throw new FormatException("Second native hello.");
+                        }
+                        if (!hello.ConfigSha256.Equals(_profile.ConfigSha256, StringComparison.OrdinalIgnoreCase) ||
+                            hello.InputKind != _profile.InputKind || !hello.Sites.SequenceEqual(_profile.Sites))
+                        {
+                            throw new FormatException("Native hello differs from the launch profile.");
+                        }
+                        _run = hello.Run;
+                        break;
+                    case GenisysStatusMessage status:
+                        Progress(status.Counters);
+                        break;
+                    case GenisysByeMessage bye:
+                        Progress(bye.Counters);
+                        _completed = true;
+                        break;
+                    case GenisysFrameMessage frame:
+                        var site = _profile.Sites.FirstOrDefault(s => s.SiteId == frame.SiteId);
+                        if (site is null || site.RelayAddress != frame.RelayAddress)
+                        {
+                            throw new FormatException("Native frame for a site or relay not launched.");
+                        }
+                        // Per site, datagrams come in order; the frames cut from one datagram
+                        // share its ordinal and must share its endpoints too.
+                        var endpoints = HashCode.Combine(frame.PeerIp, frame.PeerPort, frame.LocalIp, frame.LocalPort);
+                        if (_lastDatagram.TryGetValue(frame.SiteId, out var last) &&
+                            (frame.DatagramOrdinal < last.Sequence ||
+                                frame.DatagramOrdinal == last.Sequence && endpoints != last.Hash))
+                        {
+                            throw new FormatException("Native datagram out of order.");
+                        }
+                        _lastDatagram[frame.SiteId] = (frame.DatagramOrdinal, endpoints);
+                        break;
+                    default:
+                        throw new FormatException("Unknown native record.");
+                }
+                _sequence = record.Sequence;
+                return new NativeSessionResult(message, null);
+            }
+            catch (FormatException ex)
+            {
+                return Fail(ex.Message);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Checks a counter report and, when its progress has moved on, refreshes the stall clock.
+    /// </summary>
+    private void Progress(GenisysCounters c)
+    {
+        if (_progress is { } previous && c.Progress < previous)
+        {
+            throw new FormatException("Native progress regressed.");
+        }
+        CheckCounters(c);
+        if (_progress is null || c.Progress > _progress)
+        {
+            _progress = c.Progress;
+            _lastProgress = _time.GetTimestamp();
+        }
+    }
+
     private void CheckCounters(GenisysCounters c)
     {
         if (c.DroppedOutput != 0)

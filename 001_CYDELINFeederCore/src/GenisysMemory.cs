@@ -51,6 +51,55 @@ public sealed class GenisysMemory
             Json);
     }
 
+    /// <returns>The memory, or null: with <paramref name="error"/> when the file is not readable, without when it is not there.</returns>
+    public static GenisysMemory? Load(string path, DateTimeOffset now, out string? error)
+    {
+        error = null;
+        // A missing file is not an error: null comes back with error left null.
+        if (!File.Exists(path))
+        {
+            return null;
+        }
+
+        try
+        {
+            var saved = JsonSerializer.Deserialize<Saved>(File.ReadAllText(path), Json);
+            if (saved is not { Version: 1, Stations: not null })
+            {
+                throw new JsonException("not version 1, or no stations");
+            }
+
+            var memory = new GenisysMemory();
+            foreach (var entry in saved.Stations)
+            {
+                // One malformed station rejects the whole file rather than loading part of it.
+                if (entry is null || entry.Station is < 0 or > 255)
+                {
+                    throw new JsonException("a station outside 0 to 255");
+                }
+
+                var key = (entry.Lane, (byte)entry.Station);
+                if (!memory._stations.TryGetValue(key, out var seen) || entry.LastHeard > seen)
+                {
+                    memory._stations[key] = entry.LastHeard;
+                }
+            }
+
+            // Pairs that went stale while the file sat on disk are dropped, as Snapshot would.
+            foreach (var key in memory._stations.Where(s => now - s.Value > SiteMemory.Forget)
+                .Select(static s => s.Key).ToList())
+            {
+                memory._stations.Remove(key);
+            }
+            return memory;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or NotSupportedException)
+        {
+            error = $"{FileName} could not be read ({ex.Message})";
+            return null;
+        }
+    }
+
     private sealed record Saved(int Version, List<SavedStation> Stations);
     private sealed record SavedStation(int? Lane, int Station, DateTimeOffset LastHeard);
 }

@@ -94,6 +94,77 @@ public static class GenisysMessageParser
             out error);
     }
 
+    /// <summary>
+    /// Parses one message as it travels on the Genisys line: an F1, F2 or F3 header, the body
+    /// with every byte from F0 up sent as F0 followed by its low nibble, and the F6 terminator.
+    /// The wire carries no relay address, so the frame's is empty.
+    /// </summary>
+    public static bool TryParseWire(
+        ReadOnlySpan<byte> wire,
+        out GenisysFrame? frame,
+        out GenisysParseError error)
+    {
+        // 512 bytes leave room for a fully escaped body as large as a relay can carry.
+        const int maxWireBytes = 512;
+        frame = null;
+        error = GenisysParseError.None;
+
+        if (wire.Length > maxWireBytes)
+        {
+            error = GenisysParseError.FrameTooLarge;
+            return false;
+        }
+        // Header, at least the station, and the terminator.
+        if (wire.Length < 3)
+        {
+            error = GenisysParseError.InvalidLength;
+            return false;
+        }
+        if (wire[0] is < 0xF1 or > 0xF3)
+        {
+            error = GenisysParseError.UnsupportedHeader;
+            return false;
+        }
+        if (wire[^1] != 0xF6)
+        {
+            error = GenisysParseError.MissingTerminator;
+            return false;
+        }
+
+        var escaped = wire[1..^1];
+        var body = new byte[escaped.Length];
+        var length = 0;
+        for (var i = 0; i < escaped.Length; i++)
+        {
+            var value = escaped[i];
+            if (value == 0xF0)
+            {
+                // The escape must be followed by a nibble: F0 00 stands for F0, F0 0F for FF.
+                if (i + 1 >= escaped.Length || escaped[i + 1] > 0x0F)
+                {
+                    error = GenisysParseError.InvalidEnvelope;
+                    return false;
+                }
+                value = (byte)(0xF0 | escaped[++i]);
+            }
+            else if (value > 0xF0)
+            {
+                // Any other control byte inside the body means the framing is broken.
+                error = GenisysParseError.InvalidEnvelope;
+                return false;
+            }
+            body[length++] = value;
+        }
+
+        return TryParseBody(
+            wire[0],
+            wire[0],
+            body.AsSpan(0, length),
+            "",
+            out frame,
+            out error);
+    }
+
     private static bool TryParseBody(
         byte originalHeader,
         byte effectiveHeader,
