@@ -24,7 +24,7 @@ public static class GenisysDecoderProtocol
     /// </summary>
     private static readonly string[] Common = ["type", "v", "protocol", "run", "sequence", "utc"];
 
-    public static DecoderMessage Parse(JsonElement root)
+    public static GenisysDecoderMessage Parse(JsonElement root)
     {
         // Size is measured in characters of the raw JSON text, so a record of exactly 65,536
         // characters still passes.
