@@ -2,10 +2,11 @@
  * SD9 Genisys: the native run through FeederService (a scripted native decoder in place of the
  * process), the session's rules, the wire form, the Genisys hold and its memory.
  */
-using System.Collections.Concurrent;
+using System.Buffers;
 using System.IO.Pipelines;
 using CYDELIN.Feeder.Core;
 using PTC.Worker.Collector;
+using Xunit;
 
 namespace CYDELIN.Feeder.Tests;
 
@@ -110,7 +111,7 @@ public sealed class GenisysTests : IDisposable
         };
         await using var service = new FeederService(cfg, new FeederServiceOptions
         {
-            Folder = Directory.CreateTempSubdirectory(Path.Combine(_folder, "run-")).FullName,
+            Folder = Directory.CreateDirectory(Path.Combine(_folder, Guid.NewGuid().ToString("N"))).FullName,
             NativeDecoderSha256 = Hash,
             StartDecoder = launch => new ScriptedDecoder(lines(launch.Genisys!),
                 byeSequence is { } n ? [Bye(n, 1)] : []),
