@@ -74,6 +74,20 @@ public sealed class GenisysTests : IDisposable
     }
 
     [Fact]
+    public async Task HoldKeepsUnknownStationsUntilHeardAgainAndRemembersThem()
+    {
+        // Station 5 twice and station 7 once; on the next start station 5 is already known.
+        const string five = "F2050102A2E8F6", seven = "F2070304824AF6";
+        var first = await RunHoldAsync(five, seven, five);
+        Assert.Equal(["5", "5"], first.Sent);
+        Assert.Contains(first.Log, l => l.Contains("held_at_stop") && l.Contains(seven));
+        Assert.Contains("\"Station\": 5", File.ReadAllText(Path.Combine(_folder, GenisysMemory.FileName)));
+        var second = await RunHoldAsync(five, seven);
+        Assert.Equal(["5"], second.Sent);
+        Assert.Contains(second.Log, l => l.Contains("1 stations remembered"));
+    }
+
+    [Fact]
     public void MemoryLoadReadsWhatSnapshotWrites()
     {
         var path = Path.Combine(_folder, GenisysMemory.FileName);
@@ -122,6 +136,41 @@ public sealed class GenisysTests : IDisposable
         await WaitAsync(() => byeSequence is null ? service.Snapshot().Decoder?.State is DecoderState.Failed : service.Snapshot().Out > 0);
         await service.StopAsync();
         return (service.Snapshot(), sent);
+    }
+
+    /// <summary>
+    /// Runs a sound-card decoder that hears the given Genisys frames, with the hold on, in the
+    /// shared folder; returns the stations sent (from the relays) and the service log.
+    /// </summary>
+    async Task<(List<string> Sent, List<string> Log)> RunHoldAsync(params string[] frames)
+    {
+        var sent = new List<string>();
+        var log = new List<string>();
+        var cfg = new CydelinFeederConfig
+        {
+            Source = SourceKind.Decoder,
+            DeviceName = "line",
+            Genisys = GenisysProfile.Bcp,
+            GenisysRelayAddress = "123456789",
+            GenisysHold = GenisysHoldRule.Station,
+            Sending = true,
+            AutoStart = false,
+            Destinations = [new PitchDestination { Host = "127.0.0.1", Port = 50103, Id = "t" }],
+        };
+        await using var service = new FeederService(cfg, new FeederServiceOptions
+        {
+            Folder = _folder,
+            StartDecoder = _ => new ScriptedDecoder(frames.Select(hex =>
+                $"{{\"type\":\"frame\",\"v\":1,\"hex\":\"{hex}\",\"source\":\"raw\",\"start_sample\":0,\"end_sample\":1," +
+                "\"epoch\":0,\"utc\":\"2026-12-01T00:00:00.000Z\",\"corrected_symbols\":null,\"protocol\":\"genisys\"}"), []),
+            ConnectUplink = (_, _) => Task.CompletedTask,
+            SendUplink = (_, bytes) => { lock (sent) sent.Add(bytes.Span[12].ToString()); return Task.FromResult(true); },
+        });
+        service.Log += line => { lock (log) log.Add(line); };
+        await service.StartAsync(CancellationToken.None);
+        await WaitAsync(() => service.Snapshot().In == frames.Length);
+        await service.StopAsync();
+        return (sent, log);
     }
 
     static async Task WaitAsync(Func<bool> done)
