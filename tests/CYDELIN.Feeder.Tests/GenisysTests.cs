@@ -53,6 +53,45 @@ public sealed class GenisysTests : IDisposable
     }
 
     [Fact]
+    public async Task FieldHostCollectsFromTheStandInDecoderAndHashesItsReport()
+    {
+        // The stand-in decoder the app build puts beside it; its site listens on a free port.
+        var decoder = GatedDecoder.DefaultPath;
+        using var peer = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+        int local;
+        using (var free = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            local = ((System.Net.IPEndPoint)free.Client.LocalEndPoint!).Port;
+        var output = Path.Combine(_folder, "field");
+        var request = Path.Combine(_folder, "request.json");
+        File.WriteAllText(request, System.Text.Json.JsonSerializer.Serialize(new
+        {
+            schemaVersion = 1, durationSeconds = 300, sending = false, autoStart = false,
+            decoderPath = decoder, decoderSha256 = GatedDecoder.FileSha256(decoder),
+            outputDirectory = output, abortFile = Path.Combine(_folder, "abort"),
+            site = new { siteId = "s1", displayName = "Site 1", relayAddress = "123456789", bindAddress = "127.0.0.1",
+                localPort = local, peerAddress = "127.0.0.1", peerPort = ((System.Net.IPEndPoint)peer.Client.LocalEndPoint!).Port },
+        }));
+        using var sending = new CancellationTokenSource();
+        var datagrams = Task.Run(async () =>
+        {
+            while (!sending.IsCancellationRequested)
+            {
+                await peer.SendAsync(Convert.FromHexString(Wire), new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, local));
+                await Task.Delay(100);
+            }
+        });
+        var code = await Sd9FieldHost.RunForTestAsync(request, CancellationToken.None, TimeSpan.FromSeconds(3));
+        sending.Cancel();
+        await datagrams;
+        using var result = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(Path.Combine(output, "result.json")));
+        Assert.Equal(0, code);
+        Assert.Equal("COLLECTION_COMPLETE", result.RootElement.GetProperty("status").GetString());
+        Assert.True(result.RootElement.GetProperty("acceptedDatagrams").GetUInt64() > 0);
+        Assert.Contains(result.RootElement.GetProperty("files").EnumerateArray(), f => f.GetProperty("name").GetString() == "status.json"
+            && f.GetProperty("sha256").GetString() == GatedDecoder.FileSha256(Path.Combine(output, "status.json")));
+    }
+
+    [Fact]
     public void WireFormUnescapesItsBodyAndChecksTheCrc()
     {
         // Station 6, pair (F5, 01): F5 travels as F0 05.
