@@ -4,7 +4,9 @@
  * takes each counter report from the decoder and compares it with the previous accepted report. It
  * throws when output was dropped, when the set of sites differs from launch, or when any per-site
  * count has gone down. IsStalled turns true once 60 seconds pass since the last recorded progress
- * while the run is neither completed nor failed.
+ * while the run is neither completed nor failed. Accept judges each record in turn: the hello
+ * first, restating the launch profile, then one run id, sequence numbers rising by one, counters
+ * through CheckCounters, frames only for launched sites and relays, and one bye with nothing after.
  */
 using System.Collections.Frozen;
 using System.Runtime.InteropServices;

@@ -1,6 +1,6 @@
 /*
  * Remembers when each lane and station pair was last heard, and writes the remembered pairs out as
- * versioned JSON for saving.
+ * versioned JSON for saving; Load reads that JSON back.
  */
 using System.Text.Json;
 

@@ -4,7 +4,9 @@
  * marker, the nine ASCII-digit relay address, the length byte and the 0xF6 terminator. It then
  * passes the header and the bytes between header and terminator to TryParseBody. TryParseBody
  * classifies the header, checks the body shape and the CRC, and builds the pairs and a normalized
- * copy. Nothing is shared between calls. On any failure the frame is null.
+ * copy. TryParseWire takes a message as sent on the line (F1-F3 header, escaped body, F6), removes
+ * the escaping and hands the body to TryParseBody. Nothing is shared between calls. On any failure
+ * the frame is null.
  */
 using System;
 using System.Collections.Immutable;
