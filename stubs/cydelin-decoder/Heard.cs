@@ -85,13 +85,28 @@ public static class Genisys
     public static string? Problem(ReadOnlySpan<byte> wire)
     {
         if (wire.Length < 3 || wire[0] is < 0xF1 or > 0xF3 || wire[^1] != 0xF6) return "shape";
-        var body = wire[1..^1];
+        if (Unescape(wire) is not { } frame) return "escape";
+        var body = frame.AsSpan(1, frame.Length - 2);
         if (wire[0] == 0xF1) return body.Length == 1 ? null : "body";
         if (body.Length < 3 || (body.Length - 3) % 2 != 0) return "body";
         return Crc(wire[0], body[..^2]) == (body[^2] | body[^1] << 8) ? null : "crc";
     }
 
     public static bool IsValidWire(ReadOnlySpan<byte> wire) => Problem(wire) is null;
+
+    /// <summary>The frame as sent less its line escaping (F0 then a nibble stands for F0 to FF), or null for a bad escape.</summary>
+    public static byte[]? Unescape(ReadOnlySpan<byte> wire)
+    {
+        var frame = new List<byte> { wire[0] };
+        for (var i = 1; i < wire.Length - 1; i++)
+        {
+            if (wire[i] != 0xF0) { frame.Add(wire[i]); continue; }
+            if (i + 2 >= wire.Length || wire[i + 1] > 0x0F) return null;
+            frame.Add((byte)(0xF0 | wire[++i]));
+        }
+        frame.Add(wire[^1]);
+        return [.. frame];
+    }
 }
 
 /// <summary>stdout: one JSON object per LF-terminated line, flushed at once.</summary>

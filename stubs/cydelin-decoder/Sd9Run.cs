@@ -202,6 +202,7 @@ public sealed class Sd9Run
                     c.Rejections["candidates"] = c.Rejections.GetValueOrDefault("candidates") + 1;
                     continue;
                 }
+                var frame = Genisys.Unescape(wire)!;
                 var kind = wire[0] switch { 0xF1 => "acknowledgement", 0xF2 => "indication", _ => "checkback" };
                 if (wire[0] == 0xF1) c.Acks++; else if (wire[0] == 0xF2) c.Indications++; else c.Checkbacks++;
                 c.LastMessageUtc = Out.Utc(at);
@@ -210,14 +211,14 @@ public sealed class Sd9Run
                     ["site_id"] = site.Id, ["relay_address"] = site.Relay, ["peer_ip"] = peerIp, ["peer_port"] = peerPort,
                     ["local_ip"] = site.LocalIp, ["local_port"] = site.LocalPort,
                     ["datagram_ordinal"] = ordinal.ToString(CultureInfo.InvariantCulture), ["candidate_index"] = candidate++,
-                    ["station"] = wire[1], ["kind"] = kind, ["checksum"] = wire[0] == 0xF1 ? "not-present" : "valid",
-                    ["wire_hex"] = Convert.ToHexString(wire), ["relay_hex"] = Convert.ToHexString(Relay(site.Relay, wire)),
+                    ["station"] = frame[1], ["kind"] = kind, ["checksum"] = wire[0] == 0xF1 ? "not-present" : "valid",
+                    ["wire_hex"] = Convert.ToHexString(wire), ["relay_hex"] = Convert.ToHexString(Relay(site.Relay, frame)),
                 }, at);
             }
         }
     }
 
-    /// <summary>'g', the nine-digit relay address, the count of bytes after it, then the frame with a checkback's F3 written FC.</summary>
+    /// <summary>'g', the nine-digit relay address, the count of bytes after it, then the unescaped frame with a checkback's F3 written FC.</summary>
     static byte[] Relay(string address, byte[] wire)
     {
         var relay = new List<byte> { (byte)'g' };
