@@ -351,8 +351,8 @@ public partial class MainWindow
     private void ShowDecoder(FeederStatus? s)
     {
         var decoder = s?.Decoder;
-        // Only Sd51 counts as SDR here; any source that is not Sd51, Sd9 or Replay is treated as
-        // the audio path.
+        // Only Sdr counts as SDR here; any source that is not Sdr, Sd9Genisys or Aggregator is
+        // treated as the audio path.
         var sdr = _cfg.Source is SourceKind.Sdr;
         var sd9 = _cfg.Source is SourceKind.Sd9Genisys;
         var replay = _cfg.Source is SourceKind.Aggregator;

@@ -237,6 +237,11 @@ public partial class MainWindow : Window
 
     async Task<DecoderInventory> RefreshDevicesAsync(bool quiet = false, string radio = null)
     {
+        // Only one listing runs at a time. It is published in _refreshEnds before the first await,
+        // so a Start (Auto-Start at open) waits for it instead of finding _updating set.
+        while (!_refreshEnds.IsCompleted) await _refreshEnds;
+        var ends = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _refreshEnds = ends.Task;
         // _updating blocks Start and Settings during the refresh. The earlier value is restored so
         // that a nested call does not clear an outer update's flag.
         var started = _updating;
@@ -279,6 +284,7 @@ public partial class MainWindow : Window
         finally
         {
             _updating = started;
+            ends.SetResult();
         }
     }
 
@@ -357,6 +363,8 @@ public partial class MainWindow : Window
         while (!_refreshEnds.IsCompleted) await _refreshEnds;
         if (_service is not null || _starting || _closing || _closed || _updating) return Array.Empty<string>();
         if (Program.Instance is null) { AppendLog("Another CYDELIN Feeder is running in this folder. Stop it before starting this one."); return Array.Empty<string>(); }
+        // As in the headless host, an update that could not be undone keeps the feed from starting.
+        if (Program.UpdateOwed) { AppendLog(Program.UpdateNote ?? "An update that did not start could not be undone."); return Array.Empty<string>(); }
         // Replay input decodes without sending.
         _cfg.Sending = !Replay;
         var problems = _cfg.Validate().ToList();
@@ -414,6 +422,11 @@ public partial class MainWindow : Window
     {
         Topmost = _cfg.StayOnTop;
         UpdateSourceView();
+        // What the start's update step found: the version this one replaced or fell back from, and
+        // its note.
+        if (Program.AfterUpdate is { } from) AppendLog($"CYDELIN Feeder was updated from {from} to {UpdateSource.CurrentVersion}.");
+        if (Program.UpdateFailed is { } failed) AppendLog($"The update to {failed} did not start: this is {UpdateSource.CurrentVersion} again.");
+        if (Program.UpdateNote is { } note) AppendLog(note);
         // The load problem is only reported; the in-memory defaults are kept.
         if (_cfg.LoadFailed)
             AppendLog("Settings file " + Program.SettingsPath + " could not be read; defaults are shown until a field is changed or Start is used. " + (_cfg.LoadProblem?.Message ?? ""));
@@ -443,7 +456,8 @@ public partial class MainWindow : Window
         _ = RefreshDevicesAsync(quiet: true);
         // The update check runs in the background and offers what it finds in the update row.
         StartUpdateCheck();
-        if (_cfg.AutoStart && CanStart(_cfg))
+        // A feed that ran before an update resumes, as Auto-Start would start it.
+        if ((_cfg.AutoStart || Program.Resume) && CanStart(_cfg))
         {
             // For SDR, auto-start waits for the device to be listed instead of failing validation
             // at once.
