@@ -877,7 +877,7 @@ public sealed class FeederService : IAsyncDisposable
             // tags and the decoder has not yet passed the block where its trial ended. After that
             // point, untagged frames carry no tag.
             if (frame.GainTrial is not { } tag)
-                return requiresTags && !frontierPassed ? new TrialTag(run ?? TrialRun.None, null, false) : null;
+                return requiresTags && !frontierPassed ? new TrialTag(run ?? TrialRun.None, null, false) { Clean = false } : null;
             return TrialTag.Of(run ?? TrialRun.None, tag, frame.ReceiverPath);
         }
 

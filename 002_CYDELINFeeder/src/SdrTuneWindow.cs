@@ -242,7 +242,7 @@ public sealed class SdrTuneWindow : Window
         startTrial.IsEnabled = !startingTrial && begin != null && svc?.CanStartTrial == true;
         // Stop is only offered while the trial is testing or in its tail. Any other phase, or no
         // open trial, disables it.
-        stopTrial.IsEnabled = trial?.Phase is GainTrialPhase.Testing or GainTrialPhase.Tail;
+        stopTrial.IsEnabled = trial?.Phase is GainTrialPhase.Running or GainTrialPhase.Tail;
     }
 
     /// <summary>The stopped view, read from the state file once per window: a stopped
@@ -274,7 +274,7 @@ public sealed class SdrTuneWindow : Window
         // decision yet.
         yield return trial.Phase switch
         {
-            GainTrialPhase.Testing => $"Running since {Local(trial.Started)}; ends {Local(trial.Ends)} " +
+            GainTrialPhase.Running => $"Running since {Local(trial.Started)}; ends {Local(trial.Ends)} " +
                 $"({Math.Max(0d, Math.Ceiling((trial.Ends - DateTimeOffset.Now).TotalHours)).ToString("0", CultureInfo.InvariantCulture)} h left).",
             GainTrialPhase.Tail => $"The schedule ended {Local(FeederService.ScheduleEnded(trial))}; frames it held count until {Local(trial.TailEnds ?? trial.Ends)}, then the trial is decided.",
             _ => trial.Decision is { } d
@@ -308,7 +308,7 @@ public sealed class SdrTuneWindow : Window
                 : $"Last result: {Db(winner)} applied, {when}."
             : v.Outcome == GainTrialOutcome.Keep ? "Last result: the current gain was kept, " + when + "."
             : v.Outcome == GainTrialOutcome.Inconclusive ? "Last result: inconclusive, the gain was kept, " + when + "."
-            : v.Outcome == GainTrialOutcome.Stopped ? $"Last result: aborted ({v.Reason}), the gain was kept, {when}."
+            : v.Outcome == GainTrialOutcome.Aborted ? $"Last result: aborted ({v.Reason}), the gain was kept, {when}."
             : "Last result: stopped, the gain was kept, " + when + ".";
     }
 }

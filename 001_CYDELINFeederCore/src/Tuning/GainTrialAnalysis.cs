@@ -217,7 +217,7 @@ public static class GainTrialAnalysis
                 [.. values.Where(h => h.Value.Count(n => n > 0) == 1).Select(h => h.Key).Order(StringComparer.Ordinal)]);
         }));
         return new GainTrialDecision(
-            !complete ? GainTrialOutcome.InsufficientData : winner == null ? GainTrialOutcome.Rejected : GainTrialOutcome.Adopted,
+            !complete ? GainTrialOutcome.Inconclusive : winner == null ? GainTrialOutcome.Keep : GainTrialOutcome.Applied,
             winner?.GainTenthDb, rounds, population, candidates, senders, after);
     }
 

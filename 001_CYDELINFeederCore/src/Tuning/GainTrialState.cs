@@ -194,7 +194,7 @@ public sealed partial class GainTrialState
         {
             // Runs are handed out only while choosing and only for the current trial's id; a
             // capture built for an older trial or after End gets null.
-            if (_trial is not { Phase: GainTrialPhase.AwaitingFirst or GainTrialPhase.Tuning } current || current.Id != trial) return null;
+            if (_trial is not { Phase: GainTrialPhase.Running or GainTrialPhase.Tail } current || current.Id != trial) return null;
             // The first call after Begin returns run 1 and the next run 2; numbers are never
             // reused within a trial.
             return new TrialRun(current.Id, ++_runs);
@@ -217,7 +217,7 @@ public sealed partial class GainTrialState
     private bool Bound(TrialRun run) => _trial?.Id == run.Trial && _bound.ContainsKey(run.Run);
 
     /// <summary>Whether the phase is still choosing the gain, so that evidence counts.</summary>
-    private bool Evidence => _trial is { Phase: GainTrialPhase.AwaitingFirst or GainTrialPhase.Tuning };
+    private bool Evidence => _trial is { Phase: GainTrialPhase.Running or GainTrialPhase.Tail };
 
     /// <summary>Whether the journal holds the run's block.</summary>
     public bool HasBlock(int run, long block) { lock (_gate) return _blocks.ContainsKey((run, block)); }
@@ -275,7 +275,7 @@ public sealed partial class GainTrialState
         {
             // Only a trial still choosing can be decided; a second End, or one after
             // CaptureFailure aborted, returns false.
-            if (_trial is not { Phase: GainTrialPhase.AwaitingFirst or GainTrialPhase.Tuning } current) return false;
+            if (_trial is not { Phase: GainTrialPhase.Running or GainTrialPhase.Tail } current) return false;
             _trial = current with { Phase = GainTrialPhase.Decided, Decision = verdict };
             return true;
         }

@@ -28,6 +28,12 @@ public sealed record TrialRun(Guid Trial, int Run)
 public sealed record TrialTag(TrialRun Run, long? Block, bool Score)
 {
     /// <summary>
+    /// False for a frame that should have carried the decoder's trial tag and did not: it is logged
+    /// clean=0 and untaught, and the trial takes nothing from it.
+    /// </summary>
+    public bool Clean { get; init; } = true;
+
+    /// <summary>
     /// Derive the tag one feed item carries: a copy path with a block, or a score from a path that doesn't score,
     /// keeps its run but drops block and score.
     /// </summary>
