@@ -59,7 +59,7 @@ public sealed class GainTrialTests : IDisposable
         // One bound run, twelve blocks kept of which three are void, 12 × 5 × 3 frames counted.
         Assert.Equal((1, 12, 3, 180L), state.Summary());
         Assert.Contains(state.KeptBlocks(), k => k.VoidReason == "a gain that is none of the trial's arms");
-        Assert.Contains(state.KeptBlocks(), k => k.VoidReason!.StartsWith("contradictory evidence"));
+        Assert.Contains(state.KeptBlocks(), k => k.VoidReason?.StartsWith("contradictory evidence", StringComparison.Ordinal) == true);
         Assert.False(state.HasBlock(unbound.Run, 99));
 
         // One complete round of 72: the decision is inconclusive, the gain stays and the trial
@@ -210,7 +210,7 @@ public sealed class GainTrialTests : IDisposable
         public int EvidenceQueue => 100_000;
         public TimeSpan? TrialLength => TimeSpan.FromHours(2);
         public bool WritesClosed => false;
-        public ReceiverReading Receiver => Hello is null ? (null, "no hello") : (Hello, null);
+        public (HelloMessage? Hello, string? Why) Receiver => Hello is null ? (null, "no hello") : (Hello, null);
         public void Report(string line) => Lines.Enqueue(line);
 
         public void Restart(string why, Func<LaunchRecord, bool> needed, Action? done, bool revive)
