@@ -333,7 +333,7 @@ public sealed class FeederService : IAsyncDisposable
                 .. string.IsNullOrWhiteSpace(cfg.SdrSerial)
                     ? new[] { "--sdr-index", cfg.SdrIndex?.ToString(CultureInfo.InvariantCulture) ?? throw new ArgumentException("Choose an SDR device.", nameof(cfg)) }
                     : new[] { "--sdr", cfg.SdrSerial },
-                .. cfg.SdrRadio == SdrRadio.Auto ? Array.Empty<string>() : new[] { "--radio", SdrSettings.RadioKey(cfg.SdrRadio) },
+                .. cfg.SdrRadio == SdrRadio.RtlSdr ? Array.Empty<string>() : new[] { "--radio", SdrSettings.RadioKey(cfg.SdrRadio) },
                 .. cfg.SdrFrequencyHz is long hz ? new[] { "--frequency", hz.ToString(CultureInfo.InvariantCulture) } : new[]
                 {
                     "--side", SdrSettings.DecoderSide(cfg.SdrSide),
@@ -2005,7 +2005,15 @@ public sealed class FeederService : IAsyncDisposable
     /// The per-channel Hz line: the lane's payload rate, or the whole feed's for a null
     /// channel (aggregator feed, decoder audio).
     /// </summary>
-    public ChannelCount ChannelHeard(int? channel) => _channels.Of(channel);
+    public ChannelCount ChannelHeard(int? channel = null) => _channels.Of(channel);
+
+    /// <summary>
+    /// Lists this computer's audio devices, and the receivers of every default transport, through
+    /// the decoder asked with no radio.
+    /// </summary>
+    public static Task<DecoderInventory> ListAudioInputAsync() =>
+        DecoderDevices.ListInputsAsync(new DecoderLaunch(GatedDecoder.DefaultPath, Array.Empty<string>()),
+            DecoderDevices.Timeout);
 
     public FeederStatus Snapshot()
     {

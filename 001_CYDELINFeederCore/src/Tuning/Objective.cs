@@ -27,10 +27,7 @@ public sealed record TrialRun(Guid Trial, int Run)
 /// <param name="Score">Whether this item's run verdict is a score.</param>
 public sealed record TrialTag(TrialRun Run, long? Block, bool Score)
 {
-    /// <summary>
-    /// False for a frame that should have carried the decoder's trial tag and did not: it is logged
-    /// clean=0 and untaught, and the trial takes nothing from it.
-    /// </summary>
+    /// <summary>False for an untagged frame of a launch that requires tags: its evidence is not taught.</summary>
     public bool Clean { get; init; } = true;
 
     /// <summary>
