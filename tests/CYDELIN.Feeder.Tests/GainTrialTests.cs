@@ -39,6 +39,86 @@ public sealed class GainTrialTests : IDisposable
         SdrTuneExposureLimit = 2.0,
     };
 
+    /// <summary>Five senders the site memory knows before the trial: well-formed frames with no message.</summary>
+    private static readonly string[] Known =
+    [
+        "41000274B9E0762AA1AA11A1A1813C", "41000274B9E0762AA1AA12A1A1E5D3", "41000274B9E0762AA1AA13A1A13989",
+        "41000274B9E0762AA1AA14A1A13C05", "41000274B9E0762AA1AA15A1A1E05F",
+    ];
+
+    [Fact]
+    public async Task ATrialOnTheStandInDecoderIsDecidedAndAStoppedOneRestoresTheGain()
+    {
+        var feeder = Path.Combine(_folder, "feeder");
+        var heard = Path.Combine(_folder, "heard");
+        Directory.CreateDirectory(Path.Combine(heard, "sdr"));
+        Directory.CreateDirectory(feeder);
+        File.WriteAllText(Path.Combine(heard, "sdr", Serial + ".txt"), string.Join("", Known.Select((f, i) => $"{700 + i * 600} {f} 1\n")));
+        var clock = new TestClock();
+        var rules = new SiteRules<string>(new SiteMemory(), null, false, false, false, false);
+        foreach (var frame in Known) rules.Teach(frame, frame, clock.GetUtcNow(), null, false, null);
+        Assert.Null(rules.Memory.Save(Path.Combine(feeder, SiteMemory.FileName), clock.GetUtcNow()));
+        var launches = new ConcurrentQueue<DecoderLaunch>();
+        var options = new FeederServiceOptions
+        {
+            Folder = feeder, Time = clock, TrialLength = TimeSpan.FromMinutes(30), DeviceListingTimeout = TimeSpan.FromSeconds(5),
+            AdjustLaunch = launch =>
+            {
+                launches.Enqueue(launch);
+                // The stand-in hears the input folder, its clock 1000 times the wall clock's pace.
+                return launch with { Environment = new Dictionary<string, string> { ["CYDELIN_DECODER_INPUT"] = heard, ["CYDELIN_DECODER_SPEED"] = "1000" } };
+            },
+        };
+        var cfg = Config();
+
+        // The trial starts, the stand-in runs its schedule, and its blocks make a complete round.
+        // Its end and its tail then pass on the test clock: one round of 72 is decided
+        // inconclusive, the gain stays and SdrTuneTrial off is saved.
+        var service = new FeederService(cfg, options);
+        try
+        {
+            await StartTrialAsync(service);
+            Assert.Contains(launches, l => l.Arguments.Contains("--gain-trial") && l.Arguments.Contains("29.7,33.8"));
+            // The trial's end in one step, so no relaunch is scheduled before its hello; then
+            // its tail.
+            clock.Advance(TimeSpan.FromMinutes(30));
+            for (var step = 0; step < 10 && service.GainTrial!.History.Count == 0; step++)
+            {
+                await Task.Delay(300);
+                clock.Advance(TimeSpan.FromMinutes(5));
+            }
+            await Until(() => service.GainTrial!.History.Count == 1);
+            Assert.Equal(GainTrialOutcome.Inconclusive, service.GainTrial!.History[^1].Decision.Outcome);
+        }
+        finally { await service.StopAsync(); }
+        var saved = CydelinFeederConfig.Load(Path.Combine(feeder, "atcsfeeder.json"));
+        Assert.Equal((false, "32.8"), (saved.SdrTuneTrial, saved.SdrGain));
+
+        // A second trial is stopped: nothing is applied, and the decoder runs on without the
+        // schedule at the base gain.
+        cfg.SdrTuneTrial = true;
+        service = new FeederService(cfg, options);
+        try
+        {
+            await StartTrialAsync(service);
+            service.StopTrial();
+            await Until(() => service.GainTrial!.History.Count == 2 && !launches.Last().Arguments.Contains("--gain-trial"));
+            Assert.Equal(GainTrialOutcome.Stopped, service.GainTrial!.History[^1].Decision.Outcome);
+            Assert.Equal("32.8", launches.Last().Arguments[launches.Last().Arguments.ToList().IndexOf("--gain") + 1]);
+        }
+        finally { await service.StopAsync(); }
+        saved = CydelinFeederConfig.Load(Path.Combine(feeder, "atcsfeeder.json"));
+        Assert.Equal((false, "32.8"), (saved.SdrTuneTrial, saved.SdrGain));
+    }
+
+    /// <summary>Starts reception with the trial on and waits for its first complete round.</summary>
+    private static async Task StartTrialAsync(FeederService service)
+    {
+        await service.StartAsync(TestContext.Current.CancellationToken);
+        Assert.Null(await service.TrialBegunAsync().WaitAsync(Wait));
+        await Until(() => service.TrialView() is { CompleteRounds: 1 });
+    }
+
     [Fact]
     public async Task OutOfScheduleAndVoidBlocksCompleteNoRoundAndTooLittleDataKeepsTheGain()
     {
