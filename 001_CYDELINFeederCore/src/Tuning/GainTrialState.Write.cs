@@ -12,9 +12,10 @@ public sealed partial class GainTrialState
     {
         try
         {
-            // The temporary file sits next to the journal, so the move stays in one directory.
+            // The temporary file sits next to the journal, so the move stays in one directory; its
+            // bytes reach the device before the move.
             var temporary = path + ".tmp";
-            using (var file = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 4096, FileOptions.WriteThrough))
+            using (var file = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 file.Write(snapshot);
                 file.Flush(flushToDisk: true);
