@@ -192,7 +192,9 @@ public sealed class GainTrialTests : IDisposable
         Assert.Equal(GainTrialOutcome.Applied, last.Outcome);
         Assert.Equal("33.8", host.Config.SdrGain);
         Assert.False(host.Config.SdrTuneTrial);
-        Assert.Contains("\"applied\"", File.ReadAllText(Path.Combine(_folder, GainTrialState.FileName)));
+        // The journal reads back as the tune window shows it once reception stops.
+        var read = GainTrialState.Peek(Path.Combine(_folder, GainTrialState.FileName))!.View().Last!.Decision;
+        Assert.Equal((GainTrialOutcome.Applied, (int?)338), (read.Outcome, read.Analysis!.WinnerTenthDb));
     }
 
     /// <summary>Starts a trial on the test host, launches its schedule and binds run 1.</summary>
