@@ -1,5 +1,5 @@
 /*
- * What the service can say of its receiver: the hello that names it, or why none is shown. A
- * tuple, so callers build it as (hello, null) or (null, "why") and take it apart the same way.
+ * The decoder's receiver as the service reads it: the hello that names it, or why none is named.
+ * Built as a tuple, (hello, null) or (null, "why"), and deconstructed by the gain trial.
  */
-global using ReceiverReading = (CYDELIN.Feeder.Core.HelloMessage? Hello, string? Problem);
+global using ReceiverReading = (CYDELIN.Feeder.Core.HelloMessage? Hello, string? Why);

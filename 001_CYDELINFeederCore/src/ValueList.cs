@@ -1,14 +1,16 @@
 /*
- * A read-only list that compares by its elements, so a record holding one keeps value equality:
- * two lists with the same elements in the same order are equal and hash alike.
+ * A read-only list that compares by its elements, so a record holding one (a gain trial's arms)
+ * keeps value equality.
  */
 using System.Collections;
 
 namespace CYDELIN.Feeder.Core;
 
-public sealed class ValueList<T>(IEnumerable<T> items) : IReadOnlyList<T>, IEquatable<ValueList<T>>
+public sealed class ValueList<T> : IReadOnlyList<T>, IEquatable<ValueList<T>>
 {
-    private readonly T[] _items = [.. items];
+    private readonly T[] _items;
+
+    public ValueList(IEnumerable<T> items) => _items = [.. items];
 
     public T this[int index] => _items[index];
 
@@ -16,12 +18,12 @@ public sealed class ValueList<T>(IEnumerable<T> items) : IReadOnlyList<T>, IEqua
 
     public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
 
-    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
 
     public bool Equals(ValueList<T>? other) =>
-        other is not null && (ReferenceEquals(this, other) || _items.AsSpan().SequenceEqual(other._items));
+        other is not null && _items.SequenceEqual(other._items);
 
-    public override bool Equals(object? obj) => Equals(obj as ValueList<T>);
+    public override bool Equals(object? obj) => obj is ValueList<T> other && Equals(other);
 
     public override int GetHashCode()
     {
@@ -29,6 +31,4 @@ public sealed class ValueList<T>(IEnumerable<T> items) : IReadOnlyList<T>, IEqua
         foreach (var item in _items) hash.Add(item);
         return hash.ToHashCode();
     }
-
-    public override string ToString() => "[" + string.Join(", ", _items) + "]";
 }

@@ -6,13 +6,17 @@
  */
 namespace CYDELIN.Feeder.Core.Tuning;
 
-/// <summary>Where a gain trial stands. A new trial is <see cref="Running"/>.</summary>
-/// <remarks><see cref="AwaitingFirst"/> and <see cref="Tuning"/> are the names the saved state's
-/// checks use.</remarks>
-public enum GainTrialPhase { Running, Tail, Decided, Applying, Applied, AwaitingFirst, Tuning }
+/// <summary>
+/// Where a gain trial stands. A new trial is <see cref="Running"/>; evidence counts while it runs
+/// and in its <see cref="Tail"/>.
+/// </summary>
+public enum GainTrialPhase { Running, Tail, Decided, Applying, Applied }
 
-/// <summary>How a gain trial ended, or what its analysis found.</summary>
-public enum GainTrialOutcome { Stopped, Aborted, Applied, Inconclusive, Adopted, Rejected, InsufficientData }
+/// <summary>
+/// How a gain trial ended, or what its analysis found: a winner to apply, the base kept, too little
+/// evidence, or a stop or abort before any decision.
+/// </summary>
+public enum GainTrialOutcome { Applied, Keep, Inconclusive, Stopped, Aborted }
 
 /// <summary>Where the evidence of a reception run came from.</summary>
 public enum ReceptionInputKind { Live, Replay }
