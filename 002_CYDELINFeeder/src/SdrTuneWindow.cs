@@ -306,7 +306,7 @@ public sealed class SdrTuneWindow : Window
             ? v.Reason != null
                 ? $"Last result: {Db(winner)} won, not applied ({v.Reason}), {when}."
                 : $"Last result: {Db(winner)} applied, {when}."
-            : v.Outcome == GainTrialOutcome.Rejected ? "Last result: the current gain was kept, " + when + "."
+            : v.Outcome == GainTrialOutcome.Keep ? "Last result: the current gain was kept, " + when + "."
             : v.Outcome == GainTrialOutcome.Inconclusive ? "Last result: inconclusive, the gain was kept, " + when + "."
             : v.Outcome == GainTrialOutcome.Aborted ? $"Last result: aborted ({v.Reason}), the gain was kept, {when}."
             : "Last result: stopped, the gain was kept, " + when + ".";
