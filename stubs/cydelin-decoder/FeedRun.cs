@@ -111,7 +111,8 @@ public sealed class FeedRun
             ["utc"] = Out.Utc(_startUtc.AddSeconds(h.Seconds)), ["corrected_symbols"] = null, ["protocol"] = h.Protocol,
         };
         if (_lanes.Count > 0) frame["channel"] = channel;
-        if (_iqOnly) frame["receiver_path"] = "iq";
+        // Decoded from IQ on the coherent path, which a gain trial scores.
+        if (_iqOnly) frame["receiver_path"] = "coherent_iq";
         if (_trial is not null) frame["gain_trial"] = _trial.Tag(Start(h), _rate);
         Out.Line(frame);
     }

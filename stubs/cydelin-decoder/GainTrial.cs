@@ -1,9 +1,11 @@
 /*
  * Stand-in decoder: a gain trial (--gain-trial n1,n2… --gain-trial-seconds N with a manual --gain).
  * The schedule is blocks of 600 s, the first 65 s of each settling; block b plays arm
- * (b + seed) mod arms, round b / arms. The hello announces it, each frame is tagged with its block
- * and whether it falls in the scored part, and a gain_block line follows each block with counts
- * taken from the heard transmissions in it (those failing their checks are its FCS failures).
+ * (b + seed) mod arms, round b / arms; the seed is CYDELIN_DECODER_SEED where set, else random. The
+ * hello announces it, each frame is tagged with its block and whether it falls in the scored part,
+ * and a gain_block line follows each block with counts taken from the heard transmissions in it
+ * (those failing their checks are its FCS failures). Status lines say "running" with the current
+ * block, then "ended" with the final block once its line is out.
  */
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -43,7 +45,7 @@ public sealed class GainTrial
             arms.Add((int)Math.Round(db * 10));
         }
         if (arms.Distinct().Count() != arms.Count) throw new UsageException($"--gain-trial {text} repeats a gain");
-        return new GainTrial([.. arms], (ulong)Random.Shared.NextInt64(long.MaxValue), seconds, channels);
+        return new GainTrial([.. arms], Program.Seed() ?? (ulong)Random.Shared.NextInt64(long.MaxValue), seconds, channels);
     }
 
     long Blocks => _seconds / BlockSeconds;
@@ -66,8 +68,9 @@ public sealed class GainTrial
 
     public JsonObject Status(long samples, int rate)
     {
-        var block = samples / (BlockSeconds * rate);
-        return new JsonObject { ["state"] = block < Blocks ? "running" : "done", ["fault"] = null, ["block"] = block < Blocks ? block : null };
+        // Ended once the final block's line is out; the block named is then that final block.
+        if (_reported >= Blocks) return new JsonObject { ["state"] = "ended", ["fault"] = null, ["block"] = Blocks - 1 };
+        return new JsonObject { ["state"] = "running", ["fault"] = null, ["block"] = Math.Min(samples / (BlockSeconds * rate), Blocks - 1) };
     }
 
     /// <summary>Prints a gain_block line for each block whose end the clock has passed.</summary>

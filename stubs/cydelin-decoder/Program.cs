@@ -17,7 +17,7 @@
  * A frame is delivered when the run's clock passes its time, and only if it passes the frame
  * checks (CydelinFrame's structure and CRCs; a Genisys wire frame's CRC); the others are dropped
  * and counted. CYDELIN_DECODER_SPEED (default 1) makes the run's clock go that many times faster
- * than the wall clock.
+ * than the wall clock. CYDELIN_DECODER_SEED (default random) is a gain trial's seed.
  *
  * SD9 (--sd9-config FILE --data DIR [--sd9-replay FILE]): UDP datagrams from each site's peer on
  * loopback, or a replay file of lines "<ms> <peer ip:port> <hex>".
@@ -32,6 +32,7 @@ public static class Program
 {
     public const string InputVariable = "CYDELIN_DECODER_INPUT";
     public const string SpeedVariable = "CYDELIN_DECODER_SPEED";
+    public const string SeedVariable = "CYDELIN_DECODER_SEED";
 
     public static int Main(string[] argv)
     {
@@ -69,6 +70,10 @@ public static class Program
     public static double Speed() =>
         double.TryParse(Environment.GetEnvironmentVariable(SpeedVariable), NumberStyles.Float, CultureInfo.InvariantCulture, out var s) && s > 0
             ? s : 1;
+
+    /// <summary>The gain trial's seed from CYDELIN_DECODER_SEED, or null where it is unset or not a whole number from 0.</summary>
+    public static ulong? Seed() =>
+        ulong.TryParse(Environment.GetEnvironmentVariable(SeedVariable), NumberStyles.None, CultureInfo.InvariantCulture, out var s) ? s : null;
 }
 
 public sealed class UsageException(string message) : Exception(message);
