@@ -65,7 +65,8 @@ public sealed class FeedRun
                 break;
             }
             if (stdin.Closed.IsCompleted) break;
-            if (clock.Elapsed - lastStatus >= StatusEvery)
+            // Every 5 s of the run's clock, which CYDELIN_DECODER_SPEED speeds up.
+            if (clock.Elapsed - lastStatus >= StatusEvery / speed)
             {
                 lastStatus = clock.Elapsed;
                 Out.Line(Status("status", samples, null));

@@ -53,7 +53,11 @@ public sealed class GainTrialTests : IDisposable
         var heard = Path.Combine(_folder, "heard");
         Directory.CreateDirectory(Path.Combine(heard, "sdr"));
         Directory.CreateDirectory(feeder);
-        File.WriteAllText(Path.Combine(heard, "sdr", Serial + ".txt"), string.Join("", Known.Select((f, i) => $"{700 + i * 600} {f} 1\n")));
+        // Seed 0: block b plays arm b mod 3 of [32.8, 29.7, 33.8] dB. Each known sender is heard
+        // 4 times in a block's scored part, 8 times on the 33.8 dB arm.
+        File.WriteAllText(Path.Combine(heard, "sdr", Serial + ".txt"), string.Join("",
+            from b in Enumerable.Range(0, 72 * 3) from i in Enumerable.Range(0, b % 3 == 2 ? 8 : 4) from k in Enumerable.Range(0, 5)
+            select $"{b * 600 + 70 + (i * 5 + k) * 12} {Known[k]} 1\n"));
         var clock = new TestClock();
         var rules = new SiteRules<string>(new SiteMemory(), null, false, false, false, false);
         foreach (var frame in Known) rules.Teach(frame, frame, clock.GetUtcNow(), null, false, null);
@@ -61,42 +65,46 @@ public sealed class GainTrialTests : IDisposable
         var launches = new ConcurrentQueue<DecoderLaunch>();
         var options = new FeederServiceOptions
         {
-            Folder = feeder, Time = clock, TrialLength = TimeSpan.FromMinutes(30), DeviceListingTimeout = TimeSpan.FromSeconds(5),
+            Folder = feeder, Time = clock, TrialLength = TimeSpan.FromHours(36), DeviceListingTimeout = TimeSpan.FromSeconds(5),
             AdjustLaunch = launch =>
             {
                 launches.Enqueue(launch);
-                // The stand-in hears the input folder, its clock 1000 times the wall clock's pace.
-                return launch with { Environment = new Dictionary<string, string> { ["CYDELIN_DECODER_INPUT"] = heard, ["CYDELIN_DECODER_SPEED"] = "1000" } };
+                // The stand-in hears the input folder, its clock 50000 times the wall clock's pace.
+                return launch with { Environment = new Dictionary<string, string>
+                {
+                    ["CYDELIN_DECODER_INPUT"] = heard, ["CYDELIN_DECODER_SPEED"] = "50000", ["CYDELIN_DECODER_SEED"] = "0",
+                } };
             },
         };
         var cfg = Config();
 
-        // The trial starts, the stand-in runs its schedule, and its blocks make a complete round.
-        // Its end and its tail then pass on the test clock: one round of 72 is decided
-        // inconclusive, the gain stays and SdrTuneTrial off is saved.
+        // The trial starts, the stand-in runs its 72 rounds and says its schedule ended with the
+        // final block. The tail then passes on the test clock: 33.8 dB heard clearly more wins,
+        // and it is saved with SdrTuneTrial off.
         var service = new FeederService(cfg, options);
         try
         {
             await StartTrialAsync(service);
             Assert.Contains(launches, l => l.Arguments.Contains("--gain-trial") && l.Arguments.Contains("29.7,33.8"));
-            // The trial's end in one step, so no relaunch is scheduled before its hello; then
-            // its tail.
-            clock.Advance(TimeSpan.FromMinutes(30));
-            for (var step = 0; step < 10 && service.GainTrial!.History.Count == 0; step++)
+            await Until(() => service.TrialView() is { Open.Phase: GainTrialPhase.Tail, CompleteRounds: 72 });
+            // The tail passes in 30 s steps, each met by the decoder's status lines.
+            for (var step = 0; step < 40 && service.GainTrial!.History.Count == 0; step++)
             {
-                await Task.Delay(300);
-                clock.Advance(TimeSpan.FromMinutes(5));
+                clock.Advance(TimeSpan.FromSeconds(30));
+                await Task.Delay(100);
             }
             await Until(() => service.GainTrial!.History.Count == 1);
-            Assert.Equal(GainTrialOutcome.Inconclusive, service.GainTrial!.History[^1].Decision.Outcome);
+            var decision = service.GainTrial!.History[^1].Decision;
+            Assert.Equal((GainTrialOutcome.Applied, (int?)338), (decision.Outcome, decision.Analysis!.WinnerTenthDb));
         }
         finally { await service.StopAsync(); }
         var saved = CydelinFeederConfig.Load(Path.Combine(feeder, "atcsfeeder.json"));
-        Assert.Equal((false, "32.8"), (saved.SdrTuneTrial, saved.SdrGain));
+        Assert.Equal((false, "33.8"), (saved.SdrTuneTrial, saved.SdrGain));
 
         // A second trial is stopped: nothing is applied, and the decoder runs on without the
         // schedule at the base gain.
         cfg.SdrTuneTrial = true;
+        cfg.SdrGain = "32.8";
         service = new FeederService(cfg, options);
         try
         {
@@ -111,12 +119,12 @@ public sealed class GainTrialTests : IDisposable
         Assert.Equal((false, "32.8"), (saved.SdrTuneTrial, saved.SdrGain));
     }
 
-    /// <summary>Starts reception with the trial on and waits for its first complete round.</summary>
+    /// <summary>Starts reception with the trial on and waits for a complete round.</summary>
     private static async Task StartTrialAsync(FeederService service)
     {
         await service.StartAsync(TestContext.Current.CancellationToken);
         Assert.Null(await service.TrialBegunAsync().WaitAsync(Wait));
-        await Until(() => service.TrialView() is { CompleteRounds: 1 });
+        await Until(() => service.TrialView() is { CompleteRounds: > 0 });
     }
 
     [Fact]
