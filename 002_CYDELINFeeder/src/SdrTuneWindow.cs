@@ -224,6 +224,9 @@ public sealed class SdrTuneWindow : Window
         // An open trial comes only from a running receiver. A stopped view contributes only its
         // last result.
         var trial = running ? view?.Open : null;
+        // Once the trial shows, the restart notice has served: a stopped or decided trial leaves
+        // only its result.
+        if (trial != null) restarted = false;
         trialAbout.Text = "Reception and forwarding continue during a trial. The RF gain " +
             "alternates between the current gain and its neighbouring steps in 10-minute blocks for " +
             $"{trial?.Hours ?? cfg.SdrTuneHours} hours. At the end it moves one step only if the " +
