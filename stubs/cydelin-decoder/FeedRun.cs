@@ -65,7 +65,8 @@ public sealed class FeedRun
                 break;
             }
             if (stdin.Closed.IsCompleted) break;
-            if (clock.Elapsed - lastStatus >= StatusEvery)
+            // Every 5 s of the run's clock, which CYDELIN_DECODER_SPEED speeds up.
+            if (clock.Elapsed - lastStatus >= StatusEvery / speed)
             {
                 lastStatus = clock.Elapsed;
                 Out.Line(Status("status", samples, null));
@@ -111,7 +112,8 @@ public sealed class FeedRun
             ["utc"] = Out.Utc(_startUtc.AddSeconds(h.Seconds)), ["corrected_symbols"] = null, ["protocol"] = h.Protocol,
         };
         if (_lanes.Count > 0) frame["channel"] = channel;
-        if (_iqOnly) frame["receiver_path"] = "iq";
+        // Decoded from IQ on the coherent path, which a gain trial scores.
+        if (_iqOnly) frame["receiver_path"] = "coherent_iq";
         if (_trial is not null) frame["gain_trial"] = _trial.Tag(Start(h), _rate);
         Out.Line(frame);
     }
