@@ -17,16 +17,24 @@ public sealed record Heard(double Seconds, byte[] Bytes, int? Channel, string Pr
     /// <summary>The bit rate the stand-in assumes for the time a frame takes on the air.</summary>
     public const int BitsPerSecond = 4800;
 
-    public static IReadOnlyList<Heard> Read(string path)
+    /// <summary>Each line of an input file that is not blank or a '#' comment, with its line number, split at white space.</summary>
+    public static IEnumerable<(int Number, string[] Parts)> Fields(string path)
     {
-        var list = new List<Heard>();
         var number = 0;
         foreach (var raw in File.ReadLines(path))
         {
             number++;
             var line = raw.Trim();
             if (line.Length == 0 || line.StartsWith('#')) continue;
-            var parts = line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+            yield return (number, line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries));
+        }
+    }
+
+    public static IReadOnlyList<Heard> Read(string path)
+    {
+        var list = new List<Heard>();
+        foreach (var (number, parts) in Fields(path))
+        {
             if (parts.Length < 2 || !double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds)
                 || seconds < 0 || parts[1].Length % 2 != 0 || !parts[1].All(char.IsAsciiHexDigit))
                 throw new UsageException($"{path}:{number}: not '<seconds> <hex> [channel] [protocol]'");

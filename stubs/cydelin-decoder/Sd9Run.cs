@@ -133,13 +133,8 @@ public sealed class Sd9Run
     void Replay(string path)
     {
         var start = DateTimeOffset.UtcNow;
-        var number = 0;
-        foreach (var raw in File.ReadLines(path))
+        foreach (var (number, parts) in Heard.Fields(path))
         {
-            number++;
-            var line = raw.Trim();
-            if (line.Length == 0 || line.StartsWith('#')) continue;
-            var parts = line.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length != 3 || !long.TryParse(parts[0], NumberStyles.None, CultureInfo.InvariantCulture, out var ms)
                 || !IPEndPoint.TryParse(parts[1], out var peer) || parts[2].Length % 2 != 0 || !parts[2].All(char.IsAsciiHexDigit))
             {
