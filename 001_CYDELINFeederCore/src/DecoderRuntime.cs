@@ -50,7 +50,7 @@ public static class DecoderRuntime
     /// install of files a correct 32-bit host never loads.
     /// </summary>
     public static IReadOnlyDictionary<string, string> ExpectedHashesForProcess(bool is64BitProcess) =>
-        ExpectedHashesForPlatform(true, is64BitProcess);
+        ExpectedHashesForPlatform(OperatingSystem.IsWindows(), is64BitProcess);
 
     /// <summary>
     /// The manifest a PLATFORM needs, split out so the predicate is provable on
