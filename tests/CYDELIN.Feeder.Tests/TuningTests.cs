@@ -147,6 +147,20 @@ public sealed partial class TuningTests
     }
 
     [Fact]
+    public async Task RfObservations_MatchAFrameWithoutChannelToItsCopyOnLaneZero()
+    {
+        var observations = new RfObservationSession(new RfObservationOptions());
+        var hello = Hello("capture.wav");
+        Assert.True(observations.Offer(hello with { Lanes = [hello.Lanes[0] with { Channel = 0 }] }, HelloReport));
+        Assert.True(observations.Offer(new RfObservationMessage(), Record(0, Begin, channel: 0)));
+        Assert.True(observations.Offer(new FrameMessage("abcd", "raw", 1027.5, 1427.5, 0, "", null), "{}"));
+        Assert.True(observations.Offer(new RfObservationMessage(), Record(1, """{"type":"packet","protocol":"cydelin","hex":"abcd","start_sample":1000,"end_sample":1400}""", channel: 0)));
+        Assert.True(await WaitFor(() => observations.Packets == 1 || observations.Error is not null));
+        Assert.Null(observations.Error);
+        observations.Fail("Test ended.");
+    }
+
+    [Fact]
     public void LiveComparison_RunsItsPlanFromDecoderLines_AndRestores()
     {
         var c = new LiveSdrComparison("S1", Hash, "lease-1");
@@ -231,7 +245,7 @@ public sealed partial class TuningTests
         [new LaneHello(1, 100_000_000, new DecoderLaneState(null, null, new Dictionary<string, string>(), []), "")], null, new IqInput(input, false, "custom", 100_000_000, 240_000));
 
     const string Begin = """{"type":"begin","frequency_hz":100000000,"sample_rate_hz":44100,"packet_delay_samples":27.5,"qualification":"unqualified","independent_samples":0,"protocols":["cydelin"],"policy":{"noise":{"block_windows":1,"stable_blocks":1,"max_age_windows":1,"min_shape":1,"max_shape":1,"max_spread_db":0,"max_change_db":0},"activity":{"enter_db":2,"exit_db":1,"min_on":1,"quiet":1,"max_windows":1}}}""";
-    static string Record(long sequence, string record) => $$"""{"type":"rf_observation","v":1,"run":"run-1","sequence":{{sequence}},"channel":1,"record":{{record}}}""";
+    static string Record(long sequence, string record, int channel = 1) => $$"""{"type":"rf_observation","v":1,"run":"run-1","sequence":{{sequence}},"channel":{{channel}},"record":{{record}}}""";
 
     const string If = """{"automatic":true,"index":3}""";
     static readonly string LiveHello = $$$"""{"type":"hello","run":"run-1","exe_sha256":"{{{Hash.ToUpperInvariant()}}}","input":{"sdr":{"serial":"S1"}},"rtl_control":{"format":"rtl-live-control/2","mode":"live_field","serial":"S1","rf_gain_mode":"manual","digital_agc_enabled":false,"physical_boundary_qualified":false,"if_control_supported":true,"if_baseline":{{{If}}},"if_gain":{{{If}}},"if_read_result":0,"if_read_error":null,"error":null,"terminal_error":null,"retired":false,"finished":false,"revision":0,"baseline":200,"gain":200,"gains":[0,100,200]}}""";

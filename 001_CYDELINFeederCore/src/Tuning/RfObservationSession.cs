@@ -181,7 +181,7 @@ public sealed class RfObservationSession {
                 // with the start clamped at 0, and are compared exactly. For example, a frame
                 // spanning 100 to 500 needs a copy spanning 72.5 to 472.5, and a frame starting at
                 // 10 needs a start of 0.
-                Require(hello.Protocols.Contains(protocol) && pendingFrame is { } copy && copy.Channel == channel && copy.Protocol == protocol && copy.Hex == hex.ToLowerInvariant() && Math.Max(0, copy.StartSample - 27.5) == start && copy.EndSample - 27.5 == end, "Packet does not match normal delivery.");
+                Require(hello.Protocols.Contains(protocol) && pendingFrame is { } copy && copy.Channel.GetValueOrDefault() == channel && copy.Protocol == protocol && copy.Hex == hex.ToLowerInvariant() && Math.Max(0, copy.StartSample - 27.5) == start && copy.EndSample - 27.5 == end, "Packet does not match normal delivery.");
                 // Any protocol other than cydelin maps to Ares. The hex is passed on as received, not
                 // lowercased.
                 lane.Join.PushPacket(laneSequence, new RfPacketObservation(context, protocol == "cydelin" ? ReceptionProtocol.Cydelin : ReceptionProtocol.Ares, hex, start, end)); pendingFrame = null; lane.Packets++; Interlocked.Increment(ref packets); break;
