@@ -153,8 +153,8 @@ public partial class SettingsWindow : Window
         var side = SelectedSide;
         var count = SdrSettings.ChannelCount(side);
         // With 8 channels, rows is 4: boxes 0–3 fill column 0 and boxes 4–7 fill column 2, both on
-        // rows 0–3. With 5 channels, rows is 2 and box 4 lands on row 0 of column 2.
-        var rows = count / 2;
+        // rows 0–3. With 5 channels, rows is 3: boxes 0–2 fill column 0 and boxes 3–4 fill column 2.
+        var rows = (count + 1) / 2;
         var boxes = ChannelBoxes();
         for (var i = 0; i < boxes.Length; i++)
         {
