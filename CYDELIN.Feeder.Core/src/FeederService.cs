@@ -1172,7 +1172,7 @@ public sealed class FeederService : IAsyncDisposable
         if (_packets is not { } packets || packets.Writer.TryWrite(packet)) return;
         // Capacity is generous; overflow means the uplink stalled
         // (a stuck send queues for seconds) and the packet is lost —
-        // visible in the counters, never silent (DS7).
+        // visible in the counters, never silent.
         Interlocked.Increment(ref _packetsDropped);
         // The trial is told of a tagged packet it will never see.
         if (packet.Trial is { } tag) _lifecycle?.Lost(tag);
@@ -1350,7 +1350,7 @@ public sealed class FeederService : IAsyncDisposable
     async Task ResendAsync(bool final = false)
     {
         // A bounded burst per destination per pass, oldest first; packets older
-        // than the resend age are dropped and counted (DS7/DS10).
+        // than the resend age are dropped and counted.
         foreach (var (label, id, uplink, resend) in _uplinks)
         {
             try
@@ -1447,7 +1447,7 @@ public sealed class FeederService : IAsyncDisposable
             {
                 // Once anything is waiting, every packet joins the queue: a new
                 // one direct would overtake the waiting ones and scramble the
-                // sequence the aggregator applies (DS7 ordering).
+                // sequence the aggregator applies.
                 if (resend.Waiting.Count == 0 && await TrySendAsync(label, id, uplink, bytes, packet.Payload).ConfigureAwait(false))
                 {
                     // Counted once per packet, however many destinations accepted it.
@@ -1557,7 +1557,7 @@ public sealed class FeederService : IAsyncDisposable
     }
 
     /// <summary>
-    /// One writer drains the log queue (§7.7); a failed write is reported and cleared by the
+    /// One writer drains the log queue; a failed write is reported and cleared by the
     /// next success. It ends once the queue is complete and empty, or when the stop abandons it.
     /// </summary>
     async Task WritePacketLogAsync(ChannelReader<PacketLogEntry> entries, PacketLog log,
@@ -2084,7 +2084,7 @@ public sealed class FeederService : IAsyncDisposable
         _packets?.Writer.TryComplete();
         if (_pump is not null)
         {
-            // Never let a pump fault skip the remaining cleanup (DS5).
+            // Never let a pump fault skip the remaining cleanup.
             try { await _pump.ConfigureAwait(false); }
             catch (Exception ex) { Log?.Invoke("The packet queue failed: " + ex.Message); }
             _pump = null;
@@ -2234,7 +2234,7 @@ public sealed class FeederService : IAsyncDisposable
     /// <summary>
     /// One resend queue: the bundles waiting, and how many were out of their window
     /// (or overflowed); a run of either is reported at one-minute intervals, never
-    /// per-packet (DS8).
+    /// per-packet.
     /// </summary>
     sealed class Resend
     {

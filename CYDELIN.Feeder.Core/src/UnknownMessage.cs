@@ -1,6 +1,6 @@
 namespace CYDELIN.Feeder.Core;
 
 /// <summary>A complete long frame with an unrecognised type character, forwarded by identified shape
-/// rather than discarded (DESIGN.md §6). RAW fields are not provided on this path: there is no schema
-/// for an unknown type, and inventing one would violate the source-not-checksum raw rule (DESIGN.md §7).</summary>
+/// rather than discarded. RAW fields are not provided on this path: there is no schema
+/// for an unknown type, and inventing one would violate the source-not-checksum raw rule.</summary>
 public sealed record UnknownMessage(string Type) : DecoderMessage;
