@@ -8,7 +8,6 @@
  * learn of state, log lines and exits only through events.
  */
 using System.Text;
-using CYDELIN.Feeder.Core.Config;
 using CYDELIN.Feeder.Core.Tuning;
 
 namespace CYDELIN.Feeder.Core;

@@ -4,7 +4,6 @@
  * holds always come first in that list. Held items and first sightings live only in this instance,
  * and Stop discards both but leaves learned stations in memory.
  */
-using CYDELIN.Climate.Protocol;
 
 namespace CYDELIN.Feeder.Core;
 

@@ -6,7 +6,6 @@
  * hello. Raw message bodies are copied in verbatim, both by WriteNative and for last_status.
  */
 using System.Text.Json;
-using GenisysDecoder;
 
 namespace CYDELIN.Feeder.Core;
 

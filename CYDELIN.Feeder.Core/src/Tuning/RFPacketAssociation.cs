@@ -10,7 +10,6 @@
 using System.Collections.Immutable;
 using System.Linq;
 using System.Text.Json;
-using CYDELIN.Feeder.Core.Intermediate;
 
 namespace CYDELIN.Feeder.Core.Tuning;
 
