@@ -46,7 +46,7 @@ public sealed partial class GainTrialState
     /// <summary>
     /// Per block, the two tallies Report adds to; ReportPerArm sums them over complete rounds only.
     /// </summary>
-    private readonly Dictionary<(int Run, long Block), (long Held, long Silent)> _reported = [];
+    private readonly Dictionary<(int Run, long Block), (long History, long Holds)> _reported = [];
     /// <summary>
     /// Multipliers per receiver serial, each channel at least one; unlike the per-trial sets they
     /// survive Begin and are saved with the journal.
@@ -472,7 +472,7 @@ public sealed partial class GainTrialState
         }
     }
 
-    /// <summary>Counts how a finished block looked: with an audible listener on it, or without one.</summary>
+    /// <summary>Counts against the block a hold when held is true, else a history-path frame.</summary>
     public void Report(TrialTag tag, bool held)
     {
         // Tags without a block number are ignored.
@@ -481,13 +481,13 @@ public sealed partial class GainTrialState
         {
             if (!Evidence || !Bound(tag.Run)) return;
             // A block with no report yet starts at (0, 0); reports touch no revision.
-            var (heldSoFar, silentSoFar) = _reported.GetValueOrDefault((tag.Run.Run, block));
-            _reported[(tag.Run.Run, block)] = held ? (heldSoFar, silentSoFar + 1) : (heldSoFar + 1, silentSoFar);
+            var (historySoFar, holdsSoFar) = _reported.GetValueOrDefault((tag.Run.Run, block));
+            _reported[(tag.Run.Run, block)] = held ? (historySoFar, holdsSoFar + 1) : (historySoFar + 1, holdsSoFar);
         }
     }
 
     /// <summary>The reports per arm, in the trial's arm order, over the complete rounds.</summary>
-    public IReadOnlyList<(int Gain, long Held, long Silent)> ReportPerArm()
+    public IReadOnlyList<(int Gain, long History, long Holds)> ReportPerArm()
     {
         lock (_gate)
         {
@@ -498,8 +498,8 @@ public sealed partial class GainTrialState
             foreach (var blocks in CompleteRounds(trial.ArmsTenthDb))
                 for (var i = 0; i < blocks.Count; i++)
                 {
-                    var (held, silent) = _reported.GetValueOrDefault((blocks[i].Run, blocks[i].Block));
-                    totals[i] = (totals[i].Item1 + held, totals[i].Item2 + silent);
+                    var (history, holds) = _reported.GetValueOrDefault((blocks[i].Run, blocks[i].Block));
+                    totals[i] = (totals[i].Item1 + history, totals[i].Item2 + holds);
                 }
             List<(int, long, long)> arms = [];
             // Arms with no complete round still appear, with zero totals.
