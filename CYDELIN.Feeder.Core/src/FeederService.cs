@@ -1821,7 +1821,7 @@ public sealed class FeederService : IAsyncDisposable
         lock (Commits) return cfg.Clone();
     }
 
-    Task<(IReadOnlyList<string> Senders, string? Problem)> KnownSendersNow()
+    Task<(IReadOnlyList<string> Senders, string? Problem)>? KnownSendersNow()
     {
         // Answered on the pump, so the sender list is read on the thread that owns the rules. A
         // queued step dropped by a stop answers "reception is stopping".
@@ -1829,7 +1829,7 @@ public sealed class FeederService : IAsyncDisposable
             TaskCreationOptions.RunContinuationsAsynchronously);
         if (!Admit(rules => TryRead(rules), () =>
             known.TrySetResult((Array.Empty<string>(), "reception is stopping"))))
-            return null!;
+            return null;
         return known.Task;
 
         void TryRead(SiteRules<Packet>? rules)
@@ -2219,7 +2219,7 @@ public sealed class FeederService : IAsyncDisposable
         /// No dropped callback: a step lost to a stop is not told.
         /// </summary>
         public bool Admit(Action barrier) => service.Admit(_ => barrier(), null);
-        public Task<(IReadOnlyList<string> Senders, string? Problem)> KnownSendersNow() => service.KnownSendersNow()!;
+        public Task<(IReadOnlyList<string> Senders, string? Problem)>? KnownSendersNow() => service.KnownSendersNow();
         public Task<SiteMemory>? SiteMemory => service._siteMemory;
         public string? ChangeSettings(Action<CydelinFeederConfig> change, Func<string?>? verify) =>
             service.ChangeSettings(writes, change, verify);

@@ -28,7 +28,7 @@ internal interface IGainTrialHost
     /// <summary>Runs the barrier on the packet queue behind the frames queued before it; false when stopping.</summary>
     bool Admit(Action barrier);
     /// <summary>The senders the site memory knows, or null when reception is stopping.</summary>
-    Task<(IReadOnlyList<string> Senders, string? Problem)> KnownSendersNow();
+    Task<(IReadOnlyList<string> Senders, string? Problem)>? KnownSendersNow();
     /// <summary>The site memory as it opens; null when the site rules are off.</summary>
     Task<SiteMemory>? SiteMemory { get; }
     /// <summary>Changes and saves the settings; the reason they were not saved, or null.</summary>
