@@ -770,7 +770,7 @@ public sealed class CydelinFeederConfig
         // parse unchanged.
         SdrGain ??= "";
         // This note replaces any earlier LoadNote rather than joining it.
-        if (NormalizeGain() is { } galWarning) LoadNote = galWarning;
+        if (NormalizeGain() is { } gainNote) LoadNote = gainNote;
         ArchiveFolder ??= "";
         SourceHost ??= "";
         Username ??= d.Username;
