@@ -687,14 +687,14 @@ public sealed class CydelinFeederConfig
         }
         catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
         {
-            var held = Path.GetFileName(path);
+            var fileName = Path.GetFileName(path);
             // The returned config carries the failed path, so LoadFailed stays true until a save
             // copies that file to .unreadable.
             return new CydelinFeederConfig
             {
                 _unreadable = new Unreadable(path),
                 LoadProblem = e,
-                LoadNote = $"{held} could not be read ({e.Message}); using the defaults. A save keeps it as {held}.unreadable."
+                LoadNote = $"{fileName} could not be read ({e.Message}); using the defaults. A save keeps it as {fileName}.unreadable."
             };
         }
     }
