@@ -73,7 +73,7 @@ public sealed record CydelinPacketQuality(
         if (!(frame.Source == "raw" && path is "raw_point" or "raw_window") &&
             !(frame.Source == "equalized" && path == "equalized_unknown"))
             throw new FormatException("packet quality path disagrees with frame source");
-        var synchronization = Count("sync_errors");
+        var syncErrors = Count("sync_errors");
         var blocks = Count("rs_blocks");
         var codedSymbols = Count("coded_symbols");
         var codedBits = Count("coded_bits");
@@ -87,7 +87,7 @@ public sealed record CydelinPacketQuality(
         // Each block holds 16 coded symbols of 5 bits and allows at most 2 corrections. With 4
         // blocks, that means 64 symbols, 320 bits and at most 8 corrected symbols, each costing 1
         // to 5 bits.
-        if (blocks is < 1 or > 41 || synchronization > 5 ||
+        if (blocks is < 1 or > 41 || syncErrors > 5 ||
             codedSymbols != blocks * 16 || codedBits != blocks * 80 ||
             correctedSymbols > blocks * 2 ||
             frame.CorrectedSymbols is not { } corrected || corrected != correctedSymbols ||
@@ -97,7 +97,7 @@ public sealed record CydelinPacketQuality(
         var median = Magnitude("decision_median");
         // A tenth percentile above the median cannot come from one distribution.
         if (p10 > median) throw new FormatException("inconsistent packet decision quantiles");
-        return new(path, synchronization, blocks, codedSymbols, codedBits,
+        return new(path, syncErrors, blocks, codedSymbols, codedBits,
             correctedSymbols, correctedBits, p10, median);
     }
 }
