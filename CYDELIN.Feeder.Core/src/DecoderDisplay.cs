@@ -105,7 +105,7 @@ public sealed class DecoderDisplay {
 			var quiescent = snapshot is not null && snapshot.State is DecoderState.Idle or DecoderState.Failed;
 			var final = quiescent ? snapshot!.FinalRecording : null;
 			return new DecoderDisplaySnapshot([],
-				final is null ? "" : final.Error is { } overlay ? "Baseband (last run) unreadable (" + overlay + ")" : "Baseband (last run): " + Baseband(final), false, null);
+				final is null ? "" : final.Error is { } error ? "Baseband (last run) unreadable (" + error + ")" : "Baseband (last run): " + Baseband(final), false, null);
 		}
 		// A resumed decoder is a new process that numbers its checkpoints from scratch; those rows are not a regression of the run they resumed.
 		if (_run != hello!.Run || _restarts != snapshot!.Restarts) {
@@ -191,8 +191,8 @@ public sealed class DecoderDisplay {
 		// Save and archive errors are appended to the save text instead of replacing it, so the
 		// last good checkpoint stays visible.
 		var save = lane.LastSave is null ? "none yet" : $"checkpoint {lane.LastSave.Checkpoint} at {lane.LastSave.Utc}";
-		if (lane.SaveError is { } possible) {
-			save += "; save error: " + possible;
+		if (lane.SaveError is { } saveError) {
+			save += "; save error: " + saveError;
 		}
 		if (lane.ArchiveError is { } archive) {
 			save += "; archive error: " + archive;
