@@ -170,8 +170,8 @@ public sealed partial class DecoderProcess : IDecoderCommandProcess, IDecoderPro
                 // rather than zero.
                 if (_inJob && _job != null)
                 {
-                    var windows = _job.PeakProcessMemoryUsed;
-                    return windows > 0 ? windows : null;
+                    var jobPeak = _job.PeakProcessMemoryUsed;
+                    return jobPeak > 0 ? jobPeak : null;
                 }
                 // Windows child outside a job: the peak is queried directly from the process
                 // handle.
