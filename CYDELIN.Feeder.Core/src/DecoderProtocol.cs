@@ -392,18 +392,18 @@ public static partial class DecoderProtocol
 		try
 		{
 			var g = Obj(sdr, "gain_trial");
-			var blocks = Arr(g, "arms").Select(arm => arm.ValueKind == JsonValueKind.Number && arm.TryGetInt32(out var i)
+			var arms = Arr(g, "arms").Select(arm => arm.ValueKind == JsonValueKind.Number && arm.TryGetInt32(out var i)
 				? i : throw new FormatException("arms holds a gain that is not a whole number")).ToList();
 			// The first arm must equal base: base 300 with arms [300, 400, 200] passes, while
 			// [400, 300] or an empty list is rejected and gives null.
-			if (blocks.Count == 0 || blocks[0] != Int32(g, "base"))
+			if (arms.Count == 0 || arms[0] != Int32(g, "base"))
 				throw new FormatException("arms must start with the base");
 			var seed = Prop(g, "seed");
 			// The seed is read as an unsigned 64-bit value, so a negative or fractional seed
 			// fails.
 			if (seed.ValueKind is not JsonValueKind.Number || !seed.TryGetUInt64(out var sequence))
 				throw new FormatException("seed is not a whole number from 0");
-			return new GainTrialInfo(Int32(g, "base"), blocks, Int(g, "block_seconds"),
+			return new GainTrialInfo(Int32(g, "base"), arms, Int(g, "block_seconds"),
 				Int(g, "settle_seconds"), sequence, Int(g, "seconds"));
 		}
 		catch (Exception exception) when (exception is FormatException or InvalidOperationException)
