@@ -340,7 +340,7 @@ public sealed class DecoderSupervisor : IAsyncDisposable
             var stderr = Task.Run(() => ReadStderrAsync(process));
             // In this method the flag means the process has ended, whether on its own or through
             // StopProcessAsync.
-            bool stoppedByUs = false;
+            bool ended = false;
             long? byeAt = null;
             while (true)
             {
@@ -348,17 +348,17 @@ public sealed class DecoderSupervisor : IAsyncDisposable
                 // A fault raised by the stdout reader completes the fault signal, which stops the
                 // process the same way an outside stop does.
                 var winner = await Task.WhenAny(process.Exited, _stop.Task, _nativeFaultSignal.Task, tick).ConfigureAwait(false);
-                if (winner == process.Exited) { stoppedByUs = true; break; }
+                if (winner == process.Exited) { ended = true; break; }
                 if (winner == _stop.Task || winner == _nativeFaultSignal.Task)
                 {
-                    stoppedByUs = await StopProcessAsync(process).ConfigureAwait(false);
+                    ended = await StopProcessAsync(process).ConfigureAwait(false);
                     break;
                 }
                 // Checked once a tick; the stall limit is the one named in the fault message.
                 if (_nativeSession.IsStalled)
                 {
                     FailNative("No fresh native status/progress for sixty seconds.");
-                    stoppedByUs = await StopProcessAsync(process).ConfigureAwait(false);
+                    ended = await StopProcessAsync(process).ConfigureAwait(false);
                     break;
                 }
                 // Timed from the first tick that sees the session complete; from then the process
@@ -367,14 +367,14 @@ public sealed class DecoderSupervisor : IAsyncDisposable
                 if (byeAt is { } b && _time.GetElapsedTime(b) >= NativeByeExitTimeout)
                 {
                     FailNative($"Native process still running {NativeByeExitTimeout.TotalSeconds:0} s after its bye.");
-                    stoppedByUs = await StopProcessAsync(process).ConfigureAwait(false);
+                    ended = await StopProcessAsync(process).ConfigureAwait(false);
                     break;
                 }
             }
             PeakMemoryBytes = process.PeakMemoryBytes;
             // Only an ended process has an exit code; the readers then get 2 s to drain. If it
             // outlived the kill, the stdout reader is cancelled and the run is faulted.
-            if (stoppedByUs)
+            if (ended)
             {
                 LastExitCode = await process.Exited.ConfigureAwait(false);
                 try { await Task.WhenAll(stdout, stderr).WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false); }
