@@ -620,12 +620,12 @@ public sealed class DecoderSupervisor : IAsyncDisposable
     {
         // The window is 10 s, 75 s for an IQ-only decoder, plus 15 s when baseband is recorded: an
         // IQ-only recorder gets 90 s.
-        var recording = _launch.IqOnly();
+        var iqOnly = _launch.IqOnly();
         var window = StopWait(_launch);
         // The deadline starts before stdin closes, so the grace window counts from the close.
         var grace = Task.Delay(window, _time);
         process.CloseStdin();
-        Write(recording
+        Write(iqOnly
             ? $"Stopping the decoder: stdin closed. Its IQ chain first finishes what it has queued (up to {window.TotalSeconds:0} s)."
             : "Stopping the decoder: stdin closed.");
         if (await EndsBeforeAsync(process, grace).ConfigureAwait(false)) return true;
