@@ -883,11 +883,11 @@ public sealed class DecoderSupervisor : IAsyncDisposable
         problems.AddRange(status.Stages.Where(s => s.Failed).Select(s => s.Stage + " failed (" + s.FailedReason + ")"));
         if (status.SaveError is { } saveError) problems.Add("save error: " + saveError);
         if (status.ArchiveError is { } archiveError) problems.Add("archive error: " + archiveError);
-        var now = problems.Count == 0 ? null : string.Join("; ", problems);
-        if (now != _problems)
+        var current = problems.Count == 0 ? null : string.Join("; ", problems);
+        if (current != _problems)
         {
-            Write(now is null ? "Decoder problems cleared." : "Decoder: " + now + ".");
-            _problems = now;
+            Write(current is null ? "Decoder problems cleared." : "Decoder: " + current + ".");
+            _problems = current;
         }
 
         // Each new checkpoint is logged with the peak memory seen so far.
@@ -898,12 +898,12 @@ public sealed class DecoderSupervisor : IAsyncDisposable
             Write($"Decoder status at checkpoint {last.Checkpoint}{memory}: {status.Raw}");
         }
 
-        var now2 = _time.GetUtcNow();
+        var now = _time.GetUtcNow();
         // The hourly line rides on a status line; with no status nothing is logged, and the next
         // one is due an hour after this one.
-        if (now2 >= _nextHourlyStatus)
+        if (now >= _nextHourlyStatus)
         {
-            _nextHourlyStatus = now2 + HourlyStatus;
+            _nextHourlyStatus = now + HourlyStatus;
             Write("Decoder status (hourly): " + status.Raw);
         }
     }
