@@ -601,9 +601,8 @@ public sealed class DecoderSupervisor : IAsyncDisposable
                         try { Exited?.Invoke(code); }
                         catch (Exception ex) { Write("A decoder exit listener failed: " + ex.Message); }
                 }
-                var result = new RunOutcome(exitCode, killed || identity.Rejected, stoppedByUs,
+                return new RunOutcome(exitCode, killed || identity.Rejected, stoppedByUs,
                     hungFor ?? _time.GetElapsedTime(started), false, lastLog);
-                return result;
             }
             finally
             {
