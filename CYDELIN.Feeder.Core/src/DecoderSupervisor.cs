@@ -217,7 +217,7 @@ public sealed class DecoderSupervisor : IAsyncDisposable
     {
         // Stderr lines may be up to 1 MiB. Every complete line is logged, and the last one is
         // returned so the restart logic can test it with RadioAway.
-        var reader = new LineReader(process.Stderr, 1024 * 1024);
+        var reader = new LineReader(process.Stderr, LineReader.DefaultMaxLineBytes);
         string? last = null;
         try
         {
@@ -674,7 +674,7 @@ public sealed class DecoderSupervisor : IAsyncDisposable
     {
         // Lines may be up to 1 MiB. OversizeLines is a running count, so once one line was too
         // long, every later line fails the observations and live session again.
-        var reader = new LineReader(process.Stdout, 1024 * 1024);
+        var reader = new LineReader(process.Stdout, LineReader.DefaultMaxLineBytes);
         try
         {
             await foreach (var line in
