@@ -261,8 +261,8 @@ public static partial class DecoderProtocol
 		// Bounds 1 to 10 inclusive: 0 or 11 is rejected, 10 is accepted, and the cast is then
 		// always in range.
 		var value = Int(e, "channel");
-		if (value is < 1 or > 10)
-			throw new FormatException($"channel must be from 1 to {10}");
+		if (value is < 1 or > SdrSettings.MaxChannel)
+			throw new FormatException($"channel must be from 1 to {SdrSettings.MaxChannel}");
 		return (int)value;
 	}
 
