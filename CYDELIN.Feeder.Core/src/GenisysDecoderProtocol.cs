@@ -201,12 +201,12 @@ public static class GenisysDecoderProtocol
             // JSON null gives null. Otherwise the value must be an Int64 from 0 to
             // 253,402,300,799,999 inclusive, and anything else, such as a string or a negative
             // number, throws.
-            var angaRaw = Get(site, "last_receive_ms");
-            long? angaTicks = angaRaw.ValueKind == JsonValueKind.Null ? null : (angaRaw.TryGetInt64(out var value) && value is >= 0 and <= 253_402_300_799_999
+            var lastReceiveRaw = Get(site, "last_receive_ms");
+            long? lastReceiveMs = lastReceiveRaw.ValueKind == JsonValueKind.Null ? null : (lastReceiveRaw.TryGetInt64(out var value) && value is >= 0 and <= 253_402_300_799_999
             ? value : throw new FormatException("Invalid receive time."));
             var last = Get(site, "last_message_utc");
             var counters = new GenisysSiteCounters(U(site, "datagrams"), U(site, "bytes"), U(site, "accepted_peer"),
-                U(site, "foreign_peer"), U(site, "oversize"), U(site, "truncated"), angaTicks, U(site, "acknowledgements"),
+                U(site, "foreign_peer"), U(site, "oversize"), U(site, "truncated"), lastReceiveMs, U(site, "acknowledgements"),
                 U(site, "indications"), U(site, "checkbacks"), U(site, "noise_bytes"), reasons.ToImmutable(),
                 last.ValueKind == JsonValueKind.Null ? null : Utc(S(site, "last_message_utc", 24)));
             // Accepted and foreign peer counts may not exceed total datagrams, and oversize may
