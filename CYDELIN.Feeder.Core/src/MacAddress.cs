@@ -17,15 +17,15 @@ public static class MacAddress
     /// <summary>Returns the MAC address, or "NA" when there is none.</summary>
     public static string Get()
     {
-        var adapter = NetworkInterface.GetAllNetworkInterfaces()
+        var adapters = NetworkInterface.GetAllNetworkInterfaces()
             .Where(n => n.OperationalStatus == OperationalStatus.Up)
             .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
             .OrderBy(n => n.NetworkInterfaceType == NetworkInterfaceType.Ethernet ? 0 : 1)
             .ThenBy(n => n.Name);
 
-        foreach (var adapter1 in adapter)
+        foreach (var adapter in adapters)
         {
-            var bytes = adapter1.GetPhysicalAddress().GetAddressBytes();
+            var bytes = adapter.GetPhysicalAddress().GetAddressBytes();
             // Only a six-byte address that is not all zeros is taken; an adapter reporting an
             // empty, longer or zero address is passed over and the next one in the ordering is
             // tried.
