@@ -230,10 +230,10 @@ public sealed class McpImport
         Files = files;
         NameControls = nameControls;
 
-        var files1 = new Dictionary<string, McpEntry>(StringComparer.Ordinal);
+        var fromFiles = new Dictionary<string, McpEntry>(StringComparer.Ordinal);
         foreach (var (address, entry) in files.SelectMany(f => f.Addresses))
         {
-            files1[address] = entry;  // a later file wins
+            fromFiles[address] = entry;  // a later file wins
         }
 
         // Taken once, before any change, so Filled and Added are judged against the book as it was
@@ -241,7 +241,7 @@ public sealed class McpImport
         var knownAddresses = book.Entries.Select(e => e.Address).ToHashSet(StringComparer.Ordinal);
         var changes = new List<(string Address, string Name)>();
 
-        foreach (var (address, entry) in files1)
+        foreach (var (address, entry) in fromFiles)
         {
             // The comparison uses the full text with its "(MP …)" suffix, so a name here that
             // lacks the suffix counts as different.
@@ -287,7 +287,7 @@ public sealed class McpImport
         {
             // The union reaches control addresses found only in the book as well as those found
             // only in the files.
-            foreach (var address in knownAddresses.Union(files1.Keys))
+            foreach (var address in knownAddresses.Union(fromFiles.Keys))
             {
                 var parts = address.Split('.');
                 // Matches exactly six dot-separated parts whose last two are "01", such as
@@ -303,14 +303,14 @@ public sealed class McpImport
                 // A name from the files has already been handled by the first loop, and the
                 // address's own name here is empty at this point, so skipping it avoids a second
                 // change for the same address.
-                if (files1.GetValueOrDefault(address)?.NameText.Length > 0)
+                if (fromFiles.GetValueOrDefault(address)?.NameText.Length > 0)
                 {
                     continue;  // already named in the files
                 }
                 // Dropping the last two characters and appending "02" turns "…01.01" into
                 // "…01.02". The site name comes only from the files and keeps its milepost suffix,
                 // giving for example "Main (MP 5) (Control)".
-                var site = files1.GetValueOrDefault(address[..^2] + "02")?.NameText;
+                var site = fromFiles.GetValueOrDefault(address[..^2] + "02")?.NameText;
                 if (site is { Length: > 0 })
                 {
                     changes.Add((address, site + " (Control)"));
@@ -322,7 +322,7 @@ public sealed class McpImport
         // Ordinal order keeps the result independent of culture; Apply writes in this order.
         changes.Sort((a, b) => string.CompareOrdinal(a.Address, b.Address));
         Changes = changes;
-        Addresses = files1.Count;
+        Addresses = fromFiles.Count;
         // Known counts every address in the book, not only those the files mention.
         Known = knownAddresses.Count;
     }
