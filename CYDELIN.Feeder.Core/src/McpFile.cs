@@ -53,18 +53,18 @@ public sealed record McpFile(string FileName, string Sha256, int Entries, int? D
     {
         get
         {
-            var sb = Count(Entries, "entry", "entries") + ", " + Count(Addresses.Count, "address", "addresses");
-            if (Skipped > 0) { sb += ", " + N(Skipped) + " skipped (not 6 to 16 digits)"; }
+            var text = Count(Entries, "entry", "entries") + ", " + Count(Addresses.Count, "address", "addresses");
+            if (Skipped > 0) { text += ", " + N(Skipped) + " skipped (not 6 to 16 digits)"; }
             // Every index that passes the digit check writes one dictionary slot, so the surplus
             // over distinct addresses counts collisions; for example, 10 entries, 2 skipped and 7
             // addresses gives 1 repeated.
             var repeated = Entries - Skipped - Addresses.Count;
-            if (repeated > 0) { sb += ", " + N(repeated) + " repeated"; }
+            if (repeated > 0) { text += ", " + N(repeated) + " repeated"; }
             if (DeclaredCount is int declared && declared != Entries)
             {
-                sb += $"; its Count={declared} disagrees";
+                text += $"; its Count={declared} disagrees";
             }
-            return sb;
+            return text;
         }
     }
 
