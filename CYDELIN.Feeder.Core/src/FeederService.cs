@@ -399,7 +399,7 @@ public sealed class FeederService : IAsyncDisposable
             }
             // The decoder arms its own gain trial (--gain-trial) with the neighbouring
             // gains and the seconds left, when the configuration is eligible for one.
-            if (trial is { NeighboursDb.Count: > 0 } && trial.SecondsLeft is >= 600 and <= 604800
+            if (trial is { NeighboursDb.Count: > 0 } && trial.SecondsLeft is >= GainTrialLaunch.MinSeconds and <= GainTrialLaunch.MaxSeconds
                 && SdrSettings.GainTrialEligibility(cfg) == null)
             {
                 arguments.AddRange(["--gain-trial",
@@ -788,7 +788,7 @@ public sealed class FeederService : IAsyncDisposable
             // A schedule exists only when LaunchFor actually put the trial on the command line, so
             // a trial refused there is not scheduled for this launch.
             var schedule = built.GainTrial is { } offered && plan.Trial is { } planned
-                ? new GainTrialSchedule(planned.ArmsTenthDb, 600, 65, offered.SecondsLeft)
+                ? new GainTrialSchedule(planned.ArmsTenthDb, GainTrialLaunch.BlockSeconds, GainTrialLaunch.SettleSeconds, offered.SecondsLeft)
                 : null;
             var next = new LaunchRecord(id, plan.Trial?.Id, schedule, binding?.Serial ?? "", binding?.Side,
                 binding?.Channels, binding?.FrequencyHz, GainTrialLifecycle.BaseTenths(_cfg));
@@ -1772,7 +1772,7 @@ public sealed class FeederService : IAsyncDisposable
     /// </summary>
     static string DescribeBlock(GainBlockMessage b) =>
         string.Create(CultureInfo.InvariantCulture,
-            $"SDR auto-tune: block {b.Block} (round {b.Round}) at {(decimal)b.GainTenthDb / 10:0.0} dB: scored {b.ScoredSamples / 44_100d:0.0} s, worst second {b.WorstSecondPpm:0.0} ppm clipped; gate floor ") +
+            $"SDR auto-tune: block {b.Block} (round {b.Round}) at {(decimal)b.GainTenthDb / 10:0.0} dB: scored {b.ScoredSamples / GainTrialBlock.LaneRate:0.0} s, worst second {b.WorstSecondPpm:0.0} ppm clipped; gate floor ") +
         string.Join(", ", b.Lanes.Select(l => string.Create(CultureInfo.InvariantCulture,
             $"ch {l.Channel} {(l.GateFloorDb is { } g ? g.ToString("0.0", CultureInfo.InvariantCulture) + " dB" : "none")}"))) +
         (b.Void ? "; void (" + (b.VoidReason ?? "no reason given") + ")." : ".");
