@@ -8,11 +8,11 @@ namespace CYDELIN.Feeder.Core;
 
 // The genisys-rfl block's vocabulary, shared by both records: how a block is
 // read as a whole, and the field rules every counter and tone is held to. A
-// boolean is not a count, and `true` is not a Hz (W2.11).
+// boolean is not a count, and `true` is not a Hz.
 internal static class GenisysBlock
 {
     // The block's fault is the serving stage's, not the stream's: only a
-    // malformed block is reported (W2.11). Absent is nothing to report, and
+    // malformed block is reported. Absent is nothing to report, and
     // null says exactly that - absence is never a record.
     public static T? Read<T>(JsonElement parent, Func<JsonElement, T> read, Func<string, T> malformed)
         where T : class
@@ -38,7 +38,7 @@ internal static class GenisysBlock
         }
     }
 
-    // W2.11: duplicate JSON names are malformed, and any reader distinguishes
+    // Duplicate JSON names are malformed, and any reader distinguishes
     // an absent field from a present value - a reader that accepts the repeat
     // gets two different truths out of one document.
     public static JsonElement Unique(JsonElement e, string name) =>

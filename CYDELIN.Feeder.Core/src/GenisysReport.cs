@@ -8,13 +8,13 @@ using System.Text.Json;
 namespace CYDELIN.Feeder.Core;
 
 /// <summary>
-/// genisys-rfl (W2.4): the driver's RFL map relayed. FRAMES/FAILURES are the
+/// genisys-rfl: the driver's RFL map relayed. FRAMES/FAILURES are the
 /// close-of-poll packet: bytes off the port, decoded and checked. The counts
 /// are decoder totals since the session opened. State is null when the block
 /// carries none; report-off is a state, not a gap.
 ///
 /// Masters is null when the producer names no master counts, because absence
-/// is all the fu can honestly say. Error names the block's own fault (W2.11);
+/// is all the fu can honestly say. Error names the block's own fault;
 /// it is not part of the accepted shape.
 /// </summary>
 public sealed record GenisysReport(

@@ -9,8 +9,8 @@ namespace CYDELIN.Feeder.Core;
 /// <summary>
 /// genisys-rfl: the tone pair the slave has settled on - physical, so the
 /// fu/ferry can verify the round-trip. SpaceHz is the absent tone; Baud is
-/// null when the slave did not say. Error names the block's own fault
-/// (W2.11); it is not part of the accepted shape.
+/// null when the slave did not say. Error names the block's own fault;
+/// it is not part of the accepted shape.
 /// </summary>
 public sealed record GenisysTones(
     double MarkHz,
