@@ -66,16 +66,16 @@ public static class SdrSettings
         string filePath = file?.Trim() ?? "";
         // Starts from the stored IQ center, so with no replay file the old center is written back
         // unchanged.
-        long? frequencyHz = cfg.SdrIqCenterHz;
+        long? centerHz = cfg.SdrIqCenterHz;
 
         if (!TryFrequency(frequency, out var tunedHz))
             problems.Add("Frequency must be blank or a complete MHz value from 24 to 1700, with at most six decimal places.");
         // The IQ center is read only for a replay. Here a failed read also sets the value to null.
-        if (filePath.Length > 0 && !TryFrequency(center, out frequencyHz))
+        if (filePath.Length > 0 && !TryFrequency(center, out centerHz))
             problems.Add("IQ center must be a complete MHz value from 24 to 1700, with at most six decimal places.");
         // A blank box passes TryFrequency as null, so a replay with either box blank is refused
         // here.
-        if (filePath.Length > 0 && (tunedHz == null || frequencyHz == null))
+        if (filePath.Length > 0 && (tunedHz == null || centerHz == null))
             problems.Add("IQ replay needs both Frequency and IQ center.");
 
         if (problems.Count > 0)
@@ -89,7 +89,7 @@ public static class SdrSettings
             return false;
 
         cfg.SdrFrequencyHz = tunedHz;
-        cfg.SdrIqCenterHz = frequencyHz;
+        cfg.SdrIqCenterHz = centerHz;
         cfg.SdrIqWavFile = filePath;
         errors = [];
         return true;
