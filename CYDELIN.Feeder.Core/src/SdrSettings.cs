@@ -126,13 +126,13 @@ public static class SdrSettings
         bool ppmOk = int.TryParse(ppmText?.Trim(), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out int ppm) && ppm is >= -100 and <= 100;
         if (!ppmOk) problems.Add("PPM Correction must be a whole number from -100 to 100.");
 
-        string gainText2 = gainText?.Trim() ?? "";
+        string trimmedGain = gainText?.Trim() ?? "";
         // The regex refuses signs and exponents before TryGain sees the text, so "-0" is refused
         // here even though TryGain would accept it.
-        bool gainTextOk = string.Equals(gainText2, "auto", StringComparison.OrdinalIgnoreCase) ||
-            Regex.IsMatch(gainText2, @"\A[0-9]+(?:\.[0-9]+)?\z");
+        bool gainTextOk = string.Equals(trimmedGain, "auto", StringComparison.OrdinalIgnoreCase) ||
+            Regex.IsMatch(trimmedGain, @"\A[0-9]+(?:\.[0-9]+)?\z");
         string gain = "";
-        bool gainOk = gainTextOk && TryGain(gainText2, out gain);
+        bool gainOk = gainTextOk && TryGain(trimmedGain, out gain);
         // Only RTL-SDR needs a readable gain. For other radios a bad gain is ignored and the old
         // SdrGain is kept.
         if (!gainOk && cfg.SdrRadio == SdrRadio.RtlSdr) problems.Add("Choose the Gain from the list.");
