@@ -128,14 +128,14 @@ public sealed partial class SiteMemory
             return null;
         }
 
-        // Despite its name, this list holds the positions where every family template has the same
+        // This list holds the positions where every family template has the same
         // non-null byte as the first one.
-        var varying = Enumerable.Range(0, type.Length)
+        var agreeing = Enumerable.Range(0, type.Length)
             .Where(i => family[0].Values[i] is { } fixedByte && family.TrueForAll(t => t.Values[i] == fixedByte))
             .ToList();
         // Counted from index 4, so agreeing bytes in the first four positions do not make the
         // family usable.
-        if (varying.Count(i => i >= 4) < 3)
+        if (agreeing.Count(i => i >= 4) < 3)
         {
             return null;
         }
@@ -143,7 +143,7 @@ public sealed partial class SiteMemory
         // Bytes are read by position up to type.Length, so the payload must hold at least that
         // many.
         var bytes = Convert.FromHexString(payload);
-        return varying.TrueForAll(i => bytes[i] == family[0].Values[i]);
+        return agreeing.TrueForAll(i => bytes[i] == family[0].Values[i]);
     }
 
     /// <summary>Whether this exact payload of this type has been seen before and is still in memory.</summary>
