@@ -442,7 +442,7 @@ public partial class MainWindow : Window
             _ = DeleteBookBackupAsync();
         var folder = Program.Folder!;
         // A non-null result names a location whose old executable has lost its write protection.
-        if (UpdateInstaller.ReconcileAsync(folder) is { } unfenced)
+        if (UpdateInstaller.Reconcile(folder) is { } unfenced)
             AppendLog($"The CYDELINFeeder.exe left at {unfenced}'s update-sign reading the old version is unfenced: restore its write protection to hold it back.");
         void reportFences(string _, string message)
         {

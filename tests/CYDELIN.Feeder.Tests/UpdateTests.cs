@@ -97,7 +97,7 @@ public sealed class UpdateTests : IDisposable
         var (installer, _) = await PreparedAsync(exits: false);
         installer.SwapAndHandOver(Old, resume: false);
         string kept = Path.Combine(_folder, "update", "old", UpdateInstaller.ExeName);
-        Assert.Null(UpdateInstaller.ReconcileAsync(_folder));
+        Assert.Null(UpdateInstaller.Reconcile(_folder));
         Assert.True(File.GetAttributes(kept).HasFlag(FileAttributes.ReadOnly));
 
         File.SetAttributes(kept, FileAttributes.Normal);

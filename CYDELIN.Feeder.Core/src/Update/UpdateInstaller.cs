@@ -717,7 +717,7 @@ public sealed class UpdateInstaller(string folder, HttpClient http,
     /// protection where it can; returns the location of one whose write protection stays lost, or
     /// null.
     /// </summary>
-    public static string? ReconcileAsync(string folder)
+    public static string? Reconcile(string folder)
     {
         // A fence stands only while pending does: update\old then holds the only copy of the
         // previous version, and its exe is made read-only where it is not yet.
