@@ -506,12 +506,12 @@ public sealed class UpdateInstaller(string folder, HttpClient http,
         // anything else.
         foreach (var (relative, hadOld) in ((IEnumerable<(string, bool)>)moved).Reverse())
         {
-            var save = UndoOne(relative, hadOld);
+            var reason = UndoOne(relative, hadOld);
             // A file that will not move is recorded and the walk goes on with the others, unless
             // it is the exe.
-            if (save is not null)
+            if (reason is not null)
             {
-                stuck.Add(relative + ": " + save);
+                stuck.Add(relative + ": " + reason);
                 // With the exe still in place, every file after it is still in
                 // place too and is taken no further back than this.
                 if (IsExe(relative))
@@ -529,7 +529,7 @@ public sealed class UpdateInstaller(string folder, HttpClient http,
     private string? UndoOne(string relative, bool hadOld)
     {
         string current = Path.Combine(folder, relative), stored = Path.Combine(New, relative), previous = Path.Combine(Old, relative);
-        string? save = null;
+        string? reason = null;
         for (int attempt = 1; ; attempt++)
         {
             try
@@ -542,21 +542,21 @@ public sealed class UpdateInstaller(string folder, HttpClient http,
                 // out.
                 if (hadOld && File.Exists(previous))
                     File.Move(previous, current);
-                save = null;
+                reason = null;
                 break;
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             {
                 if (attempt >= UndoTries)
                 {
-                    save = error.Message.TrimEnd('.');
+                    reason = error.Message.TrimEnd('.');
                     break;
                 }
                 // Blocks the calling thread between tries.
                 Thread.Sleep(UndoPause);
             }
         }
-        return save;
+        return reason;
     }
 
     /// <summary>
