@@ -681,7 +681,7 @@ public sealed class UpdateInstaller(string folder, HttpClient http,
             bool quiet = File.ReadAllText(started).Trim() == "resume";
             // E.g. pending holding "2.3.1" and running 2.3.1: the version the update replaced is
             // the one starting, so a missing kept exe does not stop the put-back.
-            bool settle = running is not null && Version.TryParse(File.ReadAllText(pending).Trim(), out var updateOwn) && updateOwn == running;
+            bool settle = running is not null && Version.TryParse(File.ReadAllText(pending).Trim(), out var replaced) && replaced == running;
             var set = Directory.Exists(old) ? Files(old).ToList() : [];
             // Without the kept exe, putting back the other files would leave a folder of two
             // versions, so nothing is moved.
