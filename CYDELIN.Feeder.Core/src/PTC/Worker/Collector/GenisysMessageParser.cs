@@ -259,15 +259,15 @@ public static class GenisysMessageParser
     /// </summary>
     private static ushort ComputeCrc(byte header, ReadOnlySpan<byte> stationAndPairs)
     {
-        ushort data = 0;
+        ushort crc = 0;
         for (var token = -1; token < stationAndPairs.Length; token++)
         {
-            data ^= token < 0 ? header : stationAndPairs[token];
+            crc ^= token < 0 ? header : stationAndPairs[token];
             for (var bit = 0; bit < 8; bit++)
             {
-                data = (ushort)((data >> 1) ^ ((data & 1) != 0 ? 0xA001 : 0));
+                crc = (ushort)((crc >> 1) ^ ((crc & 1) != 0 ? 0xA001 : 0));
             }
         }
-        return data;
+        return crc;
     }
 }
