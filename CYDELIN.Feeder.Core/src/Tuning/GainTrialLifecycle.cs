@@ -85,7 +85,7 @@ internal sealed partial class GainTrialLifecycle
     /// </summary>
     private static readonly TimeSpan SiteMemoryWait = TimeSpan.FromSeconds(10);
     /// <summary>
-    /// How long the journal attach may take before Open2 treats the file as unreadable. A real
+    /// How long the journal attach may take before OnOpened treats the file as unreadable. A real
     /// answer that arrives later is still taken.
     /// </summary>
     private static readonly TimeSpan JournalWait = TimeSpan.FromSeconds(10);
@@ -563,11 +563,11 @@ internal sealed partial class GainTrialLifecycle
         switch (e)
         {
             case Opening:
-                Open1();
+                OnOpening();
                 break;
 
             case Opened opened:
-                Open2(opened);
+                OnOpened(opened);
                 break;
 
             case SiteMemoryRead read:
@@ -736,9 +736,9 @@ internal sealed partial class GainTrialLifecycle
         return () => Post(new Continue(then));
     }
 
-    private void Open1()
+    private void OnOpening()
     {
-        // Both the attach and the timeout below post Opened. Open2 takes the first of them and,
+        // Both the attach and the timeout below post Opened. OnOpened takes the first of them and,
         // after a timeout, the one late real answer.
         _journal = GainTrialJournal.For(Path);
         _journal.AttachAsync(_trialStart).ContinueWith(
@@ -751,7 +751,7 @@ internal sealed partial class GainTrialLifecycle
             TaskScheduler.Default);
     }
 
-    private void Open2(Opened o)
+    private void OnOpened(Opened o)
     {
         // A timeout after the real answer is ignored. A timeout before it marks the file
         // unreadable and refuses a trial start, but sets _attachLate so the real answer can still
