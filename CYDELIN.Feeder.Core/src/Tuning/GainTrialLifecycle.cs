@@ -1994,7 +1994,7 @@ internal sealed partial class GainTrialLifecycle
             // whether or not they decided anything.
             IReadOnlyList<(int Tenth, long History, long Holds)> report = state.ReportPerArm();
             _host.Report(
-                $"SDR auto-tune: reported, not applied, over the complete rounds: history-path frames {Array(report.Select(a => (a.Tenth, a.History)))}; holds {Array(report.Select(a => (a.Tenth, a.Holds)))}.");
+                $"SDR auto-tune: reported, not applied, over the complete rounds: history-path frames {DescribeArmCounts(report.Select(a => (a.Tenth, a.History)))}; holds {DescribeArmCounts(report.Select(a => (a.Tenth, a.Holds)))}.");
         }
 
         // Ended drops the plan and goes straight to Apply, which either turns SdrTuneTrial off or
@@ -2446,7 +2446,7 @@ internal sealed partial class GainTrialLifecycle
     }
 
     /// <summary>Each arm's count, as "gain dB count".</summary>
-    internal static string Array(IEnumerable<(int Tenth, long Count)> arms) =>
+    internal static string DescribeArmCounts(IEnumerable<(int Tenth, long Count)> arms) =>
         string.Join(", ", arms.Select(a => $"{Format(a.Tenth)} dB {a.Count}"));
 
     /// <summary>A gain in tenths of a dB, as dB with one decimal.</summary>
