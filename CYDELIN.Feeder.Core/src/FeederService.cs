@@ -2199,7 +2199,7 @@ public sealed class FeederService : IAsyncDisposable
         public string Folder => service._options.Folder;
         public bool FieldRuntime => service._options.SdrFieldRuntimeFolder is not null;
         /// <summary>The injected sampler, or the real one when nothing was injected.</summary>
-        public Func<int, (TimeSpan Cpu, long WorkingSet)?>? Sampler =>
+        public Func<int, (TimeSpan Cpu, long PrivateBytes)?>? Sampler =>
             service._options.SampleDecoder ?? (service._options.StartDecoder is not null ? null : SampleProcess);
         /// <summary>The named decoder process.</summary>
         public (int Pid, long Launch)? DecoderProcess => service._running is { } process ? (process.Pid, process.Launch) : null;

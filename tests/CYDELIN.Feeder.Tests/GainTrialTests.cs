@@ -295,7 +295,7 @@ public sealed class GainTrialTests : IDisposable
         public TimeProvider Time => Clock;
         public string Folder => folder;
         public bool FieldRuntime => false;
-        public Func<int, (TimeSpan Cpu, long WorkingSet)?>? Sampler => null;
+        public Func<int, (TimeSpan Cpu, long PrivateBytes)?>? Sampler => null;
         public (int Pid, long Launch)? DecoderProcess => null;
         public int EvidenceQueue => 100_000;
         public TimeSpan? TrialLength => TimeSpan.FromHours(2);

@@ -12,7 +12,7 @@ internal interface IGainTrialHost
     string Folder { get; }
     bool FieldRuntime { get; }
     /// <summary>Reads a process's CPU time and private bytes; null when none is read.</summary>
-    Func<int, (TimeSpan Cpu, long WorkingSet)?>? Sampler { get; }
+    Func<int, (TimeSpan Cpu, long PrivateBytes)?>? Sampler { get; }
     /// <summary>The running decoder's process id and the launch it belongs to.</summary>
     (int Pid, long Launch)? DecoderProcess { get; }
     /// <summary>How many evidence events may wait before a run's frames are voided.</summary>
