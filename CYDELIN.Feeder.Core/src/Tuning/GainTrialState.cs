@@ -382,9 +382,9 @@ public sealed partial class GainTrialState
             var block = GainTrialBlock.From(run.Run, line);
             // The channels the line carries are compared with those the run bound, in both
             // directions.
-            var lines = line.Lanes.Select(l => l.Channel).ToHashSet();
-            var missing = _bound[run.Run].Except(lines).Order().ToList();
-            var unknown = lines.Except(_bound[run.Run]).Order().ToList();
+            var channels = line.Lanes.Select(l => l.Channel).ToHashSet();
+            var missing = _bound[run.Run].Except(channels).Order().ToList();
+            var unknown = channels.Except(_bound[run.Run]).Order().ToList();
             // Only the first matching defect is recorded, in this order: a gain outside the arms,
             // missing lanes, unbound lanes, the run's void reason, then a queue loss. With bound
             // lanes {1,2} and a line carrying {2,3}, the reason reads "lanes missing: channel 1".
@@ -521,8 +521,8 @@ public sealed partial class GainTrialState
     /// one unvoided, scored block per arm, and comes back ordered by arm. With arms [300, 280,
     /// 320], a round holding 300, 300 and 320 has the right size but no 280, so it is dropped.
     /// </summary>
-    private List<List<GainTrialBlock>> CompleteRounds(IReadOnlyList<int> arms) => [.. from run in _blocks.Values
-        group run by (run.Run, run.Round) into round
+    private List<List<GainTrialBlock>> CompleteRounds(IReadOnlyList<int> arms) => [.. from block in _blocks.Values
+        group block by (block.Run, block.Round) into round
         orderby round.Key
         where round.Count() == arms.Count && round.All(b => !b.Void && b.ScoredSeconds > 0)
         select arms.Select(arm => round.Where(b => b.GainTenthDb == arm).ToList()).ToList() into blocks
