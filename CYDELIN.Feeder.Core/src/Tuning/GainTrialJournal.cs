@@ -95,18 +95,18 @@ internal sealed class GainTrialJournal
                 return waiting.Reply.Task;
             }
 
-            var reply = new Save(epoch, snapshot,
+            var save = new Save(epoch, snapshot,
                 new TaskCompletionSource<string>(
                     TaskCreationOptions.RunContinuationsAsynchronously));
-            if (!_requests.Writer.TryWrite(reply))
-                reply.Reply.TrySetResult("sdr-tune.json: its writer has stopped");
+            if (!_requests.Writer.TryWrite(save))
+                save.Reply.TrySetResult("sdr-tune.json: its writer has stopped");
             else
             {
-                _waiting = reply;
+                _waiting = save;
                 Interlocked.Increment(ref _queued);
             }
 
-            return reply.Reply.Task;
+            return save.Reply.Task;
         }
     }
 
