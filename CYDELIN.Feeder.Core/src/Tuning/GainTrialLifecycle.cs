@@ -1086,7 +1086,7 @@ internal sealed partial class GainTrialLifecycle
         IReadOnlyList<decimal> neighbours = SdrSettings.Neighbours(baseTenths / 10m, Cfg.SdrTuneDirection);
         // Example: with 3 known senders and no reason given, why reads "the site memory knows 3
         // senders, and a trial scores at least 5". A reason given replaces the count.
-        why = known.Count >= 5
+        why = known.Count >= GainTrialAnalysis.MinimumPopulation
             ? null
             : (none ?? $"the site memory knows {known.Count} sender{(known.Count == 1 ? "" : "s")}") + ", and a trial scores at least 5";
         if (why is not null)
@@ -1941,7 +1941,7 @@ internal sealed partial class GainTrialLifecycle
             // The analysis gets the state's evidence, built with the configured exposure limit.
             GainTrialDecision analysis = GainTrialAnalysis.Decide(
                 state.AnalysisInput(Cfg.SdrTuneExposureLimit),
-                4000);
+                GainTrialAnalysis.Resamples);
             verdict = new GainTrialVerdict(
                 analysis.Outcome,
                 null,
