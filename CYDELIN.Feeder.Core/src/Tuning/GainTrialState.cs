@@ -597,9 +597,7 @@ public sealed partial class GainTrialState
             // changed since the last view.
             if (running is not null && _roundsAt != _blocksRevision)
             {
-                var rounds = CompleteRounds(running.ArmsTenthDb).Count;
-                var at = _blocksRevision;
-                (_rounds, _roundsAt) = (rounds, at);
+                (_rounds, _roundsAt) = (CompleteRounds(running.ArmsTenthDb).Count, _blocksRevision);
             }
             // Rounds and runs read zero when nothing runs; the last history entry is included
             // either way.
