@@ -85,7 +85,7 @@ internal sealed partial class GainTrialLifecycle
     /// </summary>
     private static readonly TimeSpan SiteMemoryWait = TimeSpan.FromSeconds(10);
     /// <summary>
-    /// How long the journal attach may take before Open2 treats the file as unreadable. A real
+    /// How long the journal attach may take before OnOpened treats the file as unreadable. A real
     /// answer that arrives later is still taken.
     /// </summary>
     private static readonly TimeSpan JournalWait = TimeSpan.FromSeconds(10);
@@ -563,11 +563,11 @@ internal sealed partial class GainTrialLifecycle
         switch (e)
         {
             case Opening:
-                Open1();
+                OnOpening();
                 break;
 
             case Opened opened:
-                Open2(opened);
+                OnOpened(opened);
                 break;
 
             case SiteMemoryRead read:
@@ -736,9 +736,9 @@ internal sealed partial class GainTrialLifecycle
         return () => Post(new Continue(then));
     }
 
-    private void Open1()
+    private void OnOpening()
     {
-        // Both the attach and the timeout below post Opened. Open2 takes the first of them and,
+        // Both the attach and the timeout below post Opened. OnOpened takes the first of them and,
         // after a timeout, the one late real answer.
         _journal = GainTrialJournal.For(Path);
         _journal.AttachAsync(_trialStart).ContinueWith(
@@ -751,7 +751,7 @@ internal sealed partial class GainTrialLifecycle
             TaskScheduler.Default);
     }
 
-    private void Open2(Opened o)
+    private void OnOpened(Opened o)
     {
         // A timeout after the real answer is ignored. A timeout before it marks the file
         // unreadable and refuses a trial start, but sets _attachLate so the real answer can still
@@ -1086,7 +1086,7 @@ internal sealed partial class GainTrialLifecycle
         IReadOnlyList<decimal> neighbours = SdrSettings.Neighbours(baseTenths / 10m, Cfg.SdrTuneDirection);
         // Example: with 3 known senders and no reason given, why reads "the site memory knows 3
         // senders, and a trial scores at least 5". A reason given replaces the count.
-        why = known.Count >= 5
+        why = known.Count >= GainTrialAnalysis.MinimumPopulation
             ? null
             : (none ?? $"the site memory knows {known.Count} sender{(known.Count == 1 ? "" : "s")}") + ", and a trial scores at least 5";
         if (why is not null)
@@ -1941,7 +1941,7 @@ internal sealed partial class GainTrialLifecycle
             // The analysis gets the state's evidence, built with the configured exposure limit.
             GainTrialDecision analysis = GainTrialAnalysis.Decide(
                 state.AnalysisInput(Cfg.SdrTuneExposureLimit),
-                4000);
+                GainTrialAnalysis.Resamples);
             verdict = new GainTrialVerdict(
                 analysis.Outcome,
                 null,
@@ -1994,7 +1994,7 @@ internal sealed partial class GainTrialLifecycle
             // whether or not they decided anything.
             IReadOnlyList<(int Tenth, long History, long Holds)> report = state.ReportPerArm();
             _host.Report(
-                $"SDR auto-tune: reported, not applied, over the complete rounds: history-path frames {Array(report.Select(a => (a.Tenth, a.History)))}; holds {Array(report.Select(a => (a.Tenth, a.Holds)))}.");
+                $"SDR auto-tune: reported, not applied, over the complete rounds: history-path frames {DescribeArmCounts(report.Select(a => (a.Tenth, a.History)))}; holds {DescribeArmCounts(report.Select(a => (a.Tenth, a.Holds)))}.");
         }
 
         // Ended drops the plan and goes straight to Apply, which either turns SdrTuneTrial off or
@@ -2446,7 +2446,7 @@ internal sealed partial class GainTrialLifecycle
     }
 
     /// <summary>Each arm's count, as "gain dB count".</summary>
-    internal static string Array(IEnumerable<(int Tenth, long Count)> arms) =>
+    internal static string DescribeArmCounts(IEnumerable<(int Tenth, long Count)> arms) =>
         string.Join(", ", arms.Select(a => $"{Format(a.Tenth)} dB {a.Count}"));
 
     /// <summary>A gain in tenths of a dB, as dB with one decimal.</summary>
