@@ -161,15 +161,13 @@ public sealed partial class NativeSdrTuningBridge
     {
         if(poisoned||Ended||phase!=2)return [];
         Session!.Advance(now);
-        var result=EmitPending();
-        return result;
+        return EmitPending();
     }
     public IReadOnlyList<string> Cancel(TimeSpan now)
     {
         if(poisoned||phase!=2||Ended)return [];
         Session!.Cancel(now);
-        var result=EmitPending();
-        return result;
+        return EmitPending();
     }
     /// <summary>
     /// Heartbeats run only while the session is active with no outcome, and their sequence starts

@@ -205,8 +205,7 @@ public sealed class SdrTuningInterval
 	/// </summary>
 	internal static long Samples(TimeSpan time, long rate)
 	{
-		var scaled = (decimal)time.Ticks * rate / TimeSpan.TicksPerSecond;
-		return (long)Math.Ceiling(scaled);
+		return (long)Math.Ceiling((decimal)time.Ticks * rate / TimeSpan.TicksPerSecond);
 	}
 	internal static int Width(IqSampleFormat format) => format == IqSampleFormat.Eight ? 2 : 4;
 
