@@ -48,7 +48,7 @@ public sealed class SdrTuningInterval
 		var scored = Samples(plan.Scored, plan.Profile.IqRateHz);
 		// Written as a subtraction so that the bound check itself cannot overflow; the window end
 		// must stay within 9007199254740991.
-		if (applied.Sample > 9007199254740991L - settling - scored) throw new SdrTuningException("input.window_out_of_range", false);
+		if (applied.Sample > IqRailCounter.MaximumSample - settling - scored) throw new SdrTuningException("input.window_out_of_range", false);
 		scoredStart = applied.Sample + settling; scoredEnd = scoredStart + scored;
 		counter = new(applied.Context.Format, scoredStart, scoredEnd);
 	}
@@ -197,7 +197,7 @@ public sealed class SdrTuningInterval
 		SameContext(expected.Context, state.Context);
 		if (state.GainRevision != expected.GainRevision || !SameGain(state.Gain, expected.Gain)) throw new SdrTuningException("gain.unexpected_setting", true);
 		if (progress!.LostSamples != 0 || progress.QueueDrops != 0 || progress.StageFailures != 0 || progress.Restarts != 0) throw new SdrTuningException("input.health_fault", true);
-		if (state.Sample <= next || state.Sample > 9007199254740991L) throw new SdrTuningException("input.progress_cursor", true);
+		if (state.Sample <= next || state.Sample > IqRailCounter.MaximumSample) throw new SdrTuningException("input.progress_cursor", true);
 	}
 	/// <summary>
 	/// Decimal keeps ticks times rate exact before dividing, and rounding up never shortens a
@@ -213,7 +213,7 @@ public sealed class SdrTuningInterval
 	{
 		var context = state?.Context;
 		if (context is null || string.IsNullOrWhiteSpace(context.CaptureId) || context.CaptureId.Length > 256 ||
-			context.Epoch is < 0 or > 9007199254740991L || !Enum.IsDefined(context.Format) || state!.Sample is < 0 or > 9007199254740991L ||
+			context.Epoch is < 0 or > 9007199254740991L || !Enum.IsDefined(context.Format) || state!.Sample is < 0 or > IqRailCounter.MaximumSample ||
 			state.GainRevision is < 0 or > 9007199254740991L || !ReceptionRunValidator.ProfileValid(context.Profile) || !ReceptionRunValidator.SameProfile(context.Profile, plan.Profile))
 			throw new SdrTuningException("input.context_invalid", true);
 		// Against the first planned step, only a gain readback mismatch is tolerated; any other
@@ -253,7 +253,7 @@ public sealed class SdrTuningInterval
 		var width = Width(state.Context.Format);
 		if (chunk.Iq.IsEmpty || chunk.Iq.Length > MaximumChunkBytes || chunk.Iq.Length % width != 0) throw new SdrTuningException("input.chunk_invalid", false);
 		var count = chunk.Iq.Length / width;
-		if (next < 0 || next > 9007199254740991L - count) throw new SdrTuningException("input.sample_out_of_range", false);
+		if (next < 0 || next > IqRailCounter.MaximumSample - count) throw new SdrTuningException("input.sample_out_of_range", false);
 		return next + count;
 	}
 }
