@@ -110,10 +110,10 @@ public sealed class SdrTuningInterval
 	private void UseMode(int selected) { if (mode != 0 && mode != selected) throw new SdrTuningException("input.mixed_observation", true); mode = selected; }
 	private static bool CountsValid(IqRailObservation previous, IqRailObservation current)
 	{
-		var samples = current.Samples - previous.Samples; var runs = current.RailHitSamples - previous.RailHitSamples;
+		var samples = current.Samples - previous.Samples; var newHits = current.RailHitSamples - previous.RailHitSamples;
 		var i = current.IComponentHits - previous.IComponentHits; var q = current.QComponentHits - previous.QComponentHits;
-		if (!(samples >= 0 && runs >= 0 && runs <= samples && i >= 0 && q >= 0 && i <= runs && q <= runs && runs <= i + q && current.RailHitSamples <= current.Samples &&
-			current.LongestRailRun >= previous.LongestRailRun && current.LongestRailRun <= previous.LongestRailRun + runs && current.LongestRailRun <= current.RailHitSamples)) return false;
+		if (!(samples >= 0 && newHits >= 0 && newHits <= samples && i >= 0 && q >= 0 && i <= newHits && q <= newHits && newHits <= i + q && current.RailHitSamples <= current.Samples &&
+			current.LongestRailRun >= previous.LongestRailRun && current.LongestRailRun <= previous.LongestRailRun + newHits && current.LongestRailRun <= current.RailHitSamples)) return false;
 		if (current.RailHitSamples == 0) return current.FirstRailSample is null && current.LastRailSample is null && current.LongestRailRun == 0;
 		if (current.FirstRailSample is not { } first || current.LastRailSample is not { } last ||
 			!(first >= current.StartSample && last < current.EndSample && last >= first && current.LongestRailRun >= 1 && current.RailHitSamples <= last - first + 1 && current.LongestRailRun <= last - first + 1)) return false;
@@ -130,7 +130,7 @@ public sealed class SdrTuningInterval
 		// With no new hits, the last hit and longest run stay unchanged. Otherwise the last hit
 		// lies in the new samples, those samples must have room for the new hits, and a gap-free
 		// span means one single run.
-		return runs == 0 ? last == previous.LastRailSample && current.LongestRailRun == previous.LongestRailRun : last >= previous.EndSample && runs <= last - previous.EndSample + 1 && (current.RailHitSamples != last - first + 1 || current.LongestRailRun == current.RailHitSamples);
+		return newHits == 0 ? last == previous.LastRailSample && current.LongestRailRun == previous.LongestRailRun : last >= previous.EndSample && newHits <= last - previous.EndSample + 1 && (current.RailHitSamples != last - first + 1 || current.LongestRailRun == current.RailHitSamples);
 	}
 	/// <summary>
 	/// Decides whether the reported longest run and trailing run, meaning hits ending at the last
@@ -141,55 +141,55 @@ public sealed class SdrTuningInterval
 	{
 		// A nonzero tail exists exactly when the last counted sample is a rail hit.
 		if (tail < 0 || tail > current.LongestRailRun || tail > current.RailHitSamples || tail > 0 != (current.LastRailSample == current.EndSample - 1)) return false;
-		var samples = current.Samples - previous.Samples; var runs = current.RailHitSamples - previous.RailHitSamples;
+		var samples = current.Samples - previous.Samples; var newHits = current.RailHitSamples - previous.RailHitSamples;
 		// Without new hits, the tail survives only if no new samples arrived; any new non-hit
 		// sample resets it to 0.
-		if (runs == 0) return current.LongestRailRun == previous.LongestRailRun ? tail == (samples == 0 ? previousTail : 0) : false;
+		if (newHits == 0) return current.LongestRailRun == previous.LongestRailRun ? tail == (samples == 0 ? previousTail : 0) : false;
 		var last = current.LastRailSample!.Value;
-		var first = last - previous.EndSample + 1; var merge = previous.RailHitSamples == 0;
-		if (merge) first -= current.FirstRailSample!.Value - previous.EndSample;
+		var span = last - previous.EndSample + 1; var merge = previous.RailHitSamples == 0;
+		if (merge) span -= current.FirstRailSample!.Value - previous.EndSample;
 		// The span runs from the previous end, or from the first hit when there were none before,
 		// up to the last hit. For example, a previous end of 100, a last hit at 109 and 8 new hits
 		// give a span of 10 and 2 gaps.
-		var gaps = first - runs; var existing = last == current.EndSample - 1;
+		var gaps = span - newHits; var existing = last == current.EndSample - 1;
 		if (gaps == 0)
 		{
 			// Without gaps, the new hits extend the previous tail directly, so a tail of 3 plus 5
 			// hits gives a run of 8.
-			var merged = previousTail + runs;
+			var merged = previousTail + newHits;
 			return current.LongestRailRun == Math.Max(previous.LongestRailRun, merged) && tail == (existing ? merged : 0);
 		}
 		if (gaps < 0) return false;
 		// lower and upper bound the run ending at the last hit: exactly the tail when it reaches
 		// the window end, otherwise from 1 up to the smaller of the new hits and the longest run.
-		var lower = existing ? tail : 1; var upper = existing ? tail : Math.Min(runs, current.LongestRailRun);
+		var lower = existing ? tail : 1; var upper = existing ? tail : Math.Min(newHits, current.LongestRailRun);
 		bool Intersects(long from, long to) => Math.Max(lower, from) <= Math.Min(upper, to);
 		// How many hits maximumRuns runs of at most the longest length can hold, capped at bound;
 		// the division check keeps the product from overflowing.
 		long Capacity(long maximumRuns, long bound) => maximumRuns <= bound / current.LongestRailRun ? maximumRuns * current.LongestRailRun : bound;
-		var oldLongest = current.LongestRailRun > previous.LongestRailRun;
+		var longestGrew = current.LongestRailRun > previous.LongestRailRun;
 		if (!merge)
 		{
 			// If the previous tail stays separate, the other gaps-1 runs absorb at most their
 			// capacity, so the final run needs at least the remainder. A grown longest run must be
 			// the final run or fit beside it.
-			var open = Math.Max(1, runs - Capacity(gaps - 1, runs));
-			var top = Math.Min(runs, current.LongestRailRun);
-			if ((!oldLongest && Intersects(open, top)) || (oldLongest && (Intersects(Math.Max(open, current.LongestRailRun), Math.Min(top, current.LongestRailRun)) || Intersects(open, Math.Min(top, runs - current.LongestRailRun))))) return true;
+			var open = Math.Max(1, newHits - Capacity(gaps - 1, newHits));
+			var top = Math.Min(newHits, current.LongestRailRun);
+			if ((!longestGrew && Intersects(open, top)) || (longestGrew && (Intersects(Math.Max(open, current.LongestRailRun), Math.Min(top, current.LongestRailRun)) || Intersects(open, Math.Min(top, newHits - current.LongestRailRun))))) return true;
 		}
 		// Otherwise the first new hits join the previous tail, which needs that tail shorter than
 		// the longest run and at least two new hits.
-		if (previousTail >= current.LongestRailRun || runs < 2) return false;
-		var mergedCapacity = Capacity(gaps, runs + previousTail);
-		var start = Math.Max(1, runs - mergedCapacity + previousTail);
-		var end = Math.Min(current.LongestRailRun, runs - 1);
+		if (previousTail >= current.LongestRailRun || newHits < 2) return false;
+		var mergedCapacity = Capacity(gaps, newHits + previousTail);
+		var start = Math.Max(1, newHits - mergedCapacity + previousTail);
+		var end = Math.Min(current.LongestRailRun, newHits - 1);
 		lower = Math.Max(lower, start); upper = Math.Min(upper, end);
 		if (lower > upper) return false;
-		if (!oldLongest) return true;
+		if (!longestGrew) return true;
 		if (Intersects(current.LongestRailRun, current.LongestRailRun)) return true;
 		var oldTail = current.LongestRailRun - previousTail;
-		if (Intersects(runs - oldTail - Capacity(gaps - 1, runs), runs - oldTail)) return true;
-		return gaps >= 2 && Intersects(start, runs - current.LongestRailRun - 1);
+		if (Intersects(newHits - oldTail - Capacity(gaps - 1, newHits), newHits - oldTail)) return true;
+		return gaps >= 2 && Intersects(start, newHits - current.LongestRailRun - 1);
 	}
 	internal static void ValidateProgress(SdrTuningProgress progress, SdrTuningBoundary expected, long next)
 	{
