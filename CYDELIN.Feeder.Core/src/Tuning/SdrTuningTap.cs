@@ -280,9 +280,9 @@ public sealed class SdrTuningTap
 	public bool TryPublish(SdrTuningChunk chunk)
 	{
 		if (Fault is not null || Ended) return false;
-		var state = chunk?.State?.Context;
-		if (state is null || !Enum.IsDefined(state.Format) || chunk!.Iq.IsEmpty || chunk.Iq.Length > SdrTuningInterval.MaximumChunkBytes ||
-			chunk.Iq.Length % SdrTuningInterval.Width(state.Format) != 0) return Fail("input.chunk_invalid");
+		var context = chunk?.State?.Context;
+		if (context is null || !Enum.IsDefined(context.Format) || chunk!.Iq.IsEmpty || chunk.Iq.Length > SdrTuningInterval.MaximumChunkBytes ||
+			chunk.Iq.Length % SdrTuningInterval.Width(context.Format) != 0) return Fail("input.chunk_invalid");
 		// The IQ bytes are copied, so the caller may reuse its buffer after publishing.
 		var owned = chunk with { Iq = chunk.Iq.ToArray() };
 		if (!queue.Writer.TryWrite(owned)) return Fail("input.observer_overflow");
