@@ -27,7 +27,7 @@ public sealed class LiveSdrComparison
     /// Gains are printed divided by ten as dB, so 496 displays as 49.6 dB. revision counts
     /// acknowledged gain changes, and id numbers each set request.
     /// </summary>
-    int baseline, gain, ifIndex, revision, id, expectedGain, step;
+    int baseline, gain, ifIndex, revision, id, requestedGain, step;
     /// <summary>
     /// samples starts at -1 so that a first report of zero samples still passes the
     /// strictly-increasing check.
@@ -150,7 +150,7 @@ public sealed class LiveSdrComparison
         periods.Add(new(step + 1, gain, gain == baseline, new Dictionary<string, int>(counts))); step++; if (step == plan.Count) { Restore(now); return; }
         // The set request names the current revision and gain, so the receiver can refuse a change
         // based on stale state.
-        expectedGain = plan[step]; state = "Setting"; due = now + TimeSpan.FromSeconds(5); Send(new { kind = "set", lease, id = ++id, expected_revision = revision, expected_gain = gain, gain = expectedGain });
+        requestedGain = plan[step]; state = "Setting"; due = now + TimeSpan.FromSeconds(5); Send(new { kind = "set", lease, id = ++id, expected_revision = revision, expected_gain = gain, gain = requestedGain });
     }
     static void CheckStages(JsonElement stages)
     {
@@ -174,7 +174,7 @@ public sealed class LiveSdrComparison
         if (kind == "claimed") { Require(state is "Opening" or "Restoring" && Int(e, "revision") == 0 && Int(e, "reported") == baseline, "Invalid claim receipt."); if (state != "Restoring") BeginPeriod(now); return; }
         // A gain receipt must answer the latest set id and raise the revision by exactly one. It
         // must also report the requested gain with setter result 0 and prepare result 1.
-        if (kind == "gain") { Require(state is "Setting" or "Restoring" && Int(e, "id") == id && Int(e, "revision") == revision + 1 && Int(e, "requested") == expectedGain && Int(e, "reported") == expectedGain && Int(e, "setter_result") == 0 && Int(e, "prepare_result") == 1, "Invalid gain receipt."); revision++; gain = expectedGain; if (state != "Restoring") BeginPeriod(now); return; }
+        if (kind == "gain") { Require(state is "Setting" or "Restoring" && Int(e, "id") == id && Int(e, "revision") == revision + 1 && Int(e, "requested") == requestedGain && Int(e, "reported") == requestedGain && Int(e, "setter_result") == 0 && Int(e, "prepare_result") == 1, "Invalid gain receipt."); revision++; gain = requestedGain; if (state != "Restoring") BeginPeriod(now); return; }
         // RF restoration must be confirmed before the final restored event is accepted.
         if (kind == "rf_restored") { Require(state == "Restoring" && Int(e, "reported") == baseline && Int(e, "requested") == baseline && (Null(e, "setter_result") || Int(e, "setter_result") == 0), "Invalid RF restoration."); rfRestored = true; return; }
         // The final message names the first failure, a cancellation, an inconclusive run with no
