@@ -62,7 +62,7 @@ public static class SdrReplayProjection
         }
         // Hex is lowercased before Distinct, so packet records that differ only in hex case count
         // once, and all later packet totals use this deduplicated set.
-        var packetIndex = packets.Select(p => p with { Hex = p.Hex?.ToLowerInvariant() }).Distinct().ToArray();
+        var distinctPackets = packets.Select(p => p with { Hex = p.Hex?.ToLowerInvariant() }).Distinct().ToArray();
         var pass = new RfPacketAssociation(context, 4096);
         var associations = new List<RfActivityAssociation>();
         int unmatched = 0;
@@ -79,7 +79,7 @@ public static class SdrReplayProjection
         // Activities and packets are merged and grouped by start sample in ascending order, and
         // the pass is advanced to each start before that start's observations are pushed.
         foreach (var group in activities.Select(a => (Time: a.StartSample, Activity: a, Packet: (RfPacketObservation)null!))
-            .Concat(packetIndex.Select(p => (Time: p.StartSample, Activity: (RfActivityObservation)null!, Packet: p)))
+            .Concat(distinctPackets.Select(p => (Time: p.StartSample, Activity: (RfActivityObservation)null!, Packet: p)))
             .OrderBy(e => e.Time).GroupBy(e => e.Time))
         {
             if (group.Key > through) throw new ArgumentException("Observation after completion.");
@@ -95,7 +95,7 @@ public static class SdrReplayProjection
 
         // Packet spans are built with true and activity spans with false, and all window counting
         // below uses these spans rather than the raw sample ranges.
-        var packetSupport = packetIndex.Select(p => map.Support(p.StartSample, p.EndSample, true)).ToArray();
+        var packetSupport = distinctPackets.Select(p => map.Support(p.StartSample, p.EndSample, true)).ToArray();
         var activitySupport = associations
             .Select(a => (S: map.Support(a.Activity.StartSample, a.Activity.EndSample, false), Unmatched: a.Packets.IsEmpty, Censored: a.Activity.LeftCensored || a.Activity.RightCensored))
             .ToArray();
@@ -131,7 +131,7 @@ public static class SdrReplayProjection
         }
         // The totals are distinct packets, associations, unassociated packets, activities with no
         // packets and packets that overlap no window.
-        return new(packetIndex.Length, associations.Count, unmatched, activitySupport.Count(a => a.Unmatched),
+        return new(distinctPackets.Length, associations.Count, unmatched, activitySupport.Count(a => a.Unmatched),
             packetSupport.Count(s => !windows.Any(w => Overlaps(s, w))), intervals.ToImmutable());
     }
 
