@@ -22,7 +22,7 @@ public static class AudioWave
         long file = reader.ReadUInt32() + 8;
         if (file > source.Length || !reader.ReadBytes(4).AsSpan().SequenceEqual("WAVE"u8))
             throw new InvalidDataException("Truncated WAV recording.");
-        bool format = false; long data = 0, samples = 0;
+        bool format = false; long data = 0, dataBytes = 0;
         while (source.Position + 8 <= file)
         {
             string id = Encoding.ASCII.GetString(reader.ReadBytes(4)); uint size = reader.ReadUInt32();
@@ -42,39 +42,39 @@ public static class AudioWave
                 // 88,200 bytes per second × 600 caps the data at ten minutes of audio.
                 if (data != 0 || size % 2 != 0 || size > 88_200 /*bytes*/ * 600) throw new InvalidDataException("Invalid or excessive WAV sample data.");
                 data = at;
-                samples = size;
+                dataBytes = size;
             }
             // Chunks are padded to even length, so an odd size skips one extra byte; seeking also
             // skips any format fields not read.
             source.Position = at + size + size % 2;
         }
         // At least the lead-in must exist: skipping 5 s needs 220,500 samples.
-        if (!format || data == 0 || samples / 2 < skipSeconds * 44_100L) throw new InvalidDataException("No complete scored WAV interval.");
+        if (!format || data == 0 || dataBytes / 2 < skipSeconds * 44_100L) throw new InvalidDataException("No complete scored WAV interval.");
         source.Position = data;
         using var raw = rawOutput is null ? null : new FileStream(rawOutput, FileMode.CreateNew, FileAccess.Write);
         var activity = new AudioActivityDetector(44_100);
-        long count = 0, sum = 0, clipped = 0, nearClip = 0, scored = samples / 2; int peak = 0;
+        long count = 0, sum = 0, clipped = 0, nearClip = 0, scored = dataBytes / 2; int peak = 0;
         // 4,410 samples is one tenth of a second.
-        var pcm = new short[4_410]; var one = new byte[4_410];
-        for (long base0 = 0; base0 < scored; base0 += pcm.Length)
+        var pcm = new short[4_410]; var eightBit = new byte[4_410];
+        for (long blockStart = 0; blockStart < scored; blockStart += pcm.Length)
         {
-            int read = (int)Math.Min(pcm.Length, scored - base0);
+            int read = (int)Math.Min(pcm.Length, scored - blockStart);
             for (int i = 0; i < read; i++)
             {
                 short sample = reader.ReadInt16(); pcm[i] = sample;
                 // Doubles the sample with saturation, shifts to unsigned and keeps the high byte:
                 // 1,000 becomes 34,768 and then 135.
-                one[i] = (byte)((Math.Clamp(sample * 2, short.MinValue, short.MaxValue) + 32768) >> 8);
-                if (base0 + i < skipSeconds * 44_100L) continue;
+                eightBit[i] = (byte)((Math.Clamp(sample * 2, short.MinValue, short.MaxValue) + 32768) >> 8);
+                if (blockStart + i < skipSeconds * 44_100L) continue;
                 count++; sum += sample * (long)sample; peak = Math.Max(peak, Math.Abs((int)sample));
                 if (sample is short.MaxValue or short.MinValue) clipped++;
                 // Near-clip means beyond half of full scale.
                 if (sample is > 16_383 or < -16_384) nearClip++;
             }
-            raw?.Write(one, 0, read);
+            raw?.Write(eightBit, 0, read);
             // Lead-in samples inside this block are excluded from detection: with a 1 s skip, the
             // block at 0 skips all 4,410, and the block at 44,100 skips none.
-            int silent = (int)Math.Clamp(skipSeconds * 44_100L - base0, 0, read);
+            int silent = (int)Math.Clamp(skipSeconds * 44_100L - blockStart, 0, read);
             activity.Push(pcm.AsSpan(silent, read - silent));
         }
         // The denominator is 32,768², giving mean power in dBFS. The peak is also measured against
