@@ -173,10 +173,10 @@ public static class AudioTrial
         if (Same(current, journal.Original)) return true;
         // Covers a worker that died after SetDb but before Expected was updated: the device shows
         // PendingDb rather than Expected.
-        var duplicateIntent = journal.PendingDb is { } decibels && current.EndpointId == journal.Original.EndpointId
+        var showsPendingDb = journal.PendingDb is { } decibels && current.EndpointId == journal.Original.EndpointId
             && current.DeviceName == journal.Original.DeviceName && current.Muted == journal.Original.Muted
             && current.Channels == journal.Original.Channels && Math.Abs(current.Db - decibels) <= DbTolerance;
-        if (!Same(current, journal.Expected) && !duplicateIntent) return false;
+        if (!Same(current, journal.Expected) && !showsPendingDb) return false;
         device.RestoreScalar(journal.Original.Scalar);
         if (!Same(device.Read(), journal.Original)) throw new IOException("Original recording level readback did not match after restore.");
         return true;
