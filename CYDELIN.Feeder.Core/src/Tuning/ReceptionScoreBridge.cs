@@ -98,7 +98,7 @@ public static class ReceptionScoreBridge
         if (reasons.Count != 0) return RefuseAll();
 
         var targets = plan.Profile.Targets.Value.OrderBy(t => t.Protocol).ThenBy(t => t.FrequencyHz).ToArray();
-        var channels = targets.Select((t, i) => (Item1: t, Item2: i + 1)).ToDictionary(t => t.Item1, t => t.Item2);
+        var channels = targets.Select((t, i) => (Target: t, Channel: i + 1)).ToDictionary(t => t.Target, t => t.Channel);
         // Local functions may be called before this point. RefuseAll reads the shared reasons set
         // when it is called.
         ReceptionScorePreparation Refuse(string reason) => new(false, null, [reason]);
