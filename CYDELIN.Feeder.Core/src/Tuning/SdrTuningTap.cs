@@ -48,7 +48,7 @@ public sealed class SdrTuningInterval
 		var scored = Samples(plan.Scored, plan.Profile.IqRateHz);
 		// Written as a subtraction so that the bound check itself cannot overflow; the window end
 		// must stay within 9007199254740991.
-		if (applied.Sample > 9007199254740991L - settling - scored) throw new SdrTuningException("input.window_out_of_range", false);
+		if (applied.Sample > IqRailCounter.MaximumSample - settling - scored) throw new SdrTuningException("input.window_out_of_range", false);
 		scoredStart = applied.Sample + settling; scoredEnd = scoredStart + scored;
 		counter = new(applied.Context.Format, scoredStart, scoredEnd);
 	}
@@ -110,10 +110,10 @@ public sealed class SdrTuningInterval
 	private void UseMode(int selected) { if (mode != 0 && mode != selected) throw new SdrTuningException("input.mixed_observation", true); mode = selected; }
 	private static bool CountsValid(IqRailObservation previous, IqRailObservation current)
 	{
-		var samples = current.Samples - previous.Samples; var runs = current.RailHitSamples - previous.RailHitSamples;
+		var samples = current.Samples - previous.Samples; var newHits = current.RailHitSamples - previous.RailHitSamples;
 		var i = current.IComponentHits - previous.IComponentHits; var q = current.QComponentHits - previous.QComponentHits;
-		if (!(samples >= 0 && runs >= 0 && runs <= samples && i >= 0 && q >= 0 && i <= runs && q <= runs && runs <= i + q && current.RailHitSamples <= current.Samples &&
-			current.LongestRailRun >= previous.LongestRailRun && current.LongestRailRun <= previous.LongestRailRun + runs && current.LongestRailRun <= current.RailHitSamples)) return false;
+		if (!(samples >= 0 && newHits >= 0 && newHits <= samples && i >= 0 && q >= 0 && i <= newHits && q <= newHits && newHits <= i + q && current.RailHitSamples <= current.Samples &&
+			current.LongestRailRun >= previous.LongestRailRun && current.LongestRailRun <= previous.LongestRailRun + newHits && current.LongestRailRun <= current.RailHitSamples)) return false;
 		if (current.RailHitSamples == 0) return current.FirstRailSample is null && current.LastRailSample is null && current.LongestRailRun == 0;
 		if (current.FirstRailSample is not { } first || current.LastRailSample is not { } last ||
 			!(first >= current.StartSample && last < current.EndSample && last >= first && current.LongestRailRun >= 1 && current.RailHitSamples <= last - first + 1 && current.LongestRailRun <= last - first + 1)) return false;
@@ -130,7 +130,7 @@ public sealed class SdrTuningInterval
 		// With no new hits, the last hit and longest run stay unchanged. Otherwise the last hit
 		// lies in the new samples, those samples must have room for the new hits, and a gap-free
 		// span means one single run.
-		return runs == 0 ? last == previous.LastRailSample && current.LongestRailRun == previous.LongestRailRun : last >= previous.EndSample && runs <= last - previous.EndSample + 1 && (current.RailHitSamples != last - first + 1 || current.LongestRailRun == current.RailHitSamples);
+		return newHits == 0 ? last == previous.LastRailSample && current.LongestRailRun == previous.LongestRailRun : last >= previous.EndSample && newHits <= last - previous.EndSample + 1 && (current.RailHitSamples != last - first + 1 || current.LongestRailRun == current.RailHitSamples);
 	}
 	/// <summary>
 	/// Decides whether the reported longest run and trailing run, meaning hits ending at the last
@@ -141,55 +141,55 @@ public sealed class SdrTuningInterval
 	{
 		// A nonzero tail exists exactly when the last counted sample is a rail hit.
 		if (tail < 0 || tail > current.LongestRailRun || tail > current.RailHitSamples || tail > 0 != (current.LastRailSample == current.EndSample - 1)) return false;
-		var samples = current.Samples - previous.Samples; var runs = current.RailHitSamples - previous.RailHitSamples;
+		var samples = current.Samples - previous.Samples; var newHits = current.RailHitSamples - previous.RailHitSamples;
 		// Without new hits, the tail survives only if no new samples arrived; any new non-hit
 		// sample resets it to 0.
-		if (runs == 0) return current.LongestRailRun == previous.LongestRailRun ? tail == (samples == 0 ? previousTail : 0) : false;
+		if (newHits == 0) return current.LongestRailRun == previous.LongestRailRun ? tail == (samples == 0 ? previousTail : 0) : false;
 		var last = current.LastRailSample!.Value;
-		var first = last - previous.EndSample + 1; var merge = previous.RailHitSamples == 0;
-		if (merge) first -= current.FirstRailSample!.Value - previous.EndSample;
+		var span = last - previous.EndSample + 1; var merge = previous.RailHitSamples == 0;
+		if (merge) span -= current.FirstRailSample!.Value - previous.EndSample;
 		// The span runs from the previous end, or from the first hit when there were none before,
 		// up to the last hit. For example, a previous end of 100, a last hit at 109 and 8 new hits
 		// give a span of 10 and 2 gaps.
-		var gaps = first - runs; var existing = last == current.EndSample - 1;
+		var gaps = span - newHits; var existing = last == current.EndSample - 1;
 		if (gaps == 0)
 		{
 			// Without gaps, the new hits extend the previous tail directly, so a tail of 3 plus 5
 			// hits gives a run of 8.
-			var merged = previousTail + runs;
+			var merged = previousTail + newHits;
 			return current.LongestRailRun == Math.Max(previous.LongestRailRun, merged) && tail == (existing ? merged : 0);
 		}
 		if (gaps < 0) return false;
 		// lower and upper bound the run ending at the last hit: exactly the tail when it reaches
 		// the window end, otherwise from 1 up to the smaller of the new hits and the longest run.
-		var lower = existing ? tail : 1; var upper = existing ? tail : Math.Min(runs, current.LongestRailRun);
+		var lower = existing ? tail : 1; var upper = existing ? tail : Math.Min(newHits, current.LongestRailRun);
 		bool Intersects(long from, long to) => Math.Max(lower, from) <= Math.Min(upper, to);
 		// How many hits maximumRuns runs of at most the longest length can hold, capped at bound;
 		// the division check keeps the product from overflowing.
 		long Capacity(long maximumRuns, long bound) => maximumRuns <= bound / current.LongestRailRun ? maximumRuns * current.LongestRailRun : bound;
-		var oldLongest = current.LongestRailRun > previous.LongestRailRun;
+		var longestGrew = current.LongestRailRun > previous.LongestRailRun;
 		if (!merge)
 		{
 			// If the previous tail stays separate, the other gaps-1 runs absorb at most their
 			// capacity, so the final run needs at least the remainder. A grown longest run must be
 			// the final run or fit beside it.
-			var open = Math.Max(1, runs - Capacity(gaps - 1, runs));
-			var top = Math.Min(runs, current.LongestRailRun);
-			if ((!oldLongest && Intersects(open, top)) || (oldLongest && (Intersects(Math.Max(open, current.LongestRailRun), Math.Min(top, current.LongestRailRun)) || Intersects(open, Math.Min(top, runs - current.LongestRailRun))))) return true;
+			var open = Math.Max(1, newHits - Capacity(gaps - 1, newHits));
+			var top = Math.Min(newHits, current.LongestRailRun);
+			if ((!longestGrew && Intersects(open, top)) || (longestGrew && (Intersects(Math.Max(open, current.LongestRailRun), Math.Min(top, current.LongestRailRun)) || Intersects(open, Math.Min(top, newHits - current.LongestRailRun))))) return true;
 		}
 		// Otherwise the first new hits join the previous tail, which needs that tail shorter than
 		// the longest run and at least two new hits.
-		if (previousTail >= current.LongestRailRun || runs < 2) return false;
-		var mergedCapacity = Capacity(gaps, runs + previousTail);
-		var start = Math.Max(1, runs - mergedCapacity + previousTail);
-		var end = Math.Min(current.LongestRailRun, runs - 1);
+		if (previousTail >= current.LongestRailRun || newHits < 2) return false;
+		var mergedCapacity = Capacity(gaps, newHits + previousTail);
+		var start = Math.Max(1, newHits - mergedCapacity + previousTail);
+		var end = Math.Min(current.LongestRailRun, newHits - 1);
 		lower = Math.Max(lower, start); upper = Math.Min(upper, end);
 		if (lower > upper) return false;
-		if (!oldLongest) return true;
+		if (!longestGrew) return true;
 		if (Intersects(current.LongestRailRun, current.LongestRailRun)) return true;
 		var oldTail = current.LongestRailRun - previousTail;
-		if (Intersects(runs - oldTail - Capacity(gaps - 1, runs), runs - oldTail)) return true;
-		return gaps >= 2 && Intersects(start, runs - current.LongestRailRun - 1);
+		if (Intersects(newHits - oldTail - Capacity(gaps - 1, newHits), newHits - oldTail)) return true;
+		return gaps >= 2 && Intersects(start, newHits - current.LongestRailRun - 1);
 	}
 	internal static void ValidateProgress(SdrTuningProgress progress, SdrTuningBoundary expected, long next)
 	{
@@ -197,7 +197,7 @@ public sealed class SdrTuningInterval
 		SameContext(expected.Context, state.Context);
 		if (state.GainRevision != expected.GainRevision || !SameGain(state.Gain, expected.Gain)) throw new SdrTuningException("gain.unexpected_setting", true);
 		if (progress!.LostSamples != 0 || progress.QueueDrops != 0 || progress.StageFailures != 0 || progress.Restarts != 0) throw new SdrTuningException("input.health_fault", true);
-		if (state.Sample <= next || state.Sample > 9007199254740991L) throw new SdrTuningException("input.progress_cursor", true);
+		if (state.Sample <= next || state.Sample > IqRailCounter.MaximumSample) throw new SdrTuningException("input.progress_cursor", true);
 	}
 	/// <summary>
 	/// Decimal keeps ticks times rate exact before dividing, and rounding up never shortens a
@@ -205,8 +205,7 @@ public sealed class SdrTuningInterval
 	/// </summary>
 	internal static long Samples(TimeSpan time, long rate)
 	{
-		var scaled = (decimal)time.Ticks * rate / TimeSpan.TicksPerSecond;
-		return (long)Math.Ceiling(scaled);
+		return (long)Math.Ceiling((decimal)time.Ticks * rate / TimeSpan.TicksPerSecond);
 	}
 	internal static int Width(IqSampleFormat format) => format == IqSampleFormat.Eight ? 2 : 4;
 
@@ -214,7 +213,7 @@ public sealed class SdrTuningInterval
 	{
 		var context = state?.Context;
 		if (context is null || string.IsNullOrWhiteSpace(context.CaptureId) || context.CaptureId.Length > 256 ||
-			context.Epoch is < 0 or > 9007199254740991L || !Enum.IsDefined(context.Format) || state!.Sample is < 0 or > 9007199254740991L ||
+			context.Epoch is < 0 or > 9007199254740991L || !Enum.IsDefined(context.Format) || state!.Sample is < 0 or > IqRailCounter.MaximumSample ||
 			state.GainRevision is < 0 or > 9007199254740991L || !ReceptionRunValidator.ProfileValid(context.Profile) || !ReceptionRunValidator.SameProfile(context.Profile, plan.Profile))
 			throw new SdrTuningException("input.context_invalid", true);
 		// Against the first planned step, only a gain readback mismatch is tolerated; any other
@@ -254,7 +253,7 @@ public sealed class SdrTuningInterval
 		var width = Width(state.Context.Format);
 		if (chunk.Iq.IsEmpty || chunk.Iq.Length > MaximumChunkBytes || chunk.Iq.Length % width != 0) throw new SdrTuningException("input.chunk_invalid", false);
 		var count = chunk.Iq.Length / width;
-		if (next < 0 || next > 9007199254740991L - count) throw new SdrTuningException("input.sample_out_of_range", false);
+		if (next < 0 || next > IqRailCounter.MaximumSample - count) throw new SdrTuningException("input.sample_out_of_range", false);
 		return next + count;
 	}
 }
@@ -281,9 +280,9 @@ public sealed class SdrTuningTap
 	public bool TryPublish(SdrTuningChunk chunk)
 	{
 		if (Fault is not null || Ended) return false;
-		var state = chunk?.State?.Context;
-		if (state is null || !Enum.IsDefined(state.Format) || chunk!.Iq.IsEmpty || chunk.Iq.Length > SdrTuningInterval.MaximumChunkBytes ||
-			chunk.Iq.Length % SdrTuningInterval.Width(state.Format) != 0) return Fail("input.chunk_invalid");
+		var context = chunk?.State?.Context;
+		if (context is null || !Enum.IsDefined(context.Format) || chunk!.Iq.IsEmpty || chunk.Iq.Length > SdrTuningInterval.MaximumChunkBytes ||
+			chunk.Iq.Length % SdrTuningInterval.Width(context.Format) != 0) return Fail("input.chunk_invalid");
 		// The IQ bytes are copied, so the caller may reuse its buffer after publishing.
 		var owned = chunk with { Iq = chunk.Iq.ToArray() };
 		if (!queue.Writer.TryWrite(owned)) return Fail("input.observer_overflow");
