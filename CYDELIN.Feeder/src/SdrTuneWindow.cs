@@ -288,13 +288,13 @@ public sealed class SdrTuneWindow : Window
         };
         // The arm equal to BaseTenthDb is labelled current.
         yield return "Gains: " + string.Join(", ", trial.ArmsTenthDb.Select(a => Db(a) + (a == trial.BaseTenthDb ? " (current)" : ""))) + ".";
-        yield return $"Complete rounds: {view.CompleteRounds} of the {72} needed.";
-        yield return $"Capture failures: {trial.CaptureFailures} of the {3} allowed, over {view.Runs} decoder run{(view.Runs == 1 ? "" : "s")}.";
+        yield return $"Complete rounds: {view.CompleteRounds} of the {GainTrialAnalysis.MinimumRounds} needed.";
+        yield return $"Capture failures: {trial.CaptureFailures} of the {GainTrialLifecycle.CaptureFailuresAllowed} allowed, over {view.Runs} decoder run{(view.Runs == 1 ? "" : "s")}.";
         // Scores pair with the arms after the first, in order, and Zip stops at the shorter list.
         // The format signs nonzero values: 0.0123 shows "+0.012", -0.5 shows "-0.500", and zero
         // shows "0.000".
         yield return view.Scores == null
-            ? $"Provisional scores: none until {5} known senders have {40} messages each; no decision until the end."
+            ? $"Provisional scores: none until {GainTrialAnalysis.MinimumPopulation} known senders have {GainTrialAnalysis.PopulationMessages} messages each; no decision until the end."
             : "Provisional scores, no decision until the end: " + string.Join(", ", trial.ArmsTenthDb.Skip(1).Zip(view.Scores, (a, s) => Db(a) + " " + s.ToString("+0.000;-0.000;0.000", CultureInfo.InvariantCulture))) + ".";
     }
 
