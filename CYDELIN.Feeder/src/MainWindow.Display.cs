@@ -355,14 +355,14 @@ public partial class MainWindow
         // treated as the audio path.
         var sdr = _cfg.Source is SourceKind.Sdr;
         var sd9 = _cfg.Source is SourceKind.Sd9Genisys;
-        var replay = _cfg.Source is SourceKind.Aggregator;
-        var audio = !sdr && !sd9 && !replay;
+        var aggregator = _cfg.Source is SourceKind.Aggregator;
+        var audio = !sdr && !sd9 && !aggregator;
         var running = IsRunning;
         // Decoder status is passed to _decoderDisplay only for SDR and SD-9 sources; for audio and
-        // replay it gets null.
+        // aggregator it gets null.
         var display = _decoderDisplay.Update(sdr || sd9 ? decoder : null, null);
 
-        ShowOverview(s, display, sdr, sd9, audio, replay);
+        ShowOverview(s, display, sdr, sd9, audio, aggregator);
 
         var now = DateTimeOffset.UtcNow;
         var rows = new List<ChannelView>();
@@ -407,7 +407,7 @@ public partial class MainWindow
     {
         var decoder = s?.Decoder;
 
-        // The aggregator flag is the replay flag from ShowDecoder, so a replay shows the
+        // The aggregator flag is ShowDecoder's, so an aggregator source shows the
         // aggregator's state in lowercase, or "not running" when there is no status.
         StateLabel.Text = aggregator ? "Source" : "Decoder";
         DecoderStateText.Text = aggregator ? s?.Aggregator.ToString().ToLowerInvariant() ?? "not running" :
