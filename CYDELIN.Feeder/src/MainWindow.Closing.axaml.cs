@@ -232,9 +232,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Snapshot of what one tile shows. Each entry in Lines pairs a text with whether it is drawn
-    /// dimmed.
+    /// as a warning.
     /// </summary>
-    private sealed record ChannelView(string Key, string Title, IReadOnlyList<(string Text, bool Dim)> Lines,
+    private sealed record ChannelView(string Key, string Title, IReadOnlyList<(string Text, bool Warning)> Lines,
         Reception? Dot, string Tip, string Status);
 
     // One reusable tab tile. key identifies the channel independently of its
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
             {
                 var line = (TextBlock)_lines.Children[i];
                 line.Text = view.Lines[i].Text;
-                line.Classes.Set("warning", view.Lines[i].Dim);
+                line.Classes.Set("warning", view.Lines[i].Warning);
             }
         }
     }
