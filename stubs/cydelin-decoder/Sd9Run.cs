@@ -214,13 +214,13 @@ public sealed class Sd9Run
     }
 
     /// <summary>'g', the nine-digit relay address, the count of bytes after it, then the unescaped frame with a checkback's F3 written FC.</summary>
-    static byte[] Relay(string address, byte[] wire)
+    static byte[] Relay(string address, byte[] frame)
     {
         var relay = new List<byte> { (byte)'g' };
         relay.AddRange(Encoding.ASCII.GetBytes(address));
-        relay.Add((byte)wire.Length);
-        relay.Add(wire[0] == 0xF3 ? (byte)0xFC : wire[0]);
-        relay.AddRange(wire[1..]);
+        relay.Add((byte)frame.Length);
+        relay.Add(frame[0] == 0xF3 ? (byte)0xFC : frame[0]);
+        relay.AddRange(frame[1..]);
         return [.. relay];
     }
 
