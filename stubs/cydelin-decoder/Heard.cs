@@ -80,13 +80,13 @@ public static class Genisys
 {
     public static ushort Crc(byte header, ReadOnlySpan<byte> stationAndPairs)
     {
-        ushort data = header;
+        ushort crc = header;
         for (var token = -1; token < stationAndPairs.Length; token++)
         {
-            if (token >= 0) data ^= stationAndPairs[token];
-            for (var bit = 0; bit < 8; bit++) data = (ushort)((data >> 1) ^ ((data & 1) != 0 ? 0xA001 : 0));
+            if (token >= 0) crc ^= stationAndPairs[token];
+            for (var bit = 0; bit < 8; bit++) crc = (ushort)((crc >> 1) ^ ((crc & 1) != 0 ? 0xA001 : 0));
         }
-        return data;
+        return crc;
     }
 
     /// <summary>Why a wire candidate is refused, or null when it is a whole frame.</summary>
