@@ -93,7 +93,8 @@ public sealed class GainTrialTests : IDisposable
                 clock.Advance(TimeSpan.FromSeconds(30));
                 await Task.Delay(100);
             }
-            await Until(() => service.GainTrial!.History.Count == 1);
+            // Applied is marked once the settings are saved, so the stop below cannot cut the save.
+            await Until(() => service.GainTrial!.Trial is { Phase: GainTrialPhase.Applied });
             var decision = service.GainTrial!.History[^1].Decision;
             Assert.Equal((GainTrialOutcome.Applied, (int?)338), (decision.Outcome, decision.Analysis!.WinnerTenthDb));
         }
@@ -110,7 +111,7 @@ public sealed class GainTrialTests : IDisposable
         {
             await StartTrialAsync(service);
             service.StopTrial();
-            await Until(() => service.GainTrial!.History.Count == 2 && !launches.Last().Arguments.Contains("--gain-trial"));
+            await Until(() => service.GainTrial!.Trial is { Phase: GainTrialPhase.Applied } && service.GainTrial.History.Count == 2 && !launches.Last().Arguments.Contains("--gain-trial"));
             Assert.Equal(GainTrialOutcome.Stopped, service.GainTrial!.History[^1].Decision.Outcome);
             Assert.Equal("32.8", launches.Last().Arguments[launches.Last().Arguments.ToList().IndexOf("--gain") + 1]);
         }
