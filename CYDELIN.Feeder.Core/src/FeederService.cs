@@ -1780,7 +1780,7 @@ public sealed class FeederService : IAsyncDisposable
     /// <summary>
     /// A process that has exited, or cannot be read, gives null rather than an exception.
     /// </summary>
-    static (TimeSpan Cpu, long WorkingSet)? SampleProcess(int pid)
+    static (TimeSpan Cpu, long PrivateBytes)? SampleProcess(int pid)
     {
         try
         {
