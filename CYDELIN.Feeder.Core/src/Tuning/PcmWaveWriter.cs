@@ -25,7 +25,7 @@ public sealed class PcmWaveWriter : IDisposable {
         if (_closed) throw new ObjectDisposedException(nameof(PcmWaveWriter));
         // The limit is 44 header bytes plus 600 s × 88200 bytes/s = 52,920,044. The whole chunk is
         // refused before any of it is written.
-        if (_file.Length + (long)samples.Length * 2 > 5_292_0044)
+        if (_file.Length + (long)samples.Length * 2 > 52_920_044)
             throw new IOException("Recording exceeds the ten-minute per-file bound.");
         // The stack buffer holds 4410 samples, 0.1 s of audio, so writes of any size use fixed
         // memory.
