@@ -187,7 +187,7 @@ public sealed class RfObservationSession {
                 lane.Join.PushPacket(laneSequence, new RfPacketObservation(context, protocol == "cydelin" ? ReceptionProtocol.Cydelin : ReceptionProtocol.Ares, hex, start, end)); pendingFrame = null; lane.Packets++; Interlocked.Increment(ref packets); break;
             case "activity":
                 Require(pendingFrame == null, "Missing packet copy.");
-                // The record's id becomes the activity's Receipt.
+                // The record's id becomes the activity's Id.
                 lane.Join.PushActivity(laneSequence, new RfActivityObservation(context, Integer(record, "reference_epoch"), Integer(record, "id"), Number(record, "start_sample"), Number(record, "end_sample"), record.GetProperty("left_censored").GetBoolean(), record.GetProperty("right_censored").GetBoolean())); Interlocked.Increment(ref activities); break;
             case "progress": case "complete": Require(pendingFrame == null, "Missing packet copy.");
                 var through = Integer(record, "through_sample");
